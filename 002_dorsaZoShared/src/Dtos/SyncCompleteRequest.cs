@@ -1,0 +1,2 @@
+using System.Text.Json.Serialization;
+namespace dorsaZo.Shared.Dtos { public class SyncCompleteRequest { public int TotalCount { get; set; } } }
