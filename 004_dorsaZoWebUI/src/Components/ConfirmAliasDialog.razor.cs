@@ -38,7 +38,7 @@ public class ConfirmAliasDialog : Microsoft.AspNetCore.Components.ComponentBase
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(14, "\r\n        ");
             __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(15);
-            __builder2.AddComponentParameter(16, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance?>(global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Neutral));
+            __builder2.AddComponentParameter(16, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance?>(global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Default));
             // Continuing without an identifier is a successful close carrying "skip". It is not a
             // cancellation, so callers can tell it apart from Annuler.
             __builder2.AddComponentParameter(17, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CloseAsync("skip"))));

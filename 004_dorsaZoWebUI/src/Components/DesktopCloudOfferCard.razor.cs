@@ -147,7 +147,7 @@ public class DesktopCloudOfferCard : ComponentBase
         builder.OpenElement(54, "div");
         builder.AddAttribute(55, "class", "ofc-btns");
         builder.OpenComponent<FluentButton>(56);
-        builder.AddComponentParameter(57, "Appearance", ButtonAppearance.Accent);
+        builder.AddComponentParameter(57, "Appearance", ButtonAppearance.Primary);
         // PayKind is read when the click fires, not when the button renders, so it reflects the
         // current toggle.
         builder.AddComponentParameter(58, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnPay.InvokeAsync(PayKind)));

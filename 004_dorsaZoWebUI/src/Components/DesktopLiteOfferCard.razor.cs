@@ -73,7 +73,7 @@ public class DesktopLiteOfferCard : ComponentBase
         builder.OpenElement(39, "div");
         builder.AddAttribute(40, "class", "ofc-btns");
         builder.OpenComponent<FluentButton>(41);
-        builder.AddComponentParameter(42, "Appearance", ButtonAppearance.Accent);
+        builder.AddComponentParameter(42, "Appearance", ButtonAppearance.Primary);
         builder.AddComponentParameter(43, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnPay.InvokeAsync("DesktopLocal")));
         builder.AddAttribute(44, "ChildContent", (RenderFragment)(content => content.AddContent(45, "Acheter")));
         builder.CloseComponent();

@@ -20,7 +20,7 @@ public class FeatureCard : ComponentBase
         builder.OpenComponent<FluentCard>(0);
         // The cast to the nullable enum matches the type of the parameter being set; a value of a
         // different type fails when the parameters are assigned.
-        builder.AddComponentParameter(1, "Appearance", (CardAppearance?)CardAppearance.Accent);
+        builder.AddComponentParameter(1, "Appearance", (CardAppearance?)CardAppearance.Filled);
         builder.AddComponentParameter(2, "Padding", "pa-4 ");
         builder.AddComponentParameter(3, "Style", "height:100%;box-shadow:0 2px 8px rgba(0,0,0,0.05);");
         builder.AddAttribute(4, "ChildContent", (RenderFragment)(card =>

@@ -3,7 +3,7 @@ using dorsaZo.Web.UI.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.FluentUI.AspNetCore.Components;
-using Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size16;
+using static Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size16;
 using Color = Microsoft.FluentUI.AspNetCore.Components.Color;
 
 namespace dorsaZo.Web.UI.Components;

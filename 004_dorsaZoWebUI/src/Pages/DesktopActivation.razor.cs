@@ -264,7 +264,7 @@ public class DesktopActivation : ComponentBase, IDisposable
             c.OpenComponent<FluentTextInput>(110);
             c.AddComponentParameter(111, "Label", "Numéro MVola à débiter");
             c.AddComponentParameter(112, "Placeholder", "034 12 345 67");
-            c.AddComponentParameter(113, "InputMode", TextInputMode.Tel);
+            c.AddComponentParameter(113, "InputMode", TextInputMode.Telephone);
             c.AddComponentParameter(114, "Style", "max-width:320px;");
             c.AddComponentParameter(115, "Value", _manualMsisdn);
             c.AddComponentParameter(116, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _manualMsisdn = value));

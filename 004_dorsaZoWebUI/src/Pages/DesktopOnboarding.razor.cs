@@ -117,8 +117,8 @@ public partial class DesktopOnboarding : ComponentBase
                 // The second and later attempts send takeOver: true, because a lock conflict flips
                 // _takeover and the button label changes with it.
                 var (result, conflict) = await Api.CloudLoginAsync(
-                    _phone.Trim(), pinHash, restoreFromCloud: true, takeOver: _takeover,
-                    alias: string.IsNullOrWhiteSpace(_alias) ? null : _alias.Trim());
+                    _phone.Trim(), pinHash, restore: true, takeover: _takeover,
+                    loginAlias: string.IsNullOrWhiteSpace(_alias) ? null : _alias.Trim());
 
                 if (result is not null)
                 {

@@ -135,7 +135,7 @@ public class Devices : ComponentBase, IDisposable
             var lic = status?.AccountLicense;
             IsMobileCloudAccount = lic is not null
                 && LicenseProducts.BaseKind(lic.LicenseKind ?? "") == "MobileCloud";
-            _maxDevices = status?.MaxDevices is > 0 ? status.MaxDevices.Value : 0;
+            _maxDevices = status?.MaxDevices is > 0 ? status.MaxDevices : 0;
         }
         catch { }
         _accountLoaded = true;

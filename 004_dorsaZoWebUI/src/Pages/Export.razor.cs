@@ -455,7 +455,7 @@ public class Export : ComponentBase, IAsyncDisposable
         try
         {
             var (from, to) = PeriodUtc();
-            var stats = await Api.GetSalesStatsAsync(dateFrom: from, dateTo: to);
+            var stats = await Api.GetSalesStatsAsync(from: from, to: to);
             _exportCount = stats?.TotalCount;
         }
         catch { /* bouton reste "Exporter" */ }

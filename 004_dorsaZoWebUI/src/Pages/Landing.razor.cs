@@ -8,7 +8,6 @@ using Microsoft.JSInterop;
 using dorsaZo.Shared.Dtos;
 using dorsaZo.Web.UI.Services;
 using dorsaZo.Web.UI.Components;
-using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
 
 namespace dorsaZo.Web.UI.Pages;
 
@@ -385,7 +384,7 @@ public class Landing : ComponentBase
                 b.AddAttribute(433, "ChildContent", (RenderFragment)(c =>
                 {
                     c.OpenComponent<FluentCard>(434);
-                    c.AddComponentParameter(435, "Appearance", CardAppearance.FilledAlternative);
+                    c.AddComponentParameter(435, "Appearance", CardAppearance.Filled);
                     c.AddComponentParameter(436, "Padding", "pa-4 ");
                     c.AddAttribute(437, "ChildContent", (RenderFragment)(d =>
                     {
@@ -434,7 +433,7 @@ public class Landing : ComponentBase
         builder.AddAttribute(504, "ChildContent", (RenderFragment)(b =>
         {
             b.OpenComponent<FluentCard>(505);
-            b.AddComponentParameter(506, "Appearance", featured ? CardAppearance.Outline : CardAppearance.FilledAlternative);
+            b.AddComponentParameter(506, "Appearance", featured ? CardAppearance.Outline : CardAppearance.Filled);
             b.AddComponentParameter(507, "Style", featured
                 ? "border:2px solid #00695C;box-shadow:0 8px 24px rgba(0,105,92,0.12);"
                 : "box-shadow:0 2px 8px rgba(0,0,0,0.05);");

@@ -178,7 +178,7 @@ public class Login : ComponentBase
                 {
                     // Only web sessions check the license. The desktop host instead sends users to
                     // activation until it reports itself activated.
-                    var (license, _) = await Api.GetDesktopLicenseAsync();
+                    var (license, _, _) = await Api.GetDesktopLicenseAsync();
                     // A null kind is compared as an empty string. A missing license, or any other
                     // base kind, lets the user through to the dashboard.
                     if (license is not null && LicenseProducts.BaseKind(license.LicenseKind ?? "") == "DesktopLocal")

@@ -8,7 +8,6 @@ using Microsoft.FluentUI.AspNetCore.Components;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
 
 namespace dorsaZo.Web.UI.Pages;
 
@@ -160,7 +159,7 @@ public class Sales : ComponentBase, IAsyncDisposable
             {
                 options.Modal = false;
                 options.Alignment = DialogAlignment.End;
-                options.Size = DialogSize.Standard;
+                options.Size = DialogSize.Medium;
                 options.Parameters.Add("State", Filters);
                 // Operators are passed without the empty "all" entry that the page's own lists
                 // carry.
@@ -326,7 +325,7 @@ public class Sales : ComponentBase, IAsyncDisposable
             {
                 options.Modal = false;
                 options.Alignment = DialogAlignment.End;
-                options.Size = DialogSize.Standard;
+                options.Size = DialogSize.Medium;
                 options.Parameters.Add("Holder", _detailHolder);
             });
             // ShowDrawerAsync returns once the drawer is shown or closed. The flag is cleared so

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.FluentUI.AspNetCore.Components;
 using Microsoft.JSInterop;
 using System.Text.Json;
-using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
 
 namespace dorsaZo.Web.UI.Shared;
 
