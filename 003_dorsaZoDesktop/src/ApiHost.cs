@@ -47,10 +47,9 @@ public static class ApiHost
                 ValidateAudience = true,
                 ValidateLifetime = true,
                 ValidateIssuerSigningKey = true,
-                ValidIssuer = "dorsaZo.Desktop",
-                ValidAudience = "dorsaZo.Desktop",
-                IssuerSigningKey = new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(
-                    System.Text.Encoding.UTF8.GetBytes("CHANGE_ME_LOCAL_JWT_SIGNING_KEY_MIN_32_CHARS")),
+                ValidIssuer = JwtTokenService.Issuer,
+                ValidAudience = JwtTokenService.Issuer,
+                IssuerSigningKey = JwtTokenService.SigningKey,
             };
 
             // Allow SignalR to pass the token via query string

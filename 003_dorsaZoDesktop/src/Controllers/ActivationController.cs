@@ -124,7 +124,7 @@ public class ActivationController(DesktopDbContext db, CloudApiClient cloud) : C
         {
             UssdCode = UssdCodeBuilder.Build(service.UssdTransferTemplate, plan.Amount, method.BrivoliaNumber),
             OperatorName = sim.OperatorName,
-            BrivoliaNumber = method.BrivoliaNumber,
+            EfahanposNumber = method.BrivoliaNumber,
             Amount = plan.Amount,
             PlanLabel = plan.Label
         });

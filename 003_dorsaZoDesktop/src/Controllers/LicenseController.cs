@@ -36,9 +36,9 @@ public class LicenseController : ControllerBase
     [HttpGet("status")]
     public async Task<ActionResult<AccountLicenseDto>> GetStatus()
     {
-        // The status check passes ignoreOutage so the remaining days can still be read while the
-        // station is cut off; it only reads and changes nothing.
-        var (s, err) = await _cloud.GetLicenseStatusAsync(ignoreOutage: true);
+        // The status check is forced past the reconnect back-off so the remaining days can still be
+        // read while the station is cut off; it only reads and changes nothing.
+        var (s, err) = await _cloud.GetLicenseStatusAsync(force: true);
         return s != null ? Ok(s) : ErrorResult(err);
     }
 

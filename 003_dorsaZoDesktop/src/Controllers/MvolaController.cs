@@ -29,9 +29,8 @@ public class MvolaController : ControllerBase
         if (string.IsNullOrEmpty(request.PayerMsisdn))
             return BadRequest(new { Error = "Numéro MVola manquant." });
 
-        // isDemo is false, so this endpoint always requests a real payment; the cloud holds the
-        // payment keys.
-        var (resp, mvolaError) = await _cloud.InitiateMvolaPayAsync(request, isDemo: false);
+        // Not forced past the reconnect back-off; the cloud holds the payment keys.
+        var (resp, mvolaError) = await _cloud.InitiateMvolaPayAsync(request, force: false);
         // With no error text from the cloud, a generic message is returned so the response always
         // carries an Error.
         return resp != null
@@ -45,7 +44,7 @@ public class MvolaController : ControllerBase
     {
         // A null result becomes a 404, so an unknown transaction and a failed cloud call look the
         // same to the caller.
-        var dto = await _cloud.GetMvolaStatusAsync(transactionId, isDemo: false);
+        var dto = await _cloud.GetMvolaStatusAsync(transactionId, force: false);
         return dto != null ? Ok(dto) : NotFound();
     }
 }

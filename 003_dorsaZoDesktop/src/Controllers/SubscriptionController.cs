@@ -45,7 +45,7 @@ public class SubscriptionController : ControllerBase
         if (result == CloudConnectionResult.LockConflict) return Conflict(new LockConflictInfo { LockConflict = true });
         if (result == CloudConnectionResult.NeedsUser)
             return StatusCode(503, new { error = "Connexion au serveur impossible. Connectez ce poste au compte cloud.", kind = "needs_user" });
-        if (result != CloudConnectionResult.Success)
+        if (result != CloudConnectionResult.Ok)
             return StatusCode(503, new { error = "Connexion au serveur impossible. Vérifiez votre connexion Internet, puis réessayez." });
         // Status is rebuilt only after the cloud subscription check, so the reply reflects what
         // was just fetched.

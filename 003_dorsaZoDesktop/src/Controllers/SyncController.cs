@@ -107,14 +107,14 @@ public class SyncController : ControllerBase
         }
 
         // Track des devices impactés par des ventes réellement appliquées
-        // (Created/Updated) pour mettre à jour LastSyncAt en fin de batch.
+        // (Inserted/Updated) pour mettre à jour LastSyncAt en fin de batch.
         var affectedDeviceIds = new HashSet<string>();
 
         var results = new List<SyncItemResult>(sales.Count);
         foreach (var dto in sales)
         {
             var outcome = await ApplySaleAsync(dto);
-            if (outcome is SyncItemOutcome.Created or SyncItemOutcome.Updated)
+            if (outcome is SyncItemOutcome.Inserted or SyncItemOutcome.Updated)
                 affectedDeviceIds.Add(dto.DeviceMediaDrmId);
             results.Add(new SyncItemResult { LocalId = dto.LocalId, Outcome = outcome });
         }
@@ -215,7 +215,7 @@ public class SyncController : ControllerBase
         };
         await ApplyPaymentJournalAsync(record, dto);
         _db.SaleRecords.Add(record);
-        return SyncItemOutcome.Created;
+        return SyncItemOutcome.Inserted;
     }
 
     private async Task ApplyPaymentJournalAsync(SaleRecord record, SaleDto dto)
@@ -253,11 +253,11 @@ public class SyncController : ControllerBase
         if (request.TotalCount <= 0) return Ok();
 
         await _notifications.CreateAsync(
-            userId: deviceId,
+            accountPhone: deviceId,
             type: "sync_complete",
             title: "Sync terminée",
-            body: $"{request.TotalCount} vente{(request.TotalCount > 1 ? "s" : "")} synchronisée{(request.TotalCount > 1 ? "s" : "")}",
-            actionUrl: "/sales", isUdev: true);
+            message: $"{request.TotalCount} vente{(request.TotalCount > 1 ? "s" : "")} synchronisée{(request.TotalCount > 1 ? "s" : "")}",
+            actionRoute: "/sales", replaceExistingOfType: true);
 
         return Ok();
     }

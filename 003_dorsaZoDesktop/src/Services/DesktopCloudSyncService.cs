@@ -1,8 +1,6 @@
 using dorsaZo.Desktop.Data;
 using dorsaZo.Desktop.Logging;
-using dorsaZo.Desktop.ViewModels;
 using dorsaZo.Core.Entities;
-using dorsaZo.Desktop.Hubs;
 using dorsaZo.Shared.Dtos;
 using dorsaZo.Shared.Hubs;
 using Microsoft.EntityFrameworkCore;
@@ -75,7 +73,7 @@ public class DesktopCloudSyncService : BackgroundService
         if (cfg == null || LicenseCache.IsReplaced) return;
         // Without a server connection nothing below runs, not even the status/license re-check.
         if (await CloudConnectionService.EnsureServerConnectionAsync(db, http, config, ct: ct)
-                != CloudConnectionResult.Connected)
+                != CloudConnectionResult.Ok)
             return;
 
         // Bring the local device states in line with the server first: a device revoked from
@@ -89,7 +87,7 @@ public class DesktopCloudSyncService : BackgroundService
         if (pulled)
             await scope.ServiceProvider.GetRequiredService<IHubContext<SyncHub, ISyncHubClient>>()
                 .Clients.Group($"local_{cfg.AccountPhone}")
-                .AccountDataChanged("sales", "devices", "license");
+                .AccountDataChanged(["sales", "devices", "license"]);
 
         var mirrorEnabled = LicenseGating.IsCloudMirrorEnabled(cfg, verifier);
         if (!mirrorEnabled)
@@ -159,7 +157,7 @@ public class DesktopCloudSyncService : BackgroundService
             await db.SaveChangesAsync(ct);
             await scope.ServiceProvider.GetRequiredService<IHubContext<SyncHub, ISyncHubClient>>()
                 .Clients.Group($"local_{cfg.AccountPhone}")
-                .AccountDataChanged("sales", "devices", "license");
+                .AccountDataChanged(["sales", "devices", "license"]);
         }
         else if (result.TrialCapExceeded)
         {
