@@ -8,9 +8,10 @@ namespace dorsaZo.Desktop.Services;
 
 /// <summary>
 /// Diffuse en boucle la présence du poste serveur sur le LAN via UDP
-/// broadcast (identifiant du poste, adresse IP et port de l'API).
+/// broadcast (identifiant du poste, adresse IP et port de l'API). Le réglage
+/// PresenceBroadcastAddress remplace l'adresse de diffusion.
 /// </summary>
-public class DesktopPresenceService : BackgroundService
+public class DesktopPresenceService(IConfiguration config) : BackgroundService
 {
     /// <summary>
     /// Receivers on the LAN must listen on this port.
@@ -22,7 +23,8 @@ public class DesktopPresenceService : BackgroundService
     {
         // Sending to the broadcast address requires EnableBroadcast.
         using var udp = new UdpClient { EnableBroadcast = true };
-        var endpoint = new IPEndPoint(IPAddress.Broadcast, UdpPort);
+        var endpoint = new IPEndPoint(
+            IPAddress.TryParse(config["PresenceBroadcastAddress"], out var target) ? target : IPAddress.Broadcast, UdpPort);
 
         while (!stoppingToken.IsCancellationRequested)
         {
