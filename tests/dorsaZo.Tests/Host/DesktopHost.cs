@@ -1,5 +1,9 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using dorsaZo.Desktop;
+using dorsaZo.Shared.Dtos;
 
 namespace dorsaZo.Tests.Host;
 
@@ -20,18 +24,56 @@ internal static class TestDataFolder
 }
 
 /// <summary>The desktop started as its start does it (App.xaml / examples/BrowserHost): ApiHost.StartAsync(),
-/// with the settings in the tests' appsettings.json (presence broadcast at 127.0.0.1).</summary>
+/// with the settings in the tests' appsettings.json (presence broadcast at 127.0.0.1, the cloud at the
+/// stand-in that this fixture starts first on 127.0.0.1:5101 with a data folder of its own).</summary>
 public sealed class DesktopHost : IAsyncLifetime
 {
+    public const string CloudUrl = "http://127.0.0.1:5101/";
+    public const string Phone = "0340000001";
+    public const string PinHash = "pin-hash-of-the-local-account";
+
+    private Process? _cloud;
+
     public HttpClient Http { get; } = new() { BaseAddress = new Uri("http://127.0.0.1:5000/") };
+    public HttpClient Cloud { get; } = new() { BaseAddress = new Uri(CloudUrl) };
 
     public async Task InitializeAsync()
     {
+        // bin/<configuration>/net10.0 of the tests -> the same of stubs/CloudServer (built by the solution).
+        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+        var repo = output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
+        var dll = Path.Combine(repo, "stubs", "CloudServer", "bin", output.Parent!.Name, output.Name, "CloudServer.dll");
+        var cloudData = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "cloud");
+        _cloud = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", CloudUrl, "--DataDir", cloudData])
+            { RedirectStandardOutput = true, UseShellExecute = false })!;
+        _cloud.OutputDataReceived += (_, _) => { };
+        _cloud.BeginOutputReadLine();
+        for (var i = 0; ; i++)
+        {
+            try { await Cloud.GetAsync("api/subscription/public-pricing"); break; }
+            catch (HttpRequestException) when (i < 100) { await Task.Delay(100); }
+        }
+
         App.ApiPort = await ApiHost.StartAsync();
         Http.BaseAddress = new Uri($"http://127.0.0.1:{App.ApiPort}/");
     }
 
-    public Task DisposeAsync() => ApiHost.StopAsync();
+    /// <summary>A client signed in to the local account (registered on first use), as the UI is after onboarding.</summary>
+    public async Task<HttpClient> SignedInAsync()
+    {
+        await Http.PostAsJsonAsync("api/accounts/register", new RegisterRequest { Phone = Phone, PinHash = PinHash });
+        var login = await Http.PostAsJsonAsync("api/auth/login", new LoginRequest { Phone = Phone, PinHash = PinHash });
+        var tokens = (await login.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<LoginResponse>())!;
+        var client = new HttpClient { BaseAddress = Http.BaseAddress };
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
+        return client;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await ApiHost.StopAsync();
+        _cloud?.Kill(entireProcessTree: true);
+    }
 }
 
 [CollectionDefinition("desktop")]
