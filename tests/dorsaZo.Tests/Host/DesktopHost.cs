@@ -30,7 +30,9 @@ public sealed class DesktopHost : IAsyncLifetime
 {
     public const string CloudUrl = "http://127.0.0.1:5101/";
     public const string Phone = "0340000001";
-    public const string PinHash = "pin-hash-of-the-local-account";
+    // What the UI sends for the PIN "1234" (Base64 of its SHA-256), so pages can sign in by typing it.
+    public const string Pin = "1234";
+    public const string PinHash = "A6xnQhbz4Vx2HuGl4lXwZ5U2I8iziLRFnhP5eNfIRvQ=";
 
     private Process? _cloud;
 
