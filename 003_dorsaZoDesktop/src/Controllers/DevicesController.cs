@@ -330,6 +330,7 @@ public class DevicesController(
                 EstimatedBonus = s.EstimatedBonus,
                 ActualBonus = s.ActualBonus,
                 PhoneNumber = s.PhoneNumber,
+                CustomerName = s.CustomerName,
                 Status = s.Status,
                 Reference = s.Reference,
                 SyncedAt = s.SyncedAt

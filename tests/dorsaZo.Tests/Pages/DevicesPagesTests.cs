@@ -1,0 +1,67 @@
+using System.Net.Http.Json;
+using Bunit;
+using dorsaZo.Core.Entities;
+using dorsaZo.Shared.Dtos;
+using dorsaZo.Tests.Host;
+using Microsoft.EntityFrameworkCore;
+
+namespace dorsaZo.Tests.Pages;
+
+/// <summary>The phones list with its pair dialog, and one phone's page.</summary>
+public class DevicesPagesTests(DesktopHost host) : PageContext(host)
+{
+    private readonly string _tag = Guid.NewGuid().ToString("N")[..6];
+
+    [Fact]
+    public async Task Devices_ListsPairedPhones_AndThePairDialogShowsTheCodeAPhoneJoinsWith()
+    {
+        // Paired earlier: the licence, refused here, is not asked again when it joins anew.
+        var phone = await SeedPhoneAsync("Tel " + _tag);
+        await SignInAsync();
+        Entitle();
+        var app = Open("/devices");
+        WaitForText(app, "Tel " + _tag);
+
+        Clickable(app, "Lier un téléphone").Click();
+        var code = app.WaitForElement(".qr-code fluent-text[font]").TextContent.Replace(" ", "");
+        Assert.Matches("^[0-9]{6}$", code);
+
+        var join = await Host.Http.PostAsJsonAsync("api/devices/join", new JoinAccountRequest
+            { PairingCode = code, DeviceMediaDrmId = phone.MediaDrmId, DeviceName = "Tel " + _tag + " bis" });
+        join.EnsureSuccessStatusCode();
+
+        WaitForText(app, "Téléphone lié !");
+        Clickable(app, "Voir les appareils").Click();
+        WaitForText(app, "Tel " + _tag + " bis");
+    }
+
+    [Fact]
+    public async Task DeviceDetail_ShowsThePhoneItsSimsAndSales_AndRevokesIt()
+    {
+        var phone = await SeedPhoneAsync("Tel " + _tag, new SaleRecord
+            { CustomerName = "Client " + _tag, Amount = 4500, Status = "Success", ServiceName = "MVola" });
+        await DbAsync(db =>
+        {
+            db.DeviceSims.Add(new DeviceSim
+            {
+                Id = Guid.NewGuid(), DeviceMediaDrmId = phone.MediaDrmId, SlotIndex = 1,
+                OperatorName = "Yas", PhoneNumber = "0381112233", LocalId = "sim-" + _tag
+            });
+            return Task.CompletedTask;
+        });
+        await SignInAsync();
+        Entitle();
+        var app = Open("/devices/" + phone.MediaDrmId);
+
+        WaitForText(app, "Client " + _tag);
+        Assert.Contains("SIM 2 : Yas — 0381112233", Text(app));
+        Assert.Contains("En ligne", Text(app));
+
+        Clickable(app, "Dissocier cet appareil").Click();
+
+        WaitForText(app, "Appareil révoqué avec succès.");
+        Assert.Contains("Révoqué", Text(app));
+        await DbAsync(async db => Assert.Equal("Revoked",
+            (await db.PairedDevices.SingleAsync(d => d.MediaDrmId == phone.MediaDrmId)).Status));
+    }
+}
