@@ -329,7 +329,14 @@ public class DesktopExportBackgroundService : BackgroundService
             // file of the same name.
             await using var writer = new StreamWriter(filePath, false, System.Text.Encoding.UTF8);
             await using var csv = new CsvWriter(writer, csvCfg);
-            await csv.WriteRecordsAsync(records, ct);
+            // CsvHelper refuses dictionaries as records (it maps their type); as dynamic records
+            // their keys are written as the header.
+            await csv.WriteRecordsAsync(records.Select(r =>
+            {
+                IDictionary<string, object?> row = new System.Dynamic.ExpandoObject();
+                foreach (var (key, value) in r) row[key] = value;
+                return (dynamic)row;
+            }), ct);
         }
         else
         {
