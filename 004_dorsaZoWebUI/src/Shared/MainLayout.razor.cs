@@ -54,6 +54,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         if (PlatformInfo.IsDesktop && PlatformInfo.IsOnboarded && !PlatformInfo.IsDesktopActivated
             && !Navigation.Uri.Contains("/activate")
             && !Navigation.Uri.Contains("/license/link")
+            && !Navigation.Uri.Contains("/login")
             && !Navigation.Uri.Contains("/onboarding"))
             return;
         // On desktop the landing path always redirects to the dashboard or to login, so it never
@@ -521,6 +522,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         if (PlatformInfo.IsDesktop && PlatformInfo.IsOnboarded && !PlatformInfo.IsDesktopActivated
             && !Navigation.Uri.Contains("/activate")
             && !Navigation.Uri.Contains("/license/link")
+            && !Navigation.Uri.Contains("/login")
             && !IsOnboardingRoute())
         {
             Navigation.NavigateTo("/activate", forceLoad: false);
