@@ -22,7 +22,7 @@ public class DevicesPagesTests(DesktopHost host) : PageContext(host)
         var app = Open("/devices");
         WaitForText(app, "Tel " + _tag);
 
-        Clickable(app, "Lier un téléphone").Click();
+        Click(app, "Lier un téléphone");
         var code = app.WaitForElement(".qr-code fluent-text[font]").TextContent.Replace(" ", "");
         Assert.Matches("^[0-9]{6}$", code);
 
@@ -31,7 +31,7 @@ public class DevicesPagesTests(DesktopHost host) : PageContext(host)
         join.EnsureSuccessStatusCode();
 
         WaitForText(app, "Téléphone lié !");
-        Clickable(app, "Voir les appareils").Click();
+        Click(app, "Voir les appareils");
         WaitForText(app, "Tel " + _tag + " bis");
     }
 
@@ -57,7 +57,7 @@ public class DevicesPagesTests(DesktopHost host) : PageContext(host)
         Assert.Contains("SIM 2 : Yas — 0381112233", Text(app));
         Assert.Contains("En ligne", Text(app));
 
-        Clickable(app, "Dissocier cet appareil").Click();
+        Click(app, "Dissocier cet appareil");
 
         WaitForText(app, "Appareil révoqué avec succès.");
         Assert.Contains("Révoqué", Text(app));

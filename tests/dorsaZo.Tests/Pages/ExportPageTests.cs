@@ -27,18 +27,20 @@ public class ExportPageTests(DesktopHost host) : PageContext(host)
         Entitle();
         var app = Open("/export");
         var since = DateTime.UtcNow;
+        // Loaded: the stored column choice is read before the count of this month's sales.
+        app.WaitForAssertion(() => Assert.Matches(@"Exporter \d+ ventes", Text(app)));
 
         // Column editor: add "Référence", drop "Nom"; the choice is kept for the next visit.
-        Clickable(app, "Personnaliser les colonnes").Click();
+        Click(app, "Personnaliser les colonnes");
         Check(app, "Référence", true);
         Check(app, "Nom", false);
-        Clickable(app, "Appliquer").Click();
+        Click(app, "Appliquer");
         string[] columns = ["Date", "Opérateur", "Article", "Montant", "Téléphone", "Référence"];
         app.WaitForAssertion(() => Assert.Equal(JsonSerializer.Serialize(columns),
             JSInterop.Invocations["storageSet"].Single().Arguments[1]));
 
-        Clickable(app, ".csv").Click();
-        Clickable(app, "Exporter").Click();
+        Click(app, ".csv");
+        Click(app, "Exporter");
 
         // The background service builds it (a pass every 30 s) and tells the page over the hub.
         ExportJob job = null!;
@@ -46,9 +48,10 @@ public class ExportPageTests(DesktopHost host) : PageContext(host)
         {
             job = await NewestJobAsync(since);
             Assert.Equal(("CSV", "Completed"), (job?.Format, job?.Status));
-            app.FindAll(".exp-row").Single(r => r.TextContent.Contains(job!.FileName) && r.TextContent.Contains("Télécharger"))
-                .QuerySelector("[blazor\\:onclick]")!.Click();
+            Assert.Contains("Télécharger", app.FindAll(".exp-row").Single(r => r.TextContent.Contains(job!.FileName)).TextContent);
         }, TimeSpan.FromSeconds(45));
+        Act(app, () => app.FindAll(".exp-row").Single(r => r.TextContent.Contains(job.FileName)).QuerySelector("[blazor\\:onclick]")!,
+            link => link.Click());
 
         app.WaitForAssertion(() => Assert.Single(JSInterop.Invocations["downloadFile"]));
         var download = JSInterop.Invocations["downloadFile"].Single().Arguments;
@@ -59,6 +62,6 @@ public class ExportPageTests(DesktopHost host) : PageContext(host)
     }
 
     private static void Check(IRenderedComponent<App> app, string column, bool on) =>
-        app.WaitForAssertion(() => app.FindAll(".sortable-item").Single(i => i.TextContent.Trim() == column)
-            .QuerySelector("fluent-checkbox")!.Change(on));
+        Act(app, () => app.FindAll(".sortable-item").Single(i => i.TextContent.Trim() == column).QuerySelector("fluent-checkbox")!,
+            box => box.Change(on));
 }

@@ -27,7 +27,7 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
             Type(app, "Numéro de téléphone", "0349" + _tag);
             Type(app, "Code PIN (4 à 10 chiffres)", "5678");
             Type(app, "Identifiant de connexion (optionnel)", "kiosque" + _tag);
-            Clickable(app, "Créer mon compte").Click();
+            Click(app, "Créer mon compte");
 
             WaitForPath(app, "/onboarding/offers");
             WaitForText(app, "Choisissez votre offre");
@@ -48,11 +48,11 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
         var app = Open("/login");
         Type(app, "Numéro ou identifiant", DesktopHost.Phone);
         Type(app, "Code PIN", "0000");
-        Clickable(app, "Se connecter").Click();
+        Click(app, "Se connecter");
         WaitForText(app, "Identifiant ou PIN incorrect.");
 
         Type(app, "Code PIN", DesktopHost.Pin);
-        Clickable(app, "Se connecter").Click();
+        Click(app, "Se connecter");
 
         WaitForPath(app, "/activate");
         WaitForText(app, Refused);
@@ -67,15 +67,15 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
         Assert.Contains($"{5000:N0} Ar / mois", Text(app));
         WaitForText(app, Refused);
 
-        Clickable(app, "Essayer gratuitement").Click();
+        Click(app, "Essayer gratuitement");
         WaitForPath(app, "/onboarding/trial?kind=DesktopLocal");
-        Clickable(app, "Démarrer l'essai").Click();
+        Click(app, "Démarrer l'essai");
         WaitForText(app, Refused);
         Assert.False(LicenseCache.IsDesktopEntitled);
 
         app = Open("/onboarding/success?mode=trial&kind=DesktopLocal");
         WaitForText(app, "Essai activé !");
-        Clickable(app, "Commencer").Click();
+        Click(app, "Commencer");
         WaitForPath(app, "/activate");
     }
 
@@ -88,9 +88,9 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
         WaitForText(app, "Choisissez une offre");
         Assert.Contains(Refused, Text(app));
 
-        Clickable(app, "Acheter").Click();
+        Click(app, "Acheter");
         Type(app, "Code", "ABCD-EFGH-IJKL");
-        Clickable(app, "Activer").Click();
+        Click(app, "Activer");
 
         WaitForText(app, Refused + " : activation impossible.");
         Assert.False(LicenseCache.IsDesktopEntitled);
@@ -105,7 +105,7 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
         var app = Open("/license/link");
         app.WaitForAssertion(() => Assert.Equal(DesktopHost.Phone, Field(app, "Numéro de téléphone").GetAttribute("value")));
         Type(app, "Code PIN", DesktopHost.Pin);
-        Clickable(app, "Se connecter").Click();
+        Click(app, "Se connecter");
 
         // /license sits behind the licence, which the stand-in still refuses.
         WaitForPath(app, "/activate");

@@ -111,41 +111,34 @@ public abstract class PageContext : BunitContext, IAsyncLifetime
     protected static void WaitForText(IRenderedComponent<App> app, string text) =>
         app.WaitForAssertion(() => Assert.Contains(text, Text(app)));
 
-    /// <summary>The innermost element with an onclick (button, link, row) whose text holds the label.</summary>
-    protected static IElement Clickable(IRenderedComponent<App> app, string label)
+    /// <summary>Waits for the element, then acts on it on the renderer's thread, so that no render
+    /// slips between finding it and raising its event.</summary>
+    protected static void Act(IRenderedComponent<App> app, Func<IElement> find, Action<IElement> act)
     {
-        IElement? found = null;
-        app.WaitForAssertion(() =>
-        {
-            found = app.FindAll("[blazor\\:onclick]")
-                .Where(e => e.TextContent.Contains(label))
-                .OrderBy(e => e.TextContent.Length).FirstOrDefault();
-            Assert.True(found is not null, $"nothing to click reads \"{label}\"");
-        });
-        return found!;
+        app.WaitForAssertion(() => find());
+        app.InvokeAsync(() => act(find())).GetAwaiter().GetResult();
     }
+
+    /// <summary>Clicks the innermost element with an onclick (button, link, row) whose text holds the label.</summary>
+    protected static void Click(IRenderedComponent<App> app, string label) => Act(app,
+        () => app.FindAll("[blazor\\:onclick]").Where(e => e.TextContent.Contains(label))
+            .OrderBy(e => e.TextContent.Length).First(),
+        e => e.Click());
 
     /// <summary>The input or select labelled so.</summary>
-    protected static IElement Field(IRenderedComponent<App> app, string label)
-    {
-        IElement? found = null;
-        app.WaitForAssertion(() =>
-        {
-            var id = app.FindAll("label").First(l => l.TextContent.Trim() == label).GetAttribute("for");
-            found = app.Find($"[id='{id}']");
-        });
-        return found!;
-    }
+    protected static IElement Field(IRenderedComponent<App> app, string label) =>
+        app.Find($"[id='{app.FindAll("label").First(l => l.TextContent.Trim() == label).GetAttribute("for")}']");
 
     /// <summary>Types into a text input as the browser reports it (change event).</summary>
-    protected static void Type(IRenderedComponent<App> app, string label, string value) => Field(app, label).Change(value);
+    protected static void Type(IRenderedComponent<App> app, string label, string value) =>
+        Act(app, () => Field(app, label), e => e.Change(value));
 
     /// <summary>Picks an option of a FluentSelect (a fluent-dropdown reporting the chosen option ids).</summary>
-    protected static void Pick(IElement dropdown, string option)
+    protected static void Pick(IRenderedComponent<App> app, string label, string option) => Act(app, () => Field(app, label), dropdown =>
     {
         var id = dropdown.QuerySelectorAll("fluent-option").First(o => o.TextContent.Trim() == option).Id;
         dropdown.TriggerEvent("ondropdownchange", new DropdownEventArgs { Id = dropdown.Id!, Type = "change", SelectedOptions = id! });
-    }
+    });
 
     protected void WaitForPath(IRenderedComponent<App> app, string path) =>
         app.WaitForAssertion(() => Assert.Equal(path, "/" + Nav.ToBaseRelativePath(Nav.Uri)));

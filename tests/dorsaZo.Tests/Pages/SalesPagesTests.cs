@@ -3,13 +3,23 @@ using Bunit;
 using dorsaZo.Core.Entities;
 using dorsaZo.Shared.Dtos;
 using dorsaZo.Tests.Host;
+using App = dorsaZo.Web.UI.App;
 
 namespace dorsaZo.Tests.Pages;
 
 /// <summary>Dashboard, sales list with its filters drawer and detail drawer, over sales a paired phone synced.</summary>
 public class SalesPagesTests(DesktopHost host) : PageContext(host)
 {
-    private readonly string _tag = Guid.NewGuid().ToString("N")[..6];
+    // Letters only: the sales search also matches the digits of a term against phone numbers.
+    private readonly string _tag = string.Concat(Enumerable.Range(0, 6).Select(_ => (char)('a' + Random.Shared.Next(26))));
+
+    /// <summary>The sales page, once loaded: its filters are listened to only after its phone list is in.</summary>
+    private IRenderedComponent<App> OpenSales()
+    {
+        var app = Open("/sales");
+        app.WaitForAssertion(() => Assert.Single(app.FindAll("fluent-option"), o => o.TextContent == "Tel " + _tag));
+        return app;
+    }
 
     [Fact]
     public async Task Dashboard_ShowsTodaysTakingsAndTheNewestSales()
@@ -38,9 +48,8 @@ public class SalesPagesTests(DesktopHost host) : PageContext(host)
             new SaleRecord { CustomerName = "Rasoa " + _tag, Amount = 3000, Status = "Failed", ProductType = "MVOLA" });
         await SignInAsync();
         Entitle();
-        var app = Open("/sales");
-
-        app.WaitForElement("[placeholder='Client ou numéro']").Change(_tag);
+        var app = OpenSales();
+        Act(app, () => app.Find("[placeholder='Client ou numéro']"), e => e.Change(_tag));
         app.WaitForAssertion(() =>
         {
             Assert.Contains("Rabe " + _tag, Text(app));
@@ -48,8 +57,8 @@ public class SalesPagesTests(DesktopHost host) : PageContext(host)
             Assert.Contains("1–2 sur 2", Text(app));
         });
 
-        Clickable(app, "Plus de filtres").Click();
-        Pick(Field(app, "Statut"), "Échec");
+        Click(app, "Plus de filtres");
+        Pick(app, "Statut", "Échec");
 
         app.WaitForAssertion(() =>
         {
@@ -79,10 +88,10 @@ public class SalesPagesTests(DesktopHost host) : PageContext(host)
         });
         await SignInAsync();
         Entitle();
-        var app = Open("/sales");
-        app.WaitForElement("[placeholder='Client ou numéro']").Change(_tag);
+        var app = OpenSales();
+        Act(app, () => app.Find("[placeholder='Client ou numéro']"), e => e.Change(_tag));
 
-        app.WaitForAssertion(() => app.FindAll("tr").Single(r => r.TextContent.Contains("Detail " + _tag)).Click());
+        Act(app, () => app.FindAll("tr").Single(r => r.TextContent.Contains("Detail " + _tag)), row => row.Click());
 
         WaitForText(app, "Vente 034 12 345 67");
         var drawer = Text(app);
