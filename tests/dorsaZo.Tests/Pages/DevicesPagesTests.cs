@@ -64,4 +64,31 @@ public class DevicesPagesTests(DesktopHost host) : PageContext(host)
         await DbAsync(async db => Assert.Equal("Revoked",
             (await db.PairedDevices.SingleAsync(d => d.MediaDrmId == phone.MediaDrmId)).Status));
     }
+
+    [Fact]
+    public async Task Devices_ChipsSortPhonesBySeenLately_OutOfReach_OrRevoked()
+    {
+        var seen = await SeedPhoneAsync("Vu " + _tag);
+        var away = await SeedPhoneAsync("Loin " + _tag);
+        var gone = await SeedPhoneAsync("Parti " + _tag);
+        await DbAsync(async db =>
+        {
+            (await db.PairedDevices.FindAsync(away.MediaDrmId))!.LastSeenAt = DateTime.UtcNow.AddHours(-2);
+            (await db.PairedDevices.FindAsync(gone.MediaDrmId))!.Status = "Revoked";
+        });
+        await SignInAsync();
+        Entitle();
+        var app = Open("/devices");
+        WaitForText(app, "Parti " + _tag);
+
+        foreach (var (chip, shown) in new[] { ("À jour", "Vu "), ("Hors de portée", "Loin "), ("Révoqués", "Parti ") })
+        {
+            Click(app, chip + " · ");
+            app.WaitForAssertion(() =>
+            {
+                foreach (var name in new[] { "Vu ", "Loin ", "Parti " })
+                    Assert.Equal(name == shown, Text(app).Contains(name + _tag));
+            });
+        }
+    }
 }

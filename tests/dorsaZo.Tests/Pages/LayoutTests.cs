@@ -23,6 +23,7 @@ public class LayoutTests(DesktopHost host) : PageContext(host)
     [InlineData("/sales", "none", true, "/login")]
     [InlineData("/sales", "expired", true, "/login")]           // expired, and nothing to renew it with
     [InlineData("/sales", "expired+refresh", true, "/sales")]   // renewed on the next call instead
+    [InlineData("/sales", "expired+revoked", true, "/login?expired=1")] // the renewal refused: signed out, told why
     [InlineData("/", "signed-in", true, "/dashboard")]
     [InlineData("/", "none", true, "/login")]
     public async Task Visit_LandsWhereTheLicenceAndTheSessionAllow(string path, string session, bool entitled, string expected)
@@ -32,11 +33,13 @@ public class LayoutTests(DesktopHost host) : PageContext(host)
         if (session != "none") await SignInAsync();
         if (session == "expired") tokens.Load(ExpiredToken, null);
         if (session == "expired+refresh") tokens.Load(ExpiredToken, tokens.Refresh);
+        if (session == "expired+revoked") tokens.Load(ExpiredToken, "revoked-refresh-token");
         LicenseCache.IsDesktopEntitled = entitled;
 
         var app = Open(path);
 
         WaitForPath(app, expected);
+        if (session == "expired+revoked") WaitForText(app, "Votre session a expiré. Reconnectez-vous.");
         if (session == "expired+refresh")
         {
             WaitForText(app, "Plus de filtres");

@@ -133,8 +133,12 @@ public abstract class PageContext : BunitContext, IAsyncLifetime
     protected static void Type(IRenderedComponent<App> app, string label, string value) =>
         Act(app, () => Field(app, label), e => e.Change(value));
 
-    /// <summary>Picks an option of a FluentSelect (a fluent-dropdown reporting the chosen option ids).</summary>
-    protected static void Pick(IRenderedComponent<App> app, string label, string option) => Act(app, () => Field(app, label), dropdown =>
+    /// <summary>Picks an option of a FluentSelect (a fluent-dropdown reporting the chosen option ids); without a
+    /// label, of the one that offers it.</summary>
+    protected static void Pick(IRenderedComponent<App> app, string? label, string option) => Act(app,
+        () => label is not null ? Field(app, label)
+            : app.FindAll("fluent-dropdown").First(d => d.QuerySelectorAll("fluent-option").Any(o => o.TextContent.Trim() == option)),
+        dropdown =>
     {
         var id = dropdown.QuerySelectorAll("fluent-option").First(o => o.TextContent.Trim() == option).Id;
         dropdown.TriggerEvent("ondropdownchange", new DropdownEventArgs { Id = dropdown.Id!, Type = "change", SelectedOptions = id! });

@@ -100,4 +100,32 @@ public class SalesPagesTests(DesktopHost host) : PageContext(host)
         Assert.Contains($"- {4000:N0} Ar", drawer);
         Assert.Contains($"{6200:N0} Ar", drawer); // amount and fees, less what is paid
     }
+
+    [Theory]
+    [InlineData("Activité", "Mobile Money", "Retrait")] // the drawer's activity goes as "mm": all but eTopUp
+    [InlineData("Activité", "eTopUp", "Recharge")]
+    [InlineData(null, "Retrait", "Retrait")]           // the bar's operation select
+    [InlineData(null, "Tel B", "Retrait")]             // the bar's phone select goes as that phone's id
+    public async Task Sales_EachFilterKeepsOnlyTheSalesItNames(string? field, string option, string kept)
+    {
+        await SeedPhoneAsync("Tel A " + _tag, new SaleRecord { CustomerName = "Recharge " + _tag, ProductType = "ETOPUP", Amount = 1000 });
+        await SeedPhoneAsync("Tel B " + _tag, new SaleRecord
+            { CustomerName = "Retrait " + _tag, ProductType = "MVOLA", OperationType = "Withdrawal", Amount = 2000 });
+        await SignInAsync();
+        Entitle();
+        var app = Open("/sales");
+        app.WaitForAssertion(() => Assert.Single(app.FindAll("fluent-option"), o => o.TextContent == "Tel B " + _tag));
+        Act(app, () => app.Find("[placeholder='Client ou numéro']"), e => e.Change(_tag));
+        app.WaitForAssertion(() => Assert.Contains("1–2 sur 2", Text(app)));
+
+        if (field is not null) Click(app, "Plus de filtres");
+        Pick(app, field, option.StartsWith("Tel") ? option + " " + _tag : option);
+
+        var dropped = kept == "Retrait" ? "Recharge" : "Retrait";
+        app.WaitForAssertion(() =>
+        {
+            Assert.Contains(kept + " " + _tag, Text(app));
+            Assert.DoesNotContain(dropped + " " + _tag, Text(app));
+        });
+    }
 }
