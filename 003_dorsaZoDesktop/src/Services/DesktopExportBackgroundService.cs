@@ -329,7 +329,13 @@ public class DesktopExportBackgroundService : BackgroundService
             // file of the same name.
             await using var writer = new StreamWriter(filePath, false, System.Text.Encoding.UTF8);
             await using var csv = new CsvWriter(writer, csvCfg);
-            await csv.WriteRecordsAsync(records, ct);
+            // CsvHelper writes dynamic objects (keys as headers, in order) but can't map a Dictionary.
+            await csv.WriteRecordsAsync(records.Select(r =>
+            {
+                IDictionary<string, object?> row = new System.Dynamic.ExpandoObject();
+                foreach (var (key, value) in r) row[key] = value;
+                return (object)row;
+            }), ct);
         }
         else
         {
