@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using dorsaZo.Core.Entities;
@@ -55,7 +56,9 @@ public class BackgroundJobTests(DesktopHost host)
         Assert.Equal("backup-made-by-the-test", kept.DesktopDeviceId);
     }
 
-    [Fact]
+    /// <summary>The station broadcasts only once it has a LAN address: on a machine (or network namespace)
+    /// with loopback alone there is nothing to receive, and the test is skipped.</summary>
+    [LanFact]
     public async Task PresenceBroadcast_TellsTheLanWhereTheStationIs()
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, DesktopPresenceService.UdpPort));
@@ -77,5 +80,16 @@ public class BackgroundJobTests(DesktopHost host)
         await Station.Eventually(() => Task.FromResult(presence.ConnectedDeviceIds().Contains(device)), 5, "the phone present");
         await hub.StopAsync();
         await Station.Eventually(() => Task.FromResult(!presence.ConnectedDeviceIds().Contains(device)), 5, "the phone gone");
+    }
+}
+
+public sealed class LanFactAttribute : FactAttribute
+{
+    public LanFactAttribute()
+    {
+        if (!NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up
+                && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                && n.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork)))
+            Skip = "No LAN address here (loopback only): the station has nothing to broadcast.";
     }
 }
