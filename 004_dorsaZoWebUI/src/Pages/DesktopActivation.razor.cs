@@ -197,7 +197,9 @@ public class DesktopActivation : ComponentBase, IDisposable
         b.OpenComponent<TCard>(seq);
         b.AddComponentParameter(seq + 1, "Pricing", _pricing);
         b.AddComponentParameter(seq + 2, "Status", _status);
-        b.AddComponentParameter(seq + 3, "OnPay", EventCallback.Factory.Create<string>(this, BuyWithCodeAsync));
+        // MVola when the pricing offers it, else a purchased activation code.
+        b.AddComponentParameter(seq + 3, "OnPay", EventCallback.Factory.Create<string>(this,
+            kind => _pricing?.MvolaEnabled == true ? StartPaymentAsync(kind) : BuyWithCodeAsync(kind)));
         b.AddComponentParameter(seq + 4, "OnTrial", EventCallback.Factory.Create<string>(this, TrialFor));
         b.CloseComponent();
     }
