@@ -16,6 +16,8 @@ public class AccountsController(DesktopDbContext db, JwtTokenService jwt) : Cont
     [HttpPost("register")]
     public async Task<ActionResult<LoginResponse>> Register(RegisterRequest request)
     {
+        // Kept in the form login looks up and cloud-login stores: digits only.
+        request.Phone = LoginAliasRules.Digits(request.Phone);
         var alias = LoginAliasRules.Normalize(request.LoginAlias);
         var aliasError = LoginAliasRules.Validate(alias);
         if (aliasError is not null)

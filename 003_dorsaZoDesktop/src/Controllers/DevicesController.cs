@@ -145,6 +145,11 @@ public class DevicesController(
             });
         }
 
+        // The phone gets the account's refresh token, renewed only once expired as sign-in does, so
+        // api/auth/refresh finds it.
+        var account = await db.CloudAccounts.FindAsync(pairingCode.AccountPhone);
+        if (account is not null && account.TokenExpiresAt <= DateTime.UtcNow)
+            (account.RefreshToken, account.TokenExpiresAt) = (jwt.GenerateRefreshToken(), DateTime.UtcNow.AddDays(7));
         await db.SaveChangesAsync();
 
         // autorisations mises à jour : les postes du compte voient l'appareil et ses places consommées
@@ -154,7 +159,7 @@ public class DevicesController(
             "Nouvel appareil lié", $"{device.DeviceName} a été lié", "/devices");
 
         var (accessToken, expiresAt) = jwt.GenerateAccessToken(pairingCode.AccountPhone);
-        var refreshToken = jwt.GenerateRefreshToken();
+        var refreshToken = account?.RefreshToken ?? "";
 
         return Ok(new LoginResponse
         {
@@ -252,6 +257,7 @@ public class DevicesController(
         }
         device.Status = "Revoked";
         await db.SaveChangesAsync();
+        await hub.Clients.Group(mediaDrmId).DeviceRevoked(mediaDrmId);
 
         // la place est libérée : les postes du compte retrouvent la consommation locale
         LicenseCache.RequestSync();

@@ -23,16 +23,16 @@ public class InfoController : ControllerBase
 
         return Ok(new
         {
-            localIp = netInfo?.LocalIp,
+            ip = netInfo?.LocalIp,
             port = App.ApiPort,
-            hostname = Environment.MachineName,
+            name = Environment.MachineName,
             version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0",
             accountPhone = cfg?.AccountPhone ?? account?.Phone,
             deviceId = cfg?.DeviceId,
-            wifiSsid = netInfo?.WifiSsid,
-            wifiInterfaceName = netInfo?.InterfaceName,
-            onboarded = account != null || !string.IsNullOrEmpty(cfg?.AccountPhone),
-            cloudConfigured = !string.IsNullOrEmpty(cfg?.ServerUrl) && !string.IsNullOrEmpty(cfg?.AccessToken),
+            networkName = netInfo?.WifiSsid,
+            interfaceName = netInfo?.InterfaceName,
+            isOnboarded = account != null || !string.IsNullOrEmpty(cfg?.AccountPhone),
+            cloudLinked = !string.IsNullOrEmpty(cfg?.ServerUrl) && !string.IsNullOrEmpty(cfg?.AccessToken),
             cloudUrl = cfg?.ServerUrl,
         });
     }
@@ -234,14 +234,17 @@ public class InfoController : ControllerBase
 
         if (request.Restore)
         {
-            // The restore reuses the login HttpClient with its cloud base address.
-            var cloudApi = new CloudApiClient(db, http, null, null, null);
+            // A client of its own with no base address: the connection skips the back-off of an
+            // earlier attempt and attaches the cloud token saved above.
+            var cloudApi = new CloudApiClient(db, new HttpClient { Timeout = TimeSpan.FromSeconds(10) }, null, null, null);
             var snapshot = await cloudApi.GetRestoreSnapshotAsync();
             if (snapshot != null)
             {
                 var importer = new MirrorImportService(db);
                 await importer.ImportAsync(snapshot);
             }
+            else // nothing restored: the page is told so, while the station stays linked to the cloud
+                return StatusCode(503, new { message = "Restauration impossible : la sauvegarde cloud n'a pas pu être récupérée." });
         }
 
         dorsaZo.Desktop.Services.LicenseCache.IsOnboarded = true;

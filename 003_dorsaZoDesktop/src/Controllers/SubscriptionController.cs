@@ -44,7 +44,7 @@ public class SubscriptionController : ControllerBase
         // client can tell it apart from a connection failure.
         if (result == CloudConnectionResult.LockConflict) return Conflict(new LockConflictInfo { LockConflict = true });
         if (result == CloudConnectionResult.NeedsUser)
-            return StatusCode(503, new { error = "Connexion au serveur impossible. Connectez ce poste au compte cloud.", kind = "needs_user" });
+            return StatusCode(503, new { error = "Connexion au serveur impossible. Connectez ce poste au compte cloud.", state = "needs_user" });
         if (result != CloudConnectionResult.Ok)
             return StatusCode(503, new { error = "Connexion au serveur impossible. Vérifiez votre connexion Internet, puis réessayez." });
         // Status is rebuilt only after the cloud subscription check, so the reply reflects what

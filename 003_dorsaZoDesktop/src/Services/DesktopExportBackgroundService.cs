@@ -140,10 +140,10 @@ public class DesktopExportBackgroundService : BackgroundService
             }
             else
             {
-                // CSV has no sheets, so both data types become two separate files; XLSX keeps the
-                // rows for one workbook.
+                // CSV has no sheets, so both data types go into one file, the sales then the
+                // transactions, each with its header; XLSX keeps the rows for one workbook.
                 if (job.Format == "CSV")
-                    await WriteFileAsync(Path.Combine(dir, $"ventes_{dateSuffix}.{ext}"), rows, job.Format, ct);
+                    await WriteFileAsync(Path.Combine(dir, $"lesdeux_{dateSuffix}.{ext}"), rows, job.Format, ct);
                 else
                     sheets["Ventes"] = rows;
             }
@@ -167,8 +167,8 @@ public class DesktopExportBackgroundService : BackgroundService
             {
                 if (job.Format == "CSV")
                 {
-                    await WriteFileAsync(Path.Combine(dir, $"transactions_{dateSuffix}.{ext}"),
-                        rows, job.Format, ct);
+                    await WriteFileAsync(Path.Combine(dir, $"lesdeux_{dateSuffix}.{ext}"),
+                        rows, job.Format, ct, append: true);
                     // totalCount now holds sales plus transactions, e.g. 12 + 5 = 17.
                     await CompleteJobAsync(db, job, "Les deux", totalCount,
                         $"lesdeux_{dateSuffix}.{ext}", ct, notifications);
@@ -311,7 +311,8 @@ public class DesktopExportBackgroundService : BackgroundService
     private async Task WriteFileAsync(string filePath,
                                        List<Dictionary<string, object?>> records,
                                        string format,
-                                       CancellationToken ct)
+                                       CancellationToken ct,
+                                       bool append = false)
     {
         if (format == "CSV")
         {
@@ -325,11 +326,17 @@ public class DesktopExportBackgroundService : BackgroundService
                 Encoding  = System.Text.Encoding.UTF8
             };
 
-            // Encoding.UTF8 writes the BOM at the start of the file; false overwrites any existing
-            // file of the same name.
-            await using var writer = new StreamWriter(filePath, false, System.Text.Encoding.UTF8);
+            // Encoding.UTF8 writes the BOM at the start of the file; unless appending, an existing
+            // file of the same name is overwritten.
+            await using var writer = new StreamWriter(filePath, append, System.Text.Encoding.UTF8);
             await using var csv = new CsvWriter(writer, csvCfg);
-            await csv.WriteRecordsAsync(records, ct);
+            // CsvHelper writes dynamic objects (keys as headers, in order) but can't map a Dictionary.
+            await csv.WriteRecordsAsync(records.Select(r =>
+            {
+                IDictionary<string, object?> row = new System.Dynamic.ExpandoObject();
+                foreach (var (key, value) in r) row[key] = value;
+                return (object)row;
+            }), ct);
         }
         else
         {

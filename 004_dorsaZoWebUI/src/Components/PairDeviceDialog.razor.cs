@@ -286,9 +286,9 @@ private async Task GenerateCodeAsync()
     try
     {
         var result = await Api.GeneratePairingCodeAsync();
-        // This early return skips the reset below, but reaching it leaves loadingCode still true,
-        // so the progress bar stays visible.
-        if (result is null) { errorMsg = "Erreur lors de la génération du code."; return; }
+        // This early return skips the reset below, so it clears loadingCode itself: the error
+        // shows in place of the progress bar.
+        if (result is null) { errorMsg = "Erreur lors de la génération du code."; loadingCode = false; return; }
         pairingCode = result.Code;
 
         var info = await Api.GetInfoAsync();

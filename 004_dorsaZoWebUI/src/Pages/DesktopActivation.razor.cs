@@ -579,16 +579,15 @@ public class DesktopActivation : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Keeps digits only and drops a leading "261" country prefix, then needs exactly 10 digits
-    /// starting with 034 or 038. For example, "+261 34 12 345 67" becomes "341234567", which is 10
-    /// digits but does not start with "034", so it is rejected. "034 12 345 67" becomes
-    /// "0341234567" and is accepted. Null and empty input both give an empty string, which is
-    /// rejected.
+    /// Keeps digits only and turns a leading "261" country prefix into 0, as LoginAliasRules.Digits
+    /// does, then needs exactly 10 digits starting with 034 or 038. For example, "+261 34 12 345 67"
+    /// and "034 12 345 67" both become "0341234567" and are accepted. Null and empty input both give
+    /// an empty string, which is rejected.
     /// </summary>
     private static bool IsValidMvolaMsisdn(string? msisdn)
     {
         var digits = new string((msisdn ?? "").Where(char.IsDigit).ToArray());
-        if (digits.StartsWith("261")) digits = digits[3..];
+        if (digits.StartsWith("261")) digits = "0" + digits[3..];
         return digits.Length == 10 && (digits.StartsWith("034") || digits.StartsWith("038"));
     }
 

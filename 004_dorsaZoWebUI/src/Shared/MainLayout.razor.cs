@@ -466,15 +466,6 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
                 Navigation.NavigateTo("/login", forceLoad: false);
                 return;
             }
-            // The phone number is read once from the token at startup. It feeds the profile lines
-            // and the initials.
-            phone = ExtractPhone(tokenNow);
-
-            // Subscribe before StartAsync so no notification pushed right after the connection
-            // opens is missed.
-            SignalR.NotificationReceived += OnNotificationReceived;
-            await SignalR.StartAsync();
-            await LoadNotificationsAsync();
         }
     }
 
@@ -495,7 +486,21 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         // The status is reloaded on every navigation to a private page, which keeps the licence
         // card and the access check current.
         if (!string.IsNullOrEmpty(token) && !IsPublicPage())
+        {
+            // The first private page of the session (at start, or after sign-in or onboarding in
+            // this same layout) reads the phone and starts SignalR and the notification bell.
+            if (phone == "")
+            {
+                // The phone feeds the profile lines and the initials.
+                phone = ExtractPhone(token);
+                // Subscribe before StartAsync so no notification pushed right after the connection
+                // opens is missed.
+                SignalR.NotificationReceived += OnNotificationReceived;
+                await SignalR.StartAsync();
+                await LoadNotificationsAsync();
+            }
             await LoadStatusAsync();
+        }
     }
 
     /// <summary>Redirections ascendantes Desktop (onboarding, activation, landing).</summary>

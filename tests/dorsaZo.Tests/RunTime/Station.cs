@@ -1,0 +1,37 @@
+using Bunit;
+using dorsaZo.Desktop;
+using dorsaZo.Desktop.Data;
+using dorsaZo.Desktop.Services;
+using dorsaZo.Web.UI.Abstractions;
+using dorsaZo.Web.UI.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace dorsaZo.Tests.RunTime;
+
+/// <summary>What the run-time tests share: the running desktop's database, and the UI registered as MainWindow
+/// registers it, talking to that desktop.</summary>
+internal static class Station
+{
+    public static async Task<T> DbAsync<T>(Func<DesktopDbContext, Task<T>> work)
+    {
+        using var scope = ApiHost.Instance!.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<DesktopDbContext>();
+        var result = await work(db);
+        await db.SaveChangesAsync();
+        return result;
+    }
+
+    public static Task SeedAsync(Action<DesktopDbContext> seed) => DbAsync(db => { seed(db); return Task.FromResult(0); });
+
+    /// <summary>The UI with no session, or signed in with the bearer of a client from DesktopHost.SignedInAsync.</summary>
+    public static BunitContext Ui(HttpClient? signedIn = null)
+    {
+        var ui = new BunitContext();
+        ui.JSInterop.Mode = JSRuntimeMode.Loose;
+        ui.Services.AddSharedUiServices(() => App.ApiPort);
+        ui.Services.AddSingleton<IPlatformInfo, DesktopPlatformInfo>();
+        if (signedIn is not null)
+            ui.Services.GetRequiredService<TokenCache>().Load(signedIn.DefaultRequestHeaders.Authorization!.Parameter, null);
+        return ui;
+    }
+}
