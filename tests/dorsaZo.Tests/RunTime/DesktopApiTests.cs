@@ -30,8 +30,8 @@ public class DesktopApiTests(DesktopHost host)
     public async Task Register_PhoneTypedWithSpaces_SignsInByPhone()
     {
         var typed = "034 55 123 03";
-        (await host.Http.PostAsJsonAsync("api/accounts/register", new RegisterRequest { Phone = typed, PinHash = "h" }))
-            .EnsureSuccessStatusCode();
+        await KeepingTheLinkAsync(async () => (await host.Http.PostAsJsonAsync("api/accounts/register",
+            new RegisterRequest { Phone = typed, PinHash = "h" })).EnsureSuccessStatusCode());
 
         var login = await host.Http.PostAsJsonAsync("api/auth/login", new LoginRequest { Phone = typed, PinHash = "h" });
 
@@ -95,11 +95,16 @@ public class DesktopApiTests(DesktopHost host)
                 .EnsureSuccessStatusCode();
             (await cloud.PostAsync("api/mirror/commit", null)).EnsureSuccessStatusCode();
         }
-        // Another connection attempt just before (the License page's check).
-        await (await host.SignedInAsync()).PostAsync("api/subscription/verify", null);
+        var station = await host.SignedInAsync();
 
-        var login = await host.Http.PostAsJsonAsync("api/info/cloud-login",
-            new CloudLoginRequest { Phone = phone, PinHash = "h", Restore = true });
+        HttpResponseMessage login = null!;
+        await KeepingTheLinkAsync(async () =>
+        {
+            // Another connection attempt just before (the License page's check).
+            await station.PostAsync("api/subscription/verify", null);
+            login = await host.Http.PostAsJsonAsync("api/info/cloud-login",
+                new CloudLoginRequest { Phone = phone, PinHash = "h", Restore = true });
+        });
 
         Assert.Equal(backedUp, login.IsSuccessStatusCode);
         Assert.Equal(backedUp, await DbAsync(db => db.DesktopOperators.AnyAsync(o => o.Name == "rt-op-" + phone)));

@@ -23,6 +23,27 @@ internal static class Station
 
     public static Task SeedAsync(Action<DesktopDbContext> seed) => DbAsync(db => { seed(db); return Task.FromResult(0); });
 
+    /// <summary>Runs work that links the station to another account or drops its cloud session, then puts back
+    /// the link it had (read by other tests: the account phone, the cloud session, the stored PIN).</summary>
+    public static async Task KeepingTheLinkAsync(Func<Task> work)
+    {
+        var was = await DbAsync(async db =>
+        {
+            var c = (await db.CloudConfigs.FindAsync(1))!;
+            return (c.ServerUrl, c.AccountPhone, c.AccessToken, c.RefreshToken, c.TokenExpiresAt, c.ServerPinHashEncrypted);
+        });
+        try { await work(); }
+        finally
+        {
+            await DbAsync(async db =>
+            {
+                var c = (await db.CloudConfigs.FindAsync(1))!;
+                (c.ServerUrl, c.AccountPhone, c.AccessToken, c.RefreshToken, c.TokenExpiresAt, c.ServerPinHashEncrypted) = was;
+                return 0;
+            });
+        }
+    }
+
     /// <summary>The UI with no session, or signed in with the bearer of a client from DesktopHost.SignedInAsync.</summary>
     public static BunitContext Ui(HttpClient? signedIn = null)
     {

@@ -24,15 +24,19 @@ public class UiTests(DesktopHost host)
     [Fact]
     public async Task VerifyNow_StationNotLinked_SendsTheLicensePageToLinkIt()
     {
-        // No cloud session and no stored PIN: the cloud needs the user.
-        await SeedAsync(db =>
-        {
-            var cfg = db.CloudConfigs.Find(1)!;
-            cfg.AccessToken = cfg.RefreshToken = cfg.ServerPinHashEncrypted = null;
-        });
         await using var ui = Ui(await host.SignedInAsync());
+        var needsLink = false;
 
-        var (_, _, _, needsLink) = await ui.Services.GetRequiredService<WebApiClient>().VerifyNowAsync();
+        await KeepingTheLinkAsync(async () =>
+        {
+            // No cloud session and no stored PIN: the cloud needs the user.
+            await SeedAsync(db =>
+            {
+                var cfg = db.CloudConfigs.Find(1)!;
+                cfg.AccessToken = cfg.RefreshToken = cfg.ServerPinHashEncrypted = null;
+            });
+            (_, _, _, needsLink) = await ui.Services.GetRequiredService<WebApiClient>().VerifyNowAsync();
+        });
 
         Assert.True(needsLink);
     }
