@@ -75,6 +75,9 @@ public sealed class DesktopHost : IAsyncLifetime
     {
         await ApiHost.StopAsync();
         _cloud?.Kill(entireProcessTree: true);
+        await _cloud!.WaitForExitAsync();
+        // The tests' own data folder goes with them.
+        Directory.Delete(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, recursive: true);
     }
 }
 
