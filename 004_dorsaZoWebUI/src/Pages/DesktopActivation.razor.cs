@@ -197,7 +197,9 @@ public class DesktopActivation : ComponentBase, IDisposable
         b.OpenComponent<TCard>(seq);
         b.AddComponentParameter(seq + 1, "Pricing", _pricing);
         b.AddComponentParameter(seq + 2, "Status", _status);
-        b.AddComponentParameter(seq + 3, "OnPay", EventCallback.Factory.Create<string>(this, BuyWithCodeAsync));
+        // MVola when the pricing offers it, else a purchased activation code.
+        b.AddComponentParameter(seq + 3, "OnPay", EventCallback.Factory.Create<string>(this,
+            kind => _pricing?.MvolaEnabled == true ? StartPaymentAsync(kind) : BuyWithCodeAsync(kind)));
         b.AddComponentParameter(seq + 4, "OnTrial", EventCallback.Factory.Create<string>(this, TrialFor));
         b.CloseComponent();
     }
@@ -579,16 +581,15 @@ public class DesktopActivation : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Keeps digits only and drops a leading "261" country prefix, then needs exactly 10 digits
-    /// starting with 034 or 038. For example, "+261 34 12 345 67" becomes "341234567", which is 10
-    /// digits but does not start with "034", so it is rejected. "034 12 345 67" becomes
-    /// "0341234567" and is accepted. Null and empty input both give an empty string, which is
-    /// rejected.
+    /// Keeps digits only and turns a leading "261" country prefix into 0, as LoginAliasRules.Digits
+    /// does, then needs exactly 10 digits starting with 034 or 038. For example, "+261 34 12 345 67"
+    /// and "034 12 345 67" both become "0341234567" and are accepted. Null and empty input both give
+    /// an empty string, which is rejected.
     /// </summary>
     private static bool IsValidMvolaMsisdn(string? msisdn)
     {
         var digits = new string((msisdn ?? "").Where(char.IsDigit).ToArray());
-        if (digits.StartsWith("261")) digits = digits[3..];
+        if (digits.StartsWith("261")) digits = "0" + digits[3..];
         return digits.Length == 10 && (digits.StartsWith("034") || digits.StartsWith("038"));
     }
 
