@@ -1,4 +1,3 @@
-using System.Text.Json;
 using dorsaZo.Desktop.Data;
 using dorsaZo.Shared.Dtos;
 
@@ -20,18 +19,9 @@ public static class LicenseGating
     /// <summary>The payload of the station's licence when it entitles the desktop, else null.</summary>
     internal static CloudLicensePayload? EntitledPayload(DesktopCloudConfig? cfg, LicenseVerifier v)
     {
-        if (cfg is null || string.IsNullOrEmpty(cfg.LicenseBlob)) return null;
-        SignedLicense? signed;
-        try
-        {
-            signed = JsonSerializer.Deserialize<SignedLicense>(cfg.LicenseBlob, LicenseJson.Options);
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
-        var evaluation = v.Evaluate(signed, cfg.LicenseKind, cfg.DeviceId ?? "", cfg.LastServerTimeUtc);
-        return evaluation.State is LicenseState.Valid or LicenseState.Warning
+        if (cfg is null) return null;
+        var evaluation = v.EvaluateBlob(cfg.LicenseBlob, cfg.LicenseKind, cfg.DeviceId ?? "", cfg.LastServerTimeUtc);
+        return evaluation?.State is LicenseState.Valid or LicenseState.Warning
             && evaluation.Payload is CloudLicensePayload p
             && p.LicenseStatus != "none"
             && LicenseProducts.BaseKind(p.LicenseKind) is LicenseProducts.DesktopLocal or LicenseProducts.DesktopCloud

@@ -44,6 +44,23 @@ public class LicenseVerifier
     /// </summary>
     private static readonly byte[] VendorPublicKey = [];
 
+    /// <summary>
+    /// Evaluates a licence as stored (DesktopCloudConfig.LicenseBlob); null when none is stored or
+    /// it is not readable JSON.
+    /// </summary>
+    public LicenseEvaluation? EvaluateBlob(string? blobJson, string? product, string deviceId, DateTime? lastServerTimeUtc)
+    {
+        if (string.IsNullOrEmpty(blobJson)) return null;
+        try
+        {
+            return Evaluate(JsonSerializer.Deserialize<SignedLicense>(blobJson, LicenseJson.Options), product, deviceId, lastServerTimeUtc);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
     public LicenseEvaluation Evaluate(SignedLicense? signed, string? product, string deviceId, DateTime? lastServerTimeUtc)
     {
         if (signed is null || string.IsNullOrEmpty(signed.Payload))

@@ -210,23 +210,11 @@ public class SubscriptionStatusService
     {
         // A missing blob, invalid JSON, or a license the verifier yields no payload for all give
         // null, which lets the caller fall back to the account license.
-        if (string.IsNullOrEmpty(blobJson)) return null;
+        LicenseEvaluation? evaluation = _verifier.EvaluateBlob(
+            blobJson, product, deviceId ?? "", lastServerTimeUtc);
 
-        SignedLicense? signed;
-        try
-        {
-            signed = JsonSerializer.Deserialize<SignedLicense>(blobJson, LicenseJson.Options);
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
-
-        LicenseEvaluation evaluation = _verifier.Evaluate(
-            signed, product, deviceId ?? "", lastServerTimeUtc);
-
-        LicensePayload? payload = evaluation.Payload;
-        if (payload is null) return null;
+        LicensePayload? payload = evaluation?.Payload;
+        if (evaluation is null || payload is null) return null;
 
         // Métadonnées de l'essai (null si absentes du blob).
         CloudLicensePayload? cpl = payload as CloudLicensePayload;
