@@ -3,7 +3,9 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using dorsaZo.Desktop;
+using dorsaZo.Desktop.Data;
 using dorsaZo.Shared.Dtos;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace dorsaZo.Tests.Host;
 
@@ -70,6 +72,18 @@ public sealed class DesktopHost : IAsyncLifetime
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
         return client;
     }
+
+    /// <summary>Reads or seeds the running desktop's database in a scope of its own, saved afterwards.</summary>
+    public static async Task<T> DbAsync<T>(Func<DesktopDbContext, Task<T>> work)
+    {
+        using var scope = ApiHost.Instance!.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<DesktopDbContext>();
+        var result = await work(db);
+        await db.SaveChangesAsync();
+        return result;
+    }
+
+    public static Task DbAsync(Func<DesktopDbContext, Task> work) => DbAsync(async db => { await work(db); return 0; });
 
     public async Task DisposeAsync()
     {

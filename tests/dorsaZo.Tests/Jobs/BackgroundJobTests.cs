@@ -29,7 +29,7 @@ public class BackgroundJobTests(DesktopHost host)
         var cloud = await Station.CloudAsync();
         var (pulled, revoked) = (Station.NewId("pull"), Station.NewId("rvk"));
         var pairedAt = DateTime.UtcNow.Date.AddDays(-3);
-        await Station.Db(db => Task.FromResult(db.PairedDevices.Add(new PairedDevice
+        await DesktopHost.DbAsync(db => Task.FromResult(db.PairedDevices.Add(new PairedDevice
             { MediaDrmId = revoked, AccountPhone = DesktopHost.Phone, DeviceName = "Old", PairedAt = pairedAt })));
 
         var backup = new MirrorSnapshotDto
@@ -43,11 +43,11 @@ public class BackgroundJobTests(DesktopHost host)
         (await cloud.PostAsync("api/mirror/commit", null)).EnsureSuccessStatusCode();
         (await cloud.PostAsync($"api/devices/{revoked}/revoke", null)).EnsureSuccessStatusCode();
         // The cloud access token is gone: the loop must reconnect.
-        await Station.Db(db => db.CloudConfigs.ExecuteUpdateAsync(s => s
+        await DesktopHost.DbAsync(db => db.CloudConfigs.ExecuteUpdateAsync(s => s
             .SetProperty(c => c.AccessToken, (string?)null).SetProperty(c => c.TokenExpiresAt, (DateTime?)null)));
 
         LicenseCache.RequestSync();
-        await Station.Eventually(() => Station.Db(async db =>
+        await Station.Eventually(() => DesktopHost.DbAsync(async db =>
             (await db.PairedDevices.AsNoTracking().SingleAsync(d => d.MediaDrmId == revoked)).Status == "Revoked"
             && await db.SaleRecords.AnyAsync(s => s.DeviceMediaDrmId == pulled && s.LocalId == "from-cloud" && s.Amount == 4200)
             && (await db.CloudConfigs.AsNoTracking().SingleAsync()).AccessToken != null), 60, "the sync loop's cycle");

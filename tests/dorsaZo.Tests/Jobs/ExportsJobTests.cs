@@ -129,7 +129,7 @@ public class ExportsJobTests(DesktopHost host)
     {
         var ui = await host.SignedInAsync();
         var id = Guid.NewGuid().ToString();
-        await Station.Db(db => Task.FromResult(db.ExportJobs.Add(new ExportJob
+        await DesktopHost.DbAsync(db => Task.FromResult(db.ExportJobs.Add(new ExportJob
             { JobId = id, AccountPhone = owner, Status = status, Format = "CSV", FileName = "ventes_x.csv" })));
         Assert.Equal(expected, (await ui.GetAsync($"api/exports/{id}/download")).StatusCode);
     }

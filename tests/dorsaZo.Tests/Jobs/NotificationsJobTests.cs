@@ -52,7 +52,7 @@ public class NotificationsJobTests(DesktopHost host)
         WebNotification Note(string phone) => new()
             { Id = Guid.NewGuid(), AccountPhone = phone, Type = "test", Title = "t", Message = "m" };
         var (mine1, mine2, theirs) = (Note(DesktopHost.Phone), Note(DesktopHost.Phone), Note("0329999999"));
-        await Station.Db(db => { db.Notifications.AddRange(mine1, mine2, theirs); return Task.FromResult(0); });
+        await DesktopHost.DbAsync(db => { db.Notifications.AddRange(mine1, mine2, theirs); return Task.FromResult(0); });
 
         Assert.Equal(HttpStatusCode.NotFound, (await ui.PostAsync($"api/notifications/{theirs.Id}/read", null)).StatusCode);
         (await ui.PostAsync($"api/notifications/{mine1.Id}/read", null)).EnsureSuccessStatusCode();
@@ -62,6 +62,6 @@ public class NotificationsJobTests(DesktopHost host)
 
         (await ui.PostAsync("api/notifications/read-all", null)).EnsureSuccessStatusCode();
         Assert.True((await ListAsync(ui)).Single(n => n.Id == mine2.Id).IsRead);
-        Assert.False(await Station.Db(async db => (await db.Notifications.FindAsync(theirs.Id))!.IsRead));
+        Assert.False(await DesktopHost.DbAsync(async db => (await db.Notifications.FindAsync(theirs.Id))!.IsRead));
     }
 }

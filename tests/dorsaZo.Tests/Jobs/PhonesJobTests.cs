@@ -19,7 +19,7 @@ public class PhonesJobTests(DesktopHost host)
     {
         var ui = await host.SignedInAsync();
         var device = Station.NewId("ph");
-        await Station.Db(db => Task.FromResult(db.PairedDevices.Add(new PairedDevice
+        await DesktopHost.DbAsync(db => Task.FromResult(db.PairedDevices.Add(new PairedDevice
             { MediaDrmId = device, AccountPhone = DesktopHost.Phone, Status = "Revoked", PairedAt = DateTime.UtcNow.AddDays(-9) })));
 
         var code = (await (await ui.PostAsync("api/devices/pairing-code", null)).Content.ReadFromJsonAsync<PairingCodeResponse>())!;
@@ -86,7 +86,7 @@ public class PhonesJobTests(DesktopHost host)
             (await host.Http.PostAsJsonAsync("api/devices/join", new JoinAccountRequest { PairingCode = code, DeviceMediaDrmId = device }))
                 .EnsureSuccessStatusCode();
         if (how == "expired")
-            await Station.Db(db => db.PairingCodes.Where(p => p.Code == code)
+            await DesktopHost.DbAsync(db => db.PairingCodes.Where(p => p.Code == code)
                 .ExecuteUpdateAsync(s => s.SetProperty(p => p.ExpiresAt, DateTime.UtcNow.AddSeconds(-1))));
         if (how == "unknown") code = "not-a-code";
 
@@ -105,7 +105,7 @@ public class PhonesJobTests(DesktopHost host)
     public async Task PairingCodeStatus_IsHiddenFromAnotherAccount()
     {
         var ui = await host.SignedInAsync();
-        await Station.Db(db => Task.FromResult(db.PairingCodes.Add(new PairingCode
+        await DesktopHost.DbAsync(db => Task.FromResult(db.PairingCodes.Add(new PairingCode
             { Id = Guid.NewGuid(), Code = "777001", AccountPhone = "0329999999", ExpiresAt = DateTime.UtcNow.AddMinutes(5) })));
         Assert.Equal(HttpStatusCode.NotFound, (await ui.GetAsync("api/devices/pairing-code/777001/status")).StatusCode);
     }

@@ -14,16 +14,6 @@ namespace dorsaZo.Tests.Jobs;
 /// pairs them, sales as phones push them, and the station linked to the cloud stand-in.</summary>
 internal static class Station
 {
-    /// <summary>Reads or seeds the running desktop's database.</summary>
-    public static async Task<T> Db<T>(Func<DesktopDbContext, Task<T>> work)
-    {
-        using var scope = ApiHost.Instance!.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<DesktopDbContext>();
-        var result = await work(db);
-        await db.SaveChangesAsync();
-        return result;
-    }
-
     public static string NewId(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..10];
 
     public static HttpClient Client(DesktopHost host, string token) => new()
@@ -37,7 +27,7 @@ internal static class Station
     public static async Task<HttpClient> PairedPhoneAsync(DesktopHost host, HttpClient ui, string mediaDrmId,
         DateTime? pairedAt = null)
     {
-        await Db(db => Task.FromResult(db.PairedDevices.Add(new PairedDevice
+        await DesktopHost.DbAsync(db => Task.FromResult(db.PairedDevices.Add(new PairedDevice
         {
             MediaDrmId = mediaDrmId, AccountPhone = DesktopHost.Phone, DeviceName = "Phone " + mediaDrmId,
             PairedAt = pairedAt ?? DateTime.UtcNow.AddDays(-30),

@@ -39,7 +39,7 @@ public class AccountPagesTests(DesktopHost host) : PageContext(host)
             Id = Guid.NewGuid(), Amount = 25000, MobileMoneyOperator = "MVola", ConfirmedAt = DateTime.UtcNow,
             PeriodStart = DateTime.UtcNow, PeriodEnd = DateTime.UtcNow.AddMonths(1)
         };
-        await DbAsync(db => { db.PaymentTransactions.Add(payment); return Task.CompletedTask; });
+        await DesktopHost.DbAsync(db => { db.PaymentTransactions.Add(payment); return Task.CompletedTask; });
         try
         {
             await SignInAsync();
@@ -53,7 +53,7 @@ public class AccountPagesTests(DesktopHost host) : PageContext(host)
         }
         finally
         {
-            await DbAsync(db => { db.PaymentTransactions.Remove(payment); return Task.CompletedTask; });
+            await DesktopHost.DbAsync(db => { db.PaymentTransactions.Remove(payment); return Task.CompletedTask; });
         }
     }
 

@@ -40,7 +40,7 @@ public class DevicesPagesTests(DesktopHost host) : PageContext(host)
     {
         var phone = await SeedPhoneAsync("Tel " + _tag, new SaleRecord
             { CustomerName = "Client " + _tag, Amount = 4500, Status = "Success", ServiceName = "MVola" });
-        await DbAsync(db =>
+        await DesktopHost.DbAsync(db =>
         {
             db.DeviceSims.Add(new DeviceSim
             {
@@ -61,7 +61,7 @@ public class DevicesPagesTests(DesktopHost host) : PageContext(host)
 
         WaitForText(app, "Appareil révoqué avec succès.");
         Assert.Contains("Révoqué", Text(app));
-        await DbAsync(async db => Assert.Equal("Revoked",
+        await DesktopHost.DbAsync(async db => Assert.Equal("Revoked",
             (await db.PairedDevices.SingleAsync(d => d.MediaDrmId == phone.MediaDrmId)).Status));
     }
 
@@ -71,7 +71,7 @@ public class DevicesPagesTests(DesktopHost host) : PageContext(host)
         var seen = await SeedPhoneAsync("Vu " + _tag);
         var away = await SeedPhoneAsync("Loin " + _tag);
         var gone = await SeedPhoneAsync("Parti " + _tag);
-        await DbAsync(async db =>
+        await DesktopHost.DbAsync(async db =>
         {
             (await db.PairedDevices.FindAsync(away.MediaDrmId))!.LastSeenAt = DateTime.UtcNow.AddHours(-2);
             (await db.PairedDevices.FindAsync(gone.MediaDrmId))!.Status = "Revoked";

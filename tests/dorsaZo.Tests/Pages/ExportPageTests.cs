@@ -13,7 +13,7 @@ public class ExportPageTests(DesktopHost host) : PageContext(host)
     private async Task<ExportJob> NewestJobAsync(DateTime since)
     {
         ExportJob? job = null;
-        await DbAsync(async db => job = await db.ExportJobs.AsNoTracking()
+        await DesktopHost.DbAsync(async db => job = await db.ExportJobs.AsNoTracking()
             .Where(j => j.AccountPhone == DesktopHost.Phone && j.RequestedAt >= since)
             .OrderByDescending(j => j.RequestedAt).FirstOrDefaultAsync());
         return job!;

@@ -51,7 +51,7 @@ public class LayoutTests(DesktopHost host) : PageContext(host)
     public async Task Bell_CountsUnread_OpensOne_ToItsPage_AndMarksAllRead()
     {
         var title = "Avis " + Guid.NewGuid().ToString("N")[..6];
-        await DbAsync(db =>
+        await DesktopHost.DbAsync(db =>
         {
             foreach (var (t, route) in new[] { (title, "/devices"), ("Autre " + title, "/export") })
                 db.Notifications.Add(new WebNotification { Id = Guid.NewGuid(), AccountPhone = DesktopHost.Phone,

@@ -20,7 +20,7 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
     {
         // The account of this station becomes the new one: put the shared one back after.
         PropertyValues? saved = null;
-        await DbAsync(async db => saved = db.Entry((await db.CloudConfigs.FindAsync(1))!).CurrentValues.Clone());
+        await DesktopHost.DbAsync(async db => saved = db.Entry((await db.CloudConfigs.FindAsync(1))!).CurrentValues.Clone());
         try
         {
             var app = Open("/onboarding");
@@ -37,7 +37,7 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
         }
         finally
         {
-            await DbAsync(async db => db.Entry((await db.CloudConfigs.FindAsync(1))!).CurrentValues.SetValues(saved!));
+            await DesktopHost.DbAsync(async db => db.Entry((await db.CloudConfigs.FindAsync(1))!).CurrentValues.SetValues(saved!));
         }
     }
 
@@ -101,7 +101,7 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
     {
         (await Host.SignedInAsync()).Dispose();
         string? cloudToken = null;
-        await DbAsync(async db => cloudToken = (await db.CloudConfigs.FindAsync(1))!.AccessToken);
+        await DesktopHost.DbAsync(async db => cloudToken = (await db.CloudConfigs.FindAsync(1))!.AccessToken);
         var app = Open("/license/link");
         app.WaitForAssertion(() => Assert.Equal(DesktopHost.Phone, Field(app, "Numéro de téléphone").GetAttribute("value")));
         Type(app, "Code PIN", DesktopHost.Pin);
@@ -109,6 +109,6 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
 
         // /license sits behind the licence, which the stand-in still refuses.
         WaitForPath(app, "/activate");
-        await DbAsync(async db => Assert.NotEqual(cloudToken, (await db.CloudConfigs.FindAsync(1))!.AccessToken));
+        await DesktopHost.DbAsync(async db => Assert.NotEqual(cloudToken, (await db.CloudConfigs.FindAsync(1))!.AccessToken));
     }
 }

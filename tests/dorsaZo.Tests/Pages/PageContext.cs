@@ -73,14 +73,6 @@ public abstract class PageContext : BunitContext, IAsyncLifetime
         return Render<App>();
     }
 
-    protected static async Task DbAsync(Func<DesktopDbContext, Task> work)
-    {
-        using var scope = ApiHost.Instance!.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<DesktopDbContext>();
-        await work(db);
-        await db.SaveChangesAsync();
-    }
-
     /// <summary>A phone paired earlier, with the sales its sync left (Device, ids and the account filled in).</summary>
     protected static async Task<PairedDevice> SeedPhoneAsync(string name, params SaleRecord[] sales)
     {
@@ -89,7 +81,7 @@ public abstract class PageContext : BunitContext, IAsyncLifetime
             MediaDrmId = "ui-" + Guid.NewGuid().ToString("N")[..12], AccountPhone = DesktopHost.Phone,
             DeviceName = name, PairedAt = DateTime.UtcNow.AddDays(-1), LastSeenAt = DateTime.UtcNow
         };
-        await DbAsync(db =>
+        await DesktopHost.DbAsync(db =>
         {
             db.PairedDevices.Add(phone);
             foreach (var sale in sales)

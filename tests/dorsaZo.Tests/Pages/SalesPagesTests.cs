@@ -77,7 +77,7 @@ public class SalesPagesTests(DesktopHost host) : PageContext(host)
             TotalPaid = 4000, PaymentStatus = "PARTIAL", Status = "Success", ProductType = "MVOLA"
         };
         var phone = await SeedPhoneAsync("Tel " + _tag, sale);
-        await DbAsync(db =>
+        await DesktopHost.DbAsync(db =>
         {
             db.SalePayments.Add(new DesktopSalePayment
             {

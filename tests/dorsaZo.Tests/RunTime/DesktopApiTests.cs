@@ -107,7 +107,7 @@ public class DesktopApiTests(DesktopHost host)
         });
 
         Assert.Equal(backedUp, login.IsSuccessStatusCode);
-        Assert.Equal(backedUp, await DbAsync(db => db.DesktopOperators.AnyAsync(o => o.Name == "rt-op-" + phone)));
+        Assert.Equal(backedUp, await DesktopHost.DbAsync(db => db.DesktopOperators.AnyAsync(o => o.Name == "rt-op-" + phone)));
     }
 
     [Fact]

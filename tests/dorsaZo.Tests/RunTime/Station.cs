@@ -2,6 +2,7 @@ using Bunit;
 using dorsaZo.Desktop;
 using dorsaZo.Desktop.Data;
 using dorsaZo.Desktop.Services;
+using dorsaZo.Tests.Host;
 using dorsaZo.Web.UI.Abstractions;
 using dorsaZo.Web.UI.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,22 +13,13 @@ namespace dorsaZo.Tests.RunTime;
 /// registers it, talking to that desktop.</summary>
 internal static class Station
 {
-    public static async Task<T> DbAsync<T>(Func<DesktopDbContext, Task<T>> work)
-    {
-        using var scope = ApiHost.Instance!.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<DesktopDbContext>();
-        var result = await work(db);
-        await db.SaveChangesAsync();
-        return result;
-    }
-
-    public static Task SeedAsync(Action<DesktopDbContext> seed) => DbAsync(db => { seed(db); return Task.FromResult(0); });
+    public static Task SeedAsync(Action<DesktopDbContext> seed) => DesktopHost.DbAsync(db => { seed(db); return Task.FromResult(0); });
 
     /// <summary>Runs work that links the station to another account or drops its cloud session, then puts back
     /// the link it had (read by other tests: the account phone, the cloud session, the stored PIN).</summary>
     public static async Task KeepingTheLinkAsync(Func<Task> work)
     {
-        var was = await DbAsync(async db =>
+        var was = await DesktopHost.DbAsync(async db =>
         {
             var c = (await db.CloudConfigs.FindAsync(1))!;
             return (c.ServerUrl, c.AccountPhone, c.AccessToken, c.RefreshToken, c.TokenExpiresAt, c.ServerPinHashEncrypted);
@@ -35,7 +27,7 @@ internal static class Station
         try { await work(); }
         finally
         {
-            await DbAsync(async db =>
+            await DesktopHost.DbAsync(async db =>
             {
                 var c = (await db.CloudConfigs.FindAsync(1))!;
                 (c.ServerUrl, c.AccountPhone, c.AccessToken, c.RefreshToken, c.TokenExpiresAt, c.ServerPinHashEncrypted) = was;
