@@ -243,8 +243,6 @@ public class InfoController : ControllerBase
                 var importer = new MirrorImportService(db);
                 await importer.ImportAsync(snapshot);
             }
-            else // nothing restored: the page is told so, while the station stays linked to the cloud
-                return StatusCode(503, new { message = "Restauration impossible : la sauvegarde cloud n'a pas pu être récupérée." });
         }
 
         dorsaZo.Desktop.Services.LicenseCache.IsOnboarded = true;

@@ -81,21 +81,26 @@ public class DesktopApiTests(DesktopHost host)
     [Theory]
     [InlineData("0345590901", true)]
     [InlineData("0345590902", false)]
-    public async Task CloudLogin_Restore_ImportsTheBackup_OrTellsThePageItFailed(string phone, bool backedUp)
+    public async Task CloudLogin_Restore_ImportsTheBackup_OrStillLinksTheStation(string phone, bool backedUp)
     {
-        // The cloud account, linked to this station, with or without a backup.
+        // The cloud account, linked to this station, with or without a backup holding a sale.
         var made = await host.Cloud.PostAsJsonAsync("api/accounts/from-desktop",
             new FromDesktopRequest { Phone = phone, PinHash = "h", DesktopDeviceId = LicenseCache.DeviceId! });
         var cloudTokens = await made.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<LoginResponse>();
         using var cloud = new HttpClient { BaseAddress = new Uri(DesktopHost.CloudUrl) };
         cloud.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", cloudTokens!.AccessToken);
+        var device = "rt-restore-" + phone;
         if (backedUp)
         {
-            (await cloud.PostAsJsonAsync("api/mirror/stage", new MirrorSnapshotDto { Operators = [new() { Name = "rt-op-" + phone }] }))
-                .EnsureSuccessStatusCode();
+            (await cloud.PostAsJsonAsync("api/mirror/stage", new MirrorSnapshotDto
+            {
+                Devices = [new() { MediaDrmId = device, DeviceName = "Restored" }],
+                Sales = [new() { LocalId = "s1", DeviceMediaDrmId = device, Amount = 4200, Status = "Success", CreatedAt = new DateTime(2020, 1, 1) }],
+            })).EnsureSuccessStatusCode();
             (await cloud.PostAsync("api/mirror/commit", null)).EnsureSuccessStatusCode();
         }
         var station = await host.SignedInAsync();
+        LicenseCache.IsOnboarded = false;
 
         HttpResponseMessage login = null!;
         await KeepingTheLinkAsync(async () =>
@@ -106,8 +111,9 @@ public class DesktopApiTests(DesktopHost host)
                 new CloudLoginRequest { Phone = phone, PinHash = "h", Restore = true });
         });
 
-        Assert.Equal(backedUp, login.IsSuccessStatusCode);
-        Assert.Equal(backedUp, await DesktopHost.DbAsync(db => db.DesktopOperators.AnyAsync(o => o.Name == "rt-op-" + phone)));
+        login.EnsureSuccessStatusCode();
+        Assert.True(LicenseCache.IsOnboarded);
+        Assert.Equal(backedUp, await DesktopHost.DbAsync(db => db.SaleRecords.AnyAsync(s => s.DeviceMediaDrmId == device && s.Amount == 4200)));
     }
 
     [Fact]
