@@ -1,8 +1,9 @@
 // Stand-in for the vendor cloud, which can't be had here: a small local server that answers only what
 // the desktop and its UI call (CloudApiClient, CloudConnectionService, InfoController, the update
 // check, the download stats), in the shapes they read. Sign-in checks real credentials; the licence
-// endpoints always refuse; MVola payments stay pending for ever; the data endpoints store and return
-// what the desktop pushes. State lives in one JSON file under the DataDir setting.
+// endpoints always refuse; MVola payments stay pending for ever. Prices, plans, payment methods and the
+// version document come from the JSON files beside it; accounts, sessions, backups, revocations, payments
+// and download counts are stored in one JSON file under the DataDir setting.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -19,10 +20,11 @@ var cfg = builder.Configuration;
 var dataDir = cfg["DataDir"] ?? Path.Combine(
     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "dorsaZoCloudStandIn");
 var store = new Store(Path.Combine(dataDir, "state.json"));
-var pricing = Store.ReadFile<PublicPricingDto>(cfg["PricingFile"] ?? Path.Combine(AppContext.BaseDirectory, "pricing.json"));
-pricing.MvolaEnabled = false;
-var versionFile = cfg["VersionFile"] ?? Path.Combine(AppContext.BaseDirectory, "version.json");
-var baseQuota = cfg.GetValue("BaseQuota", 1000);
+var pricing = Store.ReadFile<PublicPricingDto>(Path.Combine(AppContext.BaseDirectory, "pricing.json"));
+var plans = Store.ReadFile<List<SubscriptionPlanDto>>(Path.Combine(AppContext.BaseDirectory, "plans.json"));
+var paymentMethods = Store.ReadFile<List<PaymentMethodDto>>(Path.Combine(AppContext.BaseDirectory, "payment-methods.json"));
+var versionFile = Path.Combine(AppContext.BaseDirectory, "version.json");
+var baseQuota = 1000;
 
 var app = builder.Build();
 
@@ -159,13 +161,9 @@ api.MapGet("/subscription/status", (HttpContext ctx) =>
         };
     }
 });
-api.MapGet("/subscription/plans", () => new List<SubscriptionPlanDto>());
-api.MapGet("/subscription/payment-methods", () => new List<PaymentMethodDto>());
-api.MapPost("/subscription/trial-reminder", (HttpContext ctx) =>
-{
-    lock (store) { Acc(ctx).TrialReminderShown = true; store.Save(); }
-    return Results.Ok();
-});
+api.MapGet("/subscription/plans", () => plans);
+api.MapGet("/subscription/payment-methods", () => paymentMethods);
+api.MapPost("/subscription/trial-reminder", () => Results.Ok());
 
 // Licences: always refused; no licence or blob is ever issued here.
 const string LicenseRefused = "Le serveur de licences n'émet aucune licence : activation impossible.";
@@ -329,27 +327,12 @@ api.MapPost("/accounts/device-link-qr", (HttpContext ctx, DeviceLinkQrRequest r)
 {
     var token = NewToken();
     var content = $"{QrFormat.Prefix}|{QrFormat.CloudLink}|{token}|{BaseUrl(ctx)}|{r.DeviceName}";
-    lock (store)
-    {
-        Acc(ctx).LinkTokens.Add(new LinkToken { Token = token, DeviceName = r.DeviceName, ExpiresAt = DateTime.UtcNow.AddMinutes(10) });
-        store.Save();
-    }
     using var generator = new QRCodeGenerator();
     using var data = generator.CreateQrCode(content, QRCodeGenerator.ECCLevel.Q);
     return new DeviceLinkQrResponse { Token = token, QrContent = content, QrCodeBase64 = Convert.ToBase64String(new PngByteQRCode(data).GetGraphic(20)) };
 });
 
-api.MapPost("/notifications/push", (HttpContext ctx, NotificationDto n) =>
-{
-    lock (store)
-    {
-        var list = Acc(ctx).Notifications;
-        list.RemoveAll(x => x.Id == n.Id);
-        list.Add(n);
-        store.Save();
-    }
-    return Results.Ok();
-});
+api.MapPost("/notifications/push", (NotificationDto n) => Results.Ok());
 
 app.Run();
 
@@ -449,7 +432,6 @@ sealed class Account
     public string PinHash { get; set; } = "";
     public string ActiveDesktopId { get; set; } = "";
     public DateTime DesktopRegisteredAt { get; set; }
-    public bool TrialReminderShown { get; set; }
     public List<Session> Sessions { get; set; } = new();
     public MirrorSnapshotDto? Staged { get; set; }
     public MirrorSnapshotDto? Committed { get; set; }
@@ -458,8 +440,6 @@ sealed class Account
     public Dictionary<string, DateTime> SaleStamps { get; set; } = new();
     /// <summary>Revoked phones, with the pairing date they revoke.</summary>
     public Dictionary<string, DateTime> Revoked { get; set; } = new();
-    public List<LinkToken> LinkTokens { get; set; } = new();
-    public List<NotificationDto> Notifications { get; set; } = new();
     public List<Payment> Payments { get; set; } = new();
 }
 
@@ -470,13 +450,6 @@ sealed class Session
     public string DesktopId { get; set; } = "";
     public DateTime AccessExpiresAt { get; set; }
     public DateTime RefreshExpiresAt { get; set; }
-}
-
-sealed class LinkToken
-{
-    public string Token { get; set; } = "";
-    public string? DeviceName { get; set; }
-    public DateTime ExpiresAt { get; set; }
 }
 
 sealed class Payment

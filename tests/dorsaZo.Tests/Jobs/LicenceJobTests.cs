@@ -39,4 +39,29 @@ public class LicenceJobTests(DesktopHost host)
         Assert.False((await ui.GetFromJsonAsync<ShopPrefsDto>("api/subscription/shop-prefs"))!.MinimizeToTray);
         await ui.PutAsJsonAsync("api/subscription/shop-prefs", new ShopPrefsUpdateDto { MinimizeToTray = true });
     }
+
+    [Fact]
+    public async Task Activation_ListsThePlansAndARelaySim_ThenBuildsItsUssdCode()
+    {
+        var ui = await host.SignedInAsync();
+        await Station.LinkCloudAsync(host);
+        var device = Station.NewId("act");
+        var phone = await Station.PairedPhoneAsync(host, ui, device);
+        (await phone.PostAsJsonAsync("api/sync/config", new DeviceConfigDto
+        {
+            Operators = [new OperatorConfigDto { Name = "Telma", IsActive = true }],
+            Services = [new ServiceConfigDto { OperatorName = "Telma", Name = "MVola", Type = "MOBILEMONEY", IsActive = true,
+                UssdTransferTemplate = "#111*1*2*{numero}*{montant}#" }],
+        })).EnsureSuccessStatusCode();
+        (await phone.PostAsJsonAsync($"api/sync/sims/{device}",
+            new[] { new SimInfoDto { LocalId = "s", SlotIndex = 1, OperatorName = "Telma", PhoneNumber = "0341112233" } })).EnsureSuccessStatusCode();
+
+        var options = (await ui.GetFromJsonAsync<ActivationOptionsDto>("api/activation/options"))!;
+        Assert.Equal(["monthly", "yearly"], options.Plans.Select(p => p.Plan));
+        Assert.True(Assert.Single(options.Devices.Single(d => d.MediaDrmId == device).Sims).Available);
+
+        var ussd = await ui.PostAsJsonAsync("api/activation/ussd", new ActivationUssdRequest { Plan = "yearly", DeviceId = device, SlotIndex = 1 });
+        var code = (await ussd.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<ActivationUssdResponse>())!;
+        Assert.Equal("#111*1*2*0340000100*50000#", code.UssdCode);
+    }
 }

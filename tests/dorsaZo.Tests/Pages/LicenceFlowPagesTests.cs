@@ -67,6 +67,13 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
         Assert.Contains($"{5000:N0} Ar / mois", Text(app));
         WaitForText(app, Refused);
 
+        // The offers sell an activation code, which the licence server refuses.
+        Click(app, "Acheter");
+        Type(app, "Code", "ABCD-EFGH-IJKL");
+        Click(app, "Activer");
+        WaitForText(app, Refused + " : activation impossible.");
+        Click(app, "Annuler");
+
         Click(app, "Essayer gratuitement");
         WaitForPath(app, "/onboarding/trial?kind=DesktopLocal");
         Click(app, "Démarrer l'essai");
@@ -80,7 +87,7 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
     }
 
     [Fact]
-    public async Task Activate_ShowsTheOffers_AndAnActivationCodeIsRefused()
+    public async Task Activate_ShowsTheOffers_AndAnMvolaPaymentStaysPending()
     {
         await SignInAsync();
         var app = Open("/activate");
@@ -89,10 +96,13 @@ public class LicenceFlowPagesTests(DesktopHost host) : PageContext(host)
         Assert.Contains(Refused, Text(app));
 
         Click(app, "Acheter");
-        Type(app, "Code", "ABCD-EFGH-IJKL");
-        Click(app, "Activer");
+        WaitForText(app, "Choisissez le numéro MVola");
+        Type(app, "Numéro MVola à débiter", "034 12 345 67");
+        Click(app, $"Payer {150000:N0} Ar");
 
-        WaitForText(app, Refused + " : activation impossible.");
+        WaitForText(app, "En attente de validation MVola");
+        Click(app, "Re-vérifier");
+        Assert.Contains("En attente de validation MVola", Text(app));
         Assert.False(LicenseCache.IsDesktopEntitled);
     }
 
