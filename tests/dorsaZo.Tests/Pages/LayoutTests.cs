@@ -75,7 +75,7 @@ public class LayoutTests(DesktopHost host) : PageContext(host)
         Act(app, () => app.Find("header [title='Notifications']"), bell => bell.Click());
         Click(app, "Tout marquer lu");
         await app.WaitForAssertionAsync(async () => Assert.Equal(0, await UnreadAsync()));
-        Assert.Empty(app.FindAll("header [title='Notifications'] + span"));
+        app.WaitForAssertion(() => Assert.Empty(app.FindAll("header [title='Notifications'] + span")));
     }
 
     [Fact]
