@@ -57,8 +57,9 @@ public static partial class LoginAliasRules
             return $"L'identifiant doit contenir entre {MinLength} et {MaxLength} caractères.";
         if (!AllowedPattern().IsMatch(normalized))
             return "L'identifiant ne peut contenir que des lettres, chiffres, « . », « _ » ou « - ».";
-        // This is broader than IsPhone: any 10 digits starting with 0 are refused, not only 03.
-        if (PhoneLikePattern().IsMatch(normalized))
+        // Any 10 digits starting with 0 are refused, not only 03, and so is whatever IsPhone reads
+        // as a phone (digits with separators, the 261 prefix), as sign-in would never see it as an alias.
+        if (PhoneLikePattern().IsMatch(normalized) || IsPhone(normalized))
             return "Cet identifiant ressemble à un numéro de téléphone.";
         return null;
     }

@@ -25,12 +25,12 @@ public class SyncIngestService
 
     /// <summary>
     /// The existence check runs before the insert, so Duplicate means the key was already stored
-    /// when this push arrived.
+    /// when this push arrived, and nothing is inserted again.
     /// </summary>
     private async Task<SyncItemResult> IngestSingleCoreAsync(ISyncStore store, SaleDto sale)
     {
         var exists = await store.SaleExistsAsync(sale.DeviceMediaDrmId, sale.LocalId);
-        await store.InsertSaleAsync(sale);
+        if (!exists) await store.InsertSaleAsync(sale);
         return new SyncItemResult
         {
             LocalId = sale.LocalId,
