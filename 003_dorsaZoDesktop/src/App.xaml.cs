@@ -83,10 +83,11 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         FileLog.Info("Application shutting down");
-        await ApiHost.StopAsync();
+        // Waited for here, off the UI thread: the process ends when OnExit returns.
+        Task.Run(() => ApiHost.StopAsync()).GetAwaiter().GetResult();
         FileLog.Flush();
         base.OnExit(e);
     }

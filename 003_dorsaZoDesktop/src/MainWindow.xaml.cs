@@ -101,8 +101,8 @@ public partial class MainWindow : Window
                         try
                         {
                             var json = m2.WebMessageAsJson;
-                            // Blazor's own '__bwv' framework messages are not logged.
-                            if (string.IsNullOrEmpty(json) || json.StartsWith("__bwv", StringComparison.Ordinal))
+                            // Blazor's own '__bwv' framework messages (JSON strings, so quoted) are not logged.
+                            if (string.IsNullOrEmpty(json) || json.StartsWith("\"__bwv", StringComparison.Ordinal))
                             {
                                 return;
                             }

@@ -124,7 +124,8 @@ public class InfoController : ControllerBase
             // Latency covers the whole subscription check with a 5-second timeout; a null status
             // is reported as unreachable.
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            var cloudApi = new CloudApiClient(db, new HttpClient { Timeout = TimeSpan.FromSeconds(5) }, null, null, null);
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            var cloudApi = new CloudApiClient(db, http, null, null, null);
             var status = await cloudApi.CheckSubscriptionAsync();
             sw.Stop();
             report.CloudReachable = status != null;

@@ -344,9 +344,11 @@ public class SyncController : ControllerBase
         await _db.SaveChangesAsync();
 
         // Upsert ServiceOperationConfigs & TariffBrackets — IDs synthétisés localement (NOT NULL).
-        // Le service est résolu par son nom (identifiant naturel partagé entre instances).
+        // Le service est résolu par son nom (identifiant naturel partagé entre instances) ; un nom
+        // porté par plusieurs opérateurs désigne le premier.
         var svcByName = operators
             .SelectMany(o => o.Services)
+            .DistinctBy(s => s.Name)
             .ToDictionary(s => s.Name, s => s);
 
         var existingOpConfigs = await _db.DesktopServiceOperationConfigs.ToListAsync();

@@ -121,7 +121,8 @@ public static class CloudConnectionService
         var serverUrl = string.IsNullOrWhiteSpace(cfg.ServerUrl)
             ? dorsaZo.Web.UI.Services.CloudServer.Resolve(config).TrimEnd('/')
             : cfg.ServerUrl.TrimEnd('/');
-        http.BaseAddress = new Uri(serverUrl);
+        // A client that has already sent requests refuses a new BaseAddress, so it is set only when it changes.
+        if (http.BaseAddress != new Uri(serverUrl)) http.BaseAddress = new Uri(serverUrl);
         // This is only saved by a later SaveChangesAsync, which here happens in PersistAsync, so a
         // failed login leaves it unsaved in the context.
         cfg.ServerUrl = serverUrl;

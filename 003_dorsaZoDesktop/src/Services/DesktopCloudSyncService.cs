@@ -126,6 +126,7 @@ public class DesktopCloudSyncService : BackgroundService
             }
         }
 
+        var builtAt = DateTime.UtcNow;
         var snapshot = await new MirrorSnapshotBuilder(db).BuildAsync(ct);
         // Nothing is committed unless the snapshot was staged first.
         if (!await api.StageSnapshotAsync(snapshot))
@@ -148,9 +149,10 @@ public class DesktopCloudSyncService : BackgroundService
                 cfg.QuotaTotal = result.Quota.Quota;
                 cfg.QuotaUsed = result.Quota.Used;
             }
-            // Mark every row not yet mirrored (CloudSyncedAt still null) as mirrored.
+            // Mark every row of the snapshot not yet mirrored (CloudSyncedAt still null) as mirrored;
+            // rows stored after the snapshot was built wait for the next one.
             await db.SaleRecords
-                .Where(s => s.CloudSyncedAt == null)
+                .Where(s => s.CloudSyncedAt == null && s.SyncedAt <= builtAt)
                 .ExecuteUpdateAsync(s => s.SetProperty(x => x.CloudSyncedAt, now), ct);
             // Saves the tracked cfg changes; the sale rows were already written by the bulk
             // update.
@@ -405,11 +407,11 @@ public class DesktopCloudSyncService : BackgroundService
                 p.NextRetryAt = DateTime.UtcNow.AddMinutes(15);
             }
         }
-        // Entries older than a week are dropped.
+        await db.SaveChangesAsync(ct);
+        // Entries older than a week are dropped, once the tracked changes above are saved.
         await db.PendingCloudNotifications
             .Where(p => p.CreatedAt < DateTime.UtcNow.AddDays(-7))
             .ExecuteDeleteAsync(ct);
-        await db.SaveChangesAsync(ct);
     }
 
     private static async Task CheckStatusAsync(DesktopCloudConfig cfg, CloudApiClient api,

@@ -68,24 +68,24 @@ public class DesktopExportBackgroundService : BackgroundService
 
                 foreach (var job in pendingJobs)
                 {
-                    // Saved before the work starts so the next pass, which reads only Pending
-                    // jobs, does not pick this job again, and the client sees the change.
-                    job.Status = "Processing";
-                    await db.SaveChangesAsync(stoppingToken);
-                    await _hub.Clients.Group($"local_{job.AccountPhone}")
-                        .ExportProcessing(job.JobId);
-
-                    // A failing job is marked Failed with the exception message, and the loop
-                    // moves on to the next job.
+                    // A failing job (its start saved or pushed, or its work, or a stop on the way)
+                    // is marked Failed with the exception message, and the loop moves on to the next job.
                     try
                     {
+                        // Saved before the work starts so the next pass, which reads only Pending
+                        // jobs, does not pick this job again, and the client sees the change.
+                        job.Status = "Processing";
+                        await db.SaveChangesAsync(stoppingToken);
+                        await _hub.Clients.Group($"local_{job.AccountPhone}")
+                            .ExportProcessing(job.JobId);
+
                         await ProcessJobAsync(db, job, stoppingToken, notifications);
                     }
                     catch (Exception ex)
                     {
                         job.Status = "Failed";
                         job.ErrorMessage = ex.Message;
-                        await db.SaveChangesAsync(stoppingToken);
+                        await db.SaveChangesAsync(CancellationToken.None);
                     }
                 }
             }
@@ -152,7 +152,8 @@ public class DesktopExportBackgroundService : BackgroundService
         if (job.DataType is "Transactions" or "Les deux")
         {
             var transactions = await QueryTransactionsAsync(db, job, ct);
-            var cols = selectedColumns.Length > 0 ? selectedColumns : AllTransColumns;
+            // With "Les deux" the named columns are the sales ones: transactions keep their full set.
+            var cols = selectedColumns.Length > 0 && job.DataType == "Transactions" ? selectedColumns : AllTransColumns;
             var rows = BuildTransRows(transactions, cols);
             totalCount += transactions.Count;
 

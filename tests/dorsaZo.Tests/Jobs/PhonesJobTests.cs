@@ -173,8 +173,11 @@ public class PhonesJobTests(DesktopHost host)
         var config = new DeviceConfigDto
         {
             Currency = "Ar",
-            Operators = [new OperatorConfigDto { Name = "Telma", IsActive = true }],
-            Services = [new ServiceConfigDto { OperatorName = "Telma", Name = "MVola", Type = "MOBILEMONEY", IsActive = true }],
+            Operators = [new OperatorConfigDto { Name = "Telma", IsActive = true }, new OperatorConfigDto { Name = "Airtel", IsActive = true }],
+            // Two operators may name a service alike: the key is (operator, name).
+            Services = [new ServiceConfigDto { OperatorName = "Telma", Name = "MVola", Type = "MOBILEMONEY", IsActive = true },
+                        new ServiceConfigDto { OperatorName = "Telma", Name = "Crédit", Type = "ETOPUP", IsActive = true },
+                        new ServiceConfigDto { OperatorName = "Airtel", Name = "Crédit", Type = "ETOPUP", IsActive = true }],
             ServiceOperations = [new ServiceOperationConfigDto { ServiceName = "MVola", OperationType = "CASH_IN", FeeFixed = 50 }],
         };
         (await phone.PostAsJsonAsync("api/sync/config", config)).EnsureSuccessStatusCode();
