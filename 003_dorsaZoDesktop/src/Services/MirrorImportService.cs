@@ -102,10 +102,10 @@ public class MirrorImportService
             });
         }
 
-        // Service names must be unique across all operators; a duplicate name under two operators
-        // makes ToDictionary throw.
+        // Configs and tariffs name their service alone: a name under two operators designates the
+        // first, as a phone's config push does.
         var servicesByName = existingNames.Values.SelectMany(o => o.Services)
-            .ToDictionary(s => s.Name, s => s);
+            .DistinctBy(s => s.Name).ToDictionary(s => s.Name, s => s);
 
         var existingOpCfg = await _db.DesktopServiceOperationConfigs.ToListAsync(ct);
         _db.DesktopServiceOperationConfigs.RemoveRange(existingOpCfg);
