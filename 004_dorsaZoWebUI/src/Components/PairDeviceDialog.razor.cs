@@ -410,9 +410,11 @@ private void StartCodePolling(string code)
             while (!token.IsCancellationRequested)
             {
                 await Task.Delay(2000, token);
-                // An exception here is caught outside the loop and ends desktop polling silently,
-                // and this loop has no deadline, so it runs until a success or cancellation.
-                var status = await Api.GetPairingCodeStatusAsync(code);
+                // A failed request is skipped as in link polling, and this loop has no deadline,
+                // so it runs until a success or cancellation.
+                PairingCodeStatusResponse? status;
+                try { status = await Api.GetPairingCodeStatusAsync(code); }
+                catch when (!token.IsCancellationRequested) { continue; /* ponctuel */ }
                 // A null status is treated as "not yet used" and polling continues.
                 if (status?.IsUsed == true)
                 {

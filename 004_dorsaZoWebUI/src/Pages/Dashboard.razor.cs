@@ -364,9 +364,9 @@ public class Dashboard : ComponentBase, IAsyncDisposable
         }
 
         // The handler is attached only after the first load finishes, so refresh events raised
-        // during that load are not seen. Removing it in DisposeAsync is harmless if it was never
-        // added.
-        Refresh.RefreshRequested += OnDataChanged;
+        // during that load are not seen; a page left during that load never attaches it.
+        // Removing it in DisposeAsync is harmless if it was never added.
+        if (!_disposed) Refresh.RefreshRequested += OnDataChanged;
     }
 
     private async Task InstallUpdateAsync()
@@ -508,8 +508,11 @@ public class Dashboard : ComponentBase, IAsyncDisposable
 
     // --- Nettoyage ---
 
+    private bool _disposed;
+
     public async ValueTask DisposeAsync()
     {
+        _disposed = true;
         Refresh.RefreshRequested -= OnDataChanged;
     }
 

@@ -58,9 +58,9 @@ namespace dorsaZo.Web.UI.Pages
                 // markup shows "Appareil introuvable." before reaching the sales grid.
                 _salesQuery = (device?.RecentSales ?? new List<SaleInfoDto>()).AsQueryable();
             }
-            catch { }
+            catch { errorMsg = "Erreur de connexion."; }
             // Runs whether the fetch succeeded or threw, so the progress bar always clears; any
-            // exception leaves device null and the page reports the device as not found.
+            // exception leaves device null and the page reports the error instead of a missing device.
             loading = false;
         }
 

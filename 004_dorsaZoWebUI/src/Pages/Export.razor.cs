@@ -351,17 +351,17 @@ public class Export : ComponentBase, IAsyncDisposable
     protected override async Task OnInitializedAsync()
     {
         loadingExports = true;
+        // The handlers are attached even if the first export list fails to load, so exports still
+        // appear as they are made.
+        SignalR.ExportProcessing += OnExportProcessing;
+        SignalR.ExportReady += OnExportReady;
+        SignalR.NotificationReceived += OnNotificationReceived;
         try
         {
             exports = await Api.GetExportsAsync();
-            // The handlers are attached only if the first export list loads. Removing an
-            // unattached handler in DisposeAsync is a no-op for C# events.
-            SignalR.ExportProcessing += OnExportProcessing;
-            SignalR.ExportReady += OnExportReady;
-            SignalR.NotificationReceived += OnNotificationReceived;
             await LoadColumnsAsync();
         }
-        catch { }
+        catch { errorMsg = "Erreur de connexion au serveur."; }
 
         // refreshCount is false here because the count is awaited explicitly below, after
         // loadingExports is cleared. Otherwise two stats requests would start.
@@ -444,6 +444,8 @@ public class Export : ComponentBase, IAsyncDisposable
         }
     }
 
+    private int _countRequest;
+
     private async Task RefreshCountAsync()
     {
         // Cleared first so the button falls back to plain "Exporter" while loading, on failure,
@@ -451,12 +453,14 @@ public class Export : ComponentBase, IAsyncDisposable
         _exportCount = null;
         // Only sales have a count endpoint. For "Transactions" and "Les deux" the count stays null
         // and no request is made.
+        var request = ++_countRequest;
         if (dataType != "Ventes") return;
         try
         {
             var (from, to) = PeriodUtc();
             var stats = await Api.GetSalesStatsAsync(from: from, to: to);
-            _exportCount = stats?.TotalCount;
+            // Only the newest request sets the count; an earlier one answering late is dropped.
+            if (request == _countRequest) _exportCount = stats?.TotalCount;
         }
         catch { /* bouton reste "Exporter" */ }
         // Through InvokeAsync because this also runs fire-and-forget from SetPreset. The re-render
@@ -581,9 +585,8 @@ public class Export : ComponentBase, IAsyncDisposable
                 DataType = dataType,
                 DateFrom = from,
                 DateTo   = to,
-                Columns = dataType == "Les deux" ? null
-                        : dataType == "Ventes" ? ventesColumns
-                        : transColumns
+                // "Les deux" sends the sales columns, the ones its column dialog edits.
+                Columns = dataType == "Transactions" ? transColumns : ventesColumns
             };
             var result = await Api.ExportAsync(request);
             // A null result is reported as a server-side refusal. Exceptions are reported

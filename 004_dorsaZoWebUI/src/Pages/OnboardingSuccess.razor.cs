@@ -39,7 +39,7 @@ public class OnboardingSuccess : ComponentBase
         builder.AddAttribute(8, "class", "tun-okc");
         builder.OpenComponent<FluentIcon<Size24.Checkmark>>(9);
         builder.AddComponentParameter(10, "Value", new Size24.Checkmark());
-        builder.AddComponentParameter(11, "Color", (Color?)Color.Warning);
+        builder.AddComponentParameter(11, "Color", (Color?)Color.Success);
         builder.CloseComponent();
         builder.CloseElement();
 

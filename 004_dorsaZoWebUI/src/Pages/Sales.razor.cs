@@ -328,8 +328,8 @@ public class Sales : ComponentBase, IAsyncDisposable
                 options.Size = DialogSize.Medium;
                 options.Parameters.Add("Holder", _detailHolder);
             });
-            // ShowDrawerAsync returns once the drawer is shown or closed. The flag is cleared so
-            // the next click opens a new drawer.
+            // ShowDrawerAsync returns once the drawer is closed. The flag is cleared so the next
+            // click opens a new drawer.
             _drawerOpen = false;
         }
         catch { }

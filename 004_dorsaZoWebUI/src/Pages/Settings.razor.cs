@@ -260,13 +260,13 @@ public class Settings : ComponentBase
 
     private async Task OnLaunchChanged(bool value)
     {
-        // The switch state is updated locally before the save and kept even if the save throws, so
-        // the UI can differ from the server after a failure.
+        // The switch state is updated locally before the save and set back if the save fails, so
+        // the UI shows what the server keeps.
         _launchOnStartup = value;
         // Only LaunchOnStartup is set on this request; the other preference stays at its default
         // value in the object sent.
-        try { await Api.UpdateShopPrefsAsync(new() { LaunchOnStartup = value }); }
-        catch { }
+        try { if ((await Api.UpdateShopPrefsAsync(new() { LaunchOnStartup = value })).Res is null) _launchOnStartup = !value; }
+        catch { _launchOnStartup = !value; }
     }
 
     private async Task OnTrayChanged(bool value)
@@ -274,8 +274,8 @@ public class Settings : ComponentBase
         _minimizeToTray = value;
         // Only MinimizeToTray is set on this request; the other preference stays at its default
         // value in the object sent.
-        try { await Api.UpdateShopPrefsAsync(new() { MinimizeToTray = value }); }
-        catch { }
+        try { if ((await Api.UpdateShopPrefsAsync(new() { MinimizeToTray = value })).Res is null) _minimizeToTray = !value; }
+        catch { _minimizeToTray = !value; }
     }
 
     private async Task CheckUpdateAsync()
@@ -316,7 +316,7 @@ public class Settings : ComponentBase
             var padded  = padding > 0 ? payload + new string('=', 4 - padding) : payload;
             var bytes   = Convert.FromBase64String(padded);
             var json    = System.Text.Encoding.UTF8.GetString(bytes);
-            var doc     = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             // A missing claim gives "—", but a present claim whose value is JSON null gives an
             // empty string, so the two cases render differently.
             return doc.RootElement.TryGetProperty(

@@ -28,10 +28,10 @@ public class SignalRService : IAsyncDisposable
 
     public async Task StartAsync()
     {
-        // Only a connection that is neither connected nor reconnecting gets rebuilt; a live or
-        // self-healing one is left alone, so repeated calls never stack connections.
+        // Only a connection that is neither connected, connecting nor reconnecting gets rebuilt; a
+        // live, starting or self-healing one is left alone, so repeated calls never stack connections.
         if (_disposed || _hub?.State == HubConnectionState.Connected ||
-            _hub?.State == HubConnectionState.Reconnecting)
+            _hub?.State == HubConnectionState.Reconnecting || _hub?.State == HubConnectionState.Connecting)
             return;
 
         // A stale connection (disconnected or closed) is disposed first so the new one does not
@@ -49,7 +49,7 @@ public class SignalRService : IAsyncDisposable
 
         // A fresh connection per start means every handler below is registered exactly once per
         // connection.
-        _hub = BuildConnection();
+        var hub = _hub = BuildConnection();
 
         // Connexion initiale résiliente : un échec sur ce chemin ne doit pas
         // lever ; une nouvelle tentative est programmée.
@@ -58,16 +58,16 @@ public class SignalRService : IAsyncDisposable
             {
                 // The full reload is requested only after a successful start, so a failed attempt
                 // triggers no refresh.
-                await _hub.StartAsync();
+                await hub.StartAsync();
                 // Rattrapage complet à chaque (re)connexion.
                 _refresh.Request(["all"]);
             }
             catch
             {
                 // The failed connection is dropped so the retry's StartAsync builds a new one
-                // instead of returning early.
-                await _hub.DisposeAsync();
-                _hub = null;
+                // instead of returning early; one another start put in its place stays.
+                await hub.DisposeAsync();
+                if (_hub == hub) _hub = null;
                 // Not awaited: the caller returns at once while the retry waits in the background.
                 _ = RetryStartAsync(); // défini plus bas
                 return;

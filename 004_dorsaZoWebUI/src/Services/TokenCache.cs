@@ -39,9 +39,10 @@ public class TokenCache
     }
 
     /// <summary>
-    /// Not under the lock, unlike the other writers of Dirty.
+    /// Clears Dirty only while the cache still holds the access token that was written: one
+    /// updated during the write stays dirty, to be written next.
     /// </summary>
-    public void MarkPersisted() => Dirty = false;
+    public void MarkPersisted(string? written) { lock (_gate) if (_access == written) Dirty = false; }
 
     public void Clear()
     {

@@ -54,7 +54,7 @@ public class TokenService
         if (refreshToken is not null)
             await _js.InvokeVoidAsync("localStorage.setItem", RefreshKey, refreshToken);
         // Persisté : ne pas ré-écrire localStorage à la prochaine lecture
-        _cache.MarkPersisted();
+        _cache.MarkPersisted(token);
     }
 
     public async Task ClearAsync()
@@ -79,6 +79,6 @@ public class TokenService
         var refresh = _cache.Refresh;
         if (refresh is not null)
             await _js.InvokeVoidAsync("localStorage.setItem", RefreshKey, refresh);
-        _cache.MarkPersisted();
+        _cache.MarkPersisted(access);
     }
 }

@@ -177,9 +177,9 @@ public class WebApiClient
         var data = await r.Content.ReadAsByteArrayAsync();
         // Falls back to a generic binary type when the server sends no Content-Type.
         var ct = r.Content.Headers.ContentType?.MediaType ?? "application/octet-stream";
-        // Falls back to "export.xlsx" when there is no Content-Disposition file name; the name may
-        // still carry the quotes from the header.
-        var fn = r.Content.Headers.ContentDisposition?.FileName ?? "export.xlsx";
+        // Falls back to "export.xlsx" when there is no Content-Disposition file name; the quotes
+        // the header puts around it are dropped.
+        var fn = r.Content.Headers.ContentDisposition?.FileName?.Trim('"') ?? "export.xlsx";
         return (data, ct, fn);
     }
 

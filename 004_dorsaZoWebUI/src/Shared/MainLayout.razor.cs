@@ -949,7 +949,8 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
             var padLen = base64.Length % 4;
             if (padLen > 0) base64 += new string('=', 4 - padLen);
             var json = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(base64));
-            var claims = System.Text.Json.JsonDocument.Parse(json).RootElement;
+            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            var claims = doc.RootElement;
             if (claims.TryGetProperty("exp", out var exp) && exp.TryGetInt64(out var unix))
                 return DateTimeOffset.FromUnixTimeSeconds(unix) <= DateTimeOffset.UtcNow;
             return false;
@@ -971,7 +972,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
             var padLen = base64.Length % 4;
             if (padLen > 0) base64 += new string('=', 4 - padLen);
             var json = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(base64));
-            var doc = System.Text.Json.JsonDocument.Parse(json);
+            using var doc = System.Text.Json.JsonDocument.Parse(json);
             return doc.RootElement.TryGetProperty(
                    "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/mobilephone", out var phoneElem)
                 ? phoneElem.GetString() ?? "" : "—";
