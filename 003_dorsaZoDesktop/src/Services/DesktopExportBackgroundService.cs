@@ -68,17 +68,17 @@ public class DesktopExportBackgroundService : BackgroundService
 
                 foreach (var job in pendingJobs)
                 {
-                    // A failing job (its start saved or pushed, or its work, or a stop on the way)
-                    // is marked Failed with the exception message, and the loop moves on to the next job.
+                    // Saved before the work starts so the next pass, which reads only Pending
+                    // jobs, does not pick this job again, and the client sees the change.
+                    job.Status = "Processing";
+                    await db.SaveChangesAsync(stoppingToken);
+
+                    // A failing job (its start pushed, its work, or a stop on the way) is marked
+                    // Failed with the exception message, and the loop moves on to the next job.
                     try
                     {
-                        // Saved before the work starts so the next pass, which reads only Pending
-                        // jobs, does not pick this job again, and the client sees the change.
-                        job.Status = "Processing";
-                        await db.SaveChangesAsync(stoppingToken);
                         await _hub.Clients.Group($"local_{job.AccountPhone}")
                             .ExportProcessing(job.JobId);
-
                         await ProcessJobAsync(db, job, stoppingToken, notifications);
                     }
                     catch (Exception ex)

@@ -451,9 +451,9 @@ public class Export : ComponentBase, IAsyncDisposable
         // Cleared first so the button falls back to plain "Exporter" while loading, on failure,
         // and for any data type other than "Ventes".
         _exportCount = null;
+        var request = ++_countRequest;
         // Only sales have a count endpoint. For "Transactions" and "Les deux" the count stays null
         // and no request is made.
-        var request = ++_countRequest;
         if (dataType != "Ventes") return;
         try
         {
