@@ -165,29 +165,29 @@ public class InfoController : ControllerBase
 
         // The account-creation endpoint is tried first; on any non-success it falls back to a
         // plain login that carries the takeover flag.
-        var loginResp = await http.PostAsJsonAsync("/api/accounts/from-desktop", new FromDesktopRequest
+        var fromDesktopResp = await http.PostAsJsonAsync("/api/accounts/from-desktop", new FromDesktopRequest
         {
             Phone = request.Phone, PinHash = request.PinHash, LoginAlias = request.LoginAlias,
             DesktopDeviceId = deviceIdForLogin
         });
 
-        if (loginResp.IsSuccessStatusCode)
+        if (fromDesktopResp.IsSuccessStatusCode)
         {
-            cloudResult = await loginResp.Content.ReadFromJsonAsync<LoginResponse>();
+            cloudResult = await fromDesktopResp.Content.ReadFromJsonAsync<LoginResponse>();
         }
         else
         {
-            var accountFailedResp = await http.PostAsJsonAsync("/api/auth/login", new LoginRequest
+            var loginResp = await http.PostAsJsonAsync("/api/auth/login", new LoginRequest
             {
                 Phone = request.Phone, PinHash = request.PinHash, DesktopDeviceId = deviceIdForLogin,
                 Takeover = request.Takeover
             });
 
-            if (accountFailedResp.IsSuccessStatusCode)
-                cloudResult = await accountFailedResp.Content.ReadFromJsonAsync<LoginResponse>();
-            else if (accountFailedResp.StatusCode == System.Net.HttpStatusCode.Conflict)
+            if (loginResp.IsSuccessStatusCode)
+                cloudResult = await loginResp.Content.ReadFromJsonAsync<LoginResponse>();
+            else if (loginResp.StatusCode == System.Net.HttpStatusCode.Conflict)
             {
-                var conflict = await accountFailedResp.Content.ReadFromJsonAsync<LockConflictInfo>();
+                var conflict = await loginResp.Content.ReadFromJsonAsync<LockConflictInfo>();
                 if (conflict?.LockConflict == true)
                     return Conflict(conflict);
             }
