@@ -36,16 +36,16 @@ public class MirrorImportService
         var ops = await _db.DesktopOperators.Include(o => o.Services).ToListAsync(ct);
         // Operators are matched by name, not Id; ToDictionary throws if two local operators share
         // a name.
-        var existingNames = ops.ToDictionary(o => o.Name, o => o);
+        var operatorsByName = ops.ToDictionary(o => o.Name, o => o);
         foreach (var opDto in snapshot.Operators)
         {
-            if (!existingNames.TryGetValue(opDto.Name, out var op))
+            if (!operatorsByName.TryGetValue(opDto.Name, out var op))
             {
                 op = new DesktopOperator { Id = Guid.NewGuid(), Name = opDto.Name };
                 _db.DesktopOperators.Add(op);
                 // New operators go into the map too, so services in the same snapshot can attach
                 // to them.
-                existingNames[opDto.Name] = op;
+                operatorsByName[opDto.Name] = op;
             }
             op.ColorPrimary = opDto.ColorPrimary;
             op.ColorSecondary = opDto.ColorSecondary;
@@ -60,7 +60,7 @@ public class MirrorImportService
         foreach (var svcDto in snapshot.Services)
         {
             // Services whose operator is neither local nor in the snapshot are skipped.
-            if (!existingNames.TryGetValue(svcDto.OperatorName, out var op)) continue;
+            if (!operatorsByName.TryGetValue(svcDto.OperatorName, out var op)) continue;
             var svc = op.Services.FirstOrDefault(s => s.Name == svcDto.Name);
             if (svc is null)
             {
@@ -104,7 +104,7 @@ public class MirrorImportService
 
         // Configs and tariffs name their service alone: a name under two operators designates the
         // first, as a phone's config push does.
-        var servicesByName = existingNames.Values.SelectMany(o => o.Services)
+        var servicesByName = operatorsByName.Values.SelectMany(o => o.Services)
             .DistinctBy(s => s.Name).ToDictionary(s => s.Name, s => s);
 
         var existingOpCfg = await _db.DesktopServiceOperationConfigs.ToListAsync(ct);
@@ -130,23 +130,23 @@ public class MirrorImportService
 
         var existingBrackets = await _db.DesktopTariffBrackets.ToListAsync(ct);
         _db.DesktopTariffBrackets.RemoveRange(existingBrackets);
-        foreach (var tartDto in snapshot.Tariffs)
+        foreach (var tariffDto in snapshot.Tariffs)
         {
-            if (!servicesByName.TryGetValue(tartDto.ServiceName, out var svc)) continue;
+            if (!servicesByName.TryGetValue(tariffDto.ServiceName, out var svc)) continue;
             _db.DesktopTariffBrackets.Add(new DesktopTariffBracket
             {
                 Id = Guid.NewGuid(),
                 ServiceId = svc.Id,
-                Min = tartDto.Min,
-                Max = tartDto.Max,
-                WithdrawalFee = tartDto.WithdrawalFee,
-                DepositProximityFee = tartDto.DepositProximityFee,
-                DepositDistanceFee = tartDto.DepositDistanceFee,
-                TransferSubscriberFee = tartDto.TransferSubscriberFee,
-                TransferOtherOperatorFee = tartDto.TransferOtherOperatorFee,
-                WithdrawalBonus = tartDto.WithdrawalBonus,
-                DepositBonus = tartDto.DepositBonus,
-                TransferBonus = tartDto.TransferBonus,
+                Min = tariffDto.Min,
+                Max = tariffDto.Max,
+                WithdrawalFee = tariffDto.WithdrawalFee,
+                DepositProximityFee = tariffDto.DepositProximityFee,
+                DepositDistanceFee = tariffDto.DepositDistanceFee,
+                TransferSubscriberFee = tariffDto.TransferSubscriberFee,
+                TransferOtherOperatorFee = tariffDto.TransferOtherOperatorFee,
+                WithdrawalBonus = tariffDto.WithdrawalBonus,
+                DepositBonus = tariffDto.DepositBonus,
+                TransferBonus = tariffDto.TransferBonus,
                 IsActive = true,
                 UpdatedAt = now
             });
