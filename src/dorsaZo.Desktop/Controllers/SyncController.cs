@@ -247,13 +247,13 @@ public class SyncController : ControllerBase
     [HttpPost("complete")]
     public async Task<ActionResult> SyncComplete(SyncCompleteRequest request)
     {
-        var deviceId = User.FindFirstValue(ClaimTypes.MobilePhone);
-        if (deviceId is null) return Unauthorized();
+        var phone = User.FindFirstValue(ClaimTypes.MobilePhone);
+        if (phone is null) return Unauthorized();
 
         if (request.TotalCount <= 0) return Ok();
 
         await _notifications.CreateAsync(
-            accountPhone: deviceId,
+            accountPhone: phone,
             type: "sync_complete",
             title: "Sync terminée",
             message: $"{request.TotalCount} vente{(request.TotalCount > 1 ? "s" : "")} synchronisée{(request.TotalCount > 1 ? "s" : "")}",
