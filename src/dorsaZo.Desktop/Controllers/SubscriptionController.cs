@@ -99,7 +99,7 @@ public class SubscriptionController : ControllerBase
         if (cfg == null) return NotFound();
         // Changing the start-with-computer flag also applies it to Windows autostart right away,
         // before the save; a failed save leaves autostart already switched.
-        if (req.LaunchOnStartup is bool lses) { cfg.LaunchOnStartup = lses; WindowsAutostart.SetEnabled(lses); }
+        if (req.LaunchOnStartup is bool launchOnStartup) { cfg.LaunchOnStartup = launchOnStartup; WindowsAutostart.SetEnabled(launchOnStartup); }
         // Null fields in the request leave the stored value unchanged, allowing partial updates.
         if (req.MinimizeToTray is bool m) cfg.MinimizeToTray = m;
         await _db.SaveChangesAsync();
