@@ -163,8 +163,8 @@ public class SubscriptionStatusService
         {
             if (!string.IsNullOrEmpty(cfg?.AccountPhone))
             {
-                var ownedAlias = await _db.CloudAccounts.FindAsync(cfg.AccountPhone);
-                accountAlias = ownedAlias?.LoginAlias ?? "";
+                var account = await _db.CloudAccounts.FindAsync(cfg.AccountPhone);
+                accountAlias = account?.LoginAlias ?? "";
             }
         }
         catch
