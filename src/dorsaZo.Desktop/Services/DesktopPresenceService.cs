@@ -31,7 +31,7 @@ public class DesktopPresenceService(IConfiguration config) : BackgroundService
             try
             {
                 var ip = GetPrimaryLanIp();
-                var deviceId = LicenseCache.DeviceId; // cache mémoire ? pas de I/O à chaque cycle
+                var deviceId = LicenseCache.DeviceId; // cache mémoire → pas de I/O à chaque cycle
                 // Nothing is sent until both a LAN address and a device id exist; the loop retries
                 // every 5 seconds.
                 if (!string.IsNullOrEmpty(ip) && !string.IsNullOrEmpty(deviceId))
