@@ -211,7 +211,7 @@ public class DownloadSection : ComponentBase
             // Desktop card
             builder.OpenElement(103, "div");
             // Switches between the emphasised and plain border according to _highlightDesktop.
-            builder.AddAttribute(104, "style", _desktopHighlightStyle);
+            builder.AddAttribute(104, "style", DesktopCardStyle);
 
             builder.OpenElement(105, "div");
             builder.AddAttribute(106, "style", "display:flex;align-items:center;gap:12px;padding:16px 14px;");
@@ -346,7 +346,7 @@ public class DownloadSection : ComponentBase
         _highlightDesktop = false;
     }
 
-    private string _desktopHighlightStyle =>
+    private string DesktopCardStyle =>
         _highlightDesktop
             ? "border:2px solid #00695C;background:#f0f7f5;border-radius:12px;overflow:hidden;"
             : "border:1px solid var(--border,#e0e0e0);border-radius:12px;overflow:hidden;";
