@@ -66,8 +66,8 @@ public class DownloadDialog : ComponentBase
             body.OpenElement(17, "div");
             body.AddAttribute(18, "style", "flex:1;min-width:0;");
             body.OpenComponent<FluentText>(19);
-            body.AddComponentParameter(20, "Size", (TextSize?)TextSize.Size300);
-            body.AddComponentParameter(21, "Weight", (TextWeight?)TextWeight.Semibold);
+            body.AddComponentParameter(20, "Size", TextSize.Size300);
+            body.AddComponentParameter(21, "Weight", TextWeight.Semibold);
             body.AddAttribute(22, "ChildContent", (RenderFragment)(text =>
             {
                 text.AddContent(23, "dorsaZo Mobile");
@@ -75,7 +75,7 @@ public class DownloadDialog : ComponentBase
             body.CloseComponent();
             body.AddMarkupContent(24, "\r\n                        ");
             body.OpenComponent<FluentText>(25);
-            body.AddComponentParameter(26, "Size", (TextSize?)TextSize.Size100);
+            body.AddComponentParameter(26, "Size", TextSize.Size100);
             body.AddComponentParameter(27, "Style", "color:#888;");
             body.AddComponentParameter(28, "Nowrap", true);
             body.AddComponentParameter(29, "Truncate", true);
@@ -92,8 +92,8 @@ public class DownloadDialog : ComponentBase
             body.CloseElement();
             body.AddMarkupContent(36, "\r\n                    ");
             body.OpenComponent<FluentButton>(37);
-            body.AddComponentParameter(38, "Appearance", (ButtonAppearance?)ButtonAppearance.Outline);
-            body.AddComponentParameter(39, "Size", (ButtonSize?)ButtonSize.Medium);
+            body.AddComponentParameter(38, "Appearance", ButtonAppearance.Outline);
+            body.AddComponentParameter(39, "Size", ButtonSize.Medium);
             body.AddAttribute(40, "ChildContent", (RenderFragment)(text =>
             {
                 text.AddContent(41, _showMobile ? "Masquer" : "Télécharger");
@@ -117,7 +117,7 @@ public class DownloadDialog : ComponentBase
                 if (_qrFailed)
                 {
                     body.OpenComponent<FluentText>(47);
-                    body.AddComponentParameter(48, "Size", (TextSize?)TextSize.Size100);
+                    body.AddComponentParameter(48, "Size", TextSize.Size100);
                     body.AddComponentParameter(49, "Style", "color:#999;");
                     body.AddAttribute(50, "ChildContent", (RenderFragment)(text =>
                     {
@@ -128,7 +128,7 @@ public class DownloadDialog : ComponentBase
                 body.CloseElement();
                 body.AddMarkupContent(52, "\r\n                        ");
                 body.OpenComponent<FluentText>(53);
-                body.AddComponentParameter(54, "Size", (TextSize?)TextSize.Size200);
+                body.AddComponentParameter(54, "Size", TextSize.Size200);
                 body.AddComponentParameter(55, "Style", "color:var(--text-muted,#999);margin:0 0 4px;");
                 body.AddComponentParameter(56, "Block", true);
                 body.AddAttribute(57, "ChildContent", (RenderFragment)(text =>
@@ -138,8 +138,8 @@ public class DownloadDialog : ComponentBase
                 body.CloseComponent();
                 body.AddMarkupContent(59, "\r\n                        ");
                 body.OpenComponent<FluentText>(60);
-                body.AddComponentParameter(61, "Size", (TextSize?)TextSize.Size200);
-                body.AddComponentParameter(62, "Font", (TextFont?)TextFont.Monospace);
+                body.AddComponentParameter(61, "Size", TextSize.Size200);
+                body.AddComponentParameter(62, "Font", TextFont.Monospace);
                 body.AddComponentParameter(63, "Style", "color:#00695C;margin:0 0 14px;word-break:break-all;");
                 body.AddComponentParameter(64, "Block", true);
                 body.AddAttribute(65, "ChildContent", (RenderFragment)(text =>
@@ -153,7 +153,7 @@ public class DownloadDialog : ComponentBase
                 body.CloseComponent();
                 body.AddMarkupContent(68, "\r\n                        ");
                 body.OpenComponent<FluentButton>(69);
-                body.AddComponentParameter(70, "Appearance", (ButtonAppearance?)ButtonAppearance.Outline);
+                body.AddComponentParameter(70, "Appearance", ButtonAppearance.Outline);
                 body.AddComponentParameter(71, "Width", "100%");
                 body.AddComponentParameter(72, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DownloadApk));
                 body.AddAttribute(73, "ChildContent", (RenderFragment)(text =>
@@ -186,8 +186,8 @@ public class DownloadDialog : ComponentBase
             body.OpenElement(87, "div");
             body.AddAttribute(88, "style", "flex:1;min-width:0;");
             body.OpenComponent<FluentText>(89);
-            body.AddComponentParameter(90, "Size", (TextSize?)TextSize.Size300);
-            body.AddComponentParameter(91, "Weight", (TextWeight?)TextWeight.Semibold);
+            body.AddComponentParameter(90, "Size", TextSize.Size300);
+            body.AddComponentParameter(91, "Weight", TextWeight.Semibold);
             body.AddAttribute(92, "ChildContent", (RenderFragment)(text =>
             {
                 text.AddMarkupContent(93, "dorsaZo Desktop — Installateur");
@@ -195,7 +195,7 @@ public class DownloadDialog : ComponentBase
             body.CloseComponent();
             body.AddMarkupContent(94, "\r\n                        ");
             body.OpenComponent<FluentText>(95);
-            body.AddComponentParameter(96, "Size", (TextSize?)TextSize.Size100);
+            body.AddComponentParameter(96, "Size", TextSize.Size100);
             body.AddComponentParameter(97, "Style", "color:#888;");
             body.AddComponentParameter(98, "Nowrap", true);
             body.AddComponentParameter(99, "Truncate", true);
@@ -212,8 +212,8 @@ public class DownloadDialog : ComponentBase
             body.CloseElement();
             body.AddMarkupContent(106, "\r\n                    ");
             body.OpenComponent<FluentButton>(107);
-            body.AddComponentParameter(108, "Appearance", (ButtonAppearance?)ButtonAppearance.Outline);
-            body.AddComponentParameter(109, "Size", (ButtonSize?)ButtonSize.Medium);
+            body.AddComponentParameter(108, "Appearance", ButtonAppearance.Outline);
+            body.AddComponentParameter(109, "Size", ButtonSize.Medium);
             body.AddComponentParameter(110, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DownloadInstaller));
             body.AddAttribute(111, "ChildContent", (RenderFragment)(text =>
             {
@@ -228,7 +228,7 @@ public class DownloadDialog : ComponentBase
         builder.AddAttribute(113, "ActionTemplate", (RenderFragment)(actions =>
         {
             actions.OpenComponent<FluentButton>(114);
-            actions.AddComponentParameter(115, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+            actions.AddComponentParameter(115, "Appearance", ButtonAppearance.Primary);
             actions.AddComponentParameter(116, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseDialog));
             actions.AddAttribute(117, "ChildContent", (RenderFragment)(text =>
             {

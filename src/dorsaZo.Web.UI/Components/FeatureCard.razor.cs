@@ -18,9 +18,7 @@ public class FeatureCard : ComponentBase
         // The card is written by hand in the render tree. Sequence numbers must stay constant per
         // call site so Blazor can match frames between renders.
         builder.OpenComponent<FluentCard>(0);
-        // The cast to the nullable enum matches the type of the parameter being set; a value of a
-        // different type fails when the parameters are assigned.
-        builder.AddComponentParameter(1, "Appearance", (CardAppearance?)CardAppearance.Filled);
+        builder.AddComponentParameter(1, "Appearance", CardAppearance.Filled);
         builder.AddComponentParameter(2, "Padding", "pa-4 ");
         builder.AddComponentParameter(3, "Style", "height:100%;box-shadow:0 2px 8px rgba(0,0,0,0.05);");
         builder.AddAttribute(4, "ChildContent", (RenderFragment)(card =>
@@ -43,15 +41,15 @@ public class FeatureCard : ComponentBase
                 stack.AddMarkupContent(14, "\r\n        ");
 
                 stack.OpenComponent<FluentText>(15);
-                stack.AddComponentParameter(16, "Weight", (TextWeight?)TextWeight.Semibold);
-                stack.AddComponentParameter(17, "Size", (TextSize?)TextSize.Size300);
+                stack.AddComponentParameter(16, "Weight", TextWeight.Semibold);
+                stack.AddComponentParameter(17, "Size", TextSize.Size300);
                 stack.AddComponentParameter(18, "Style", "color:#14362e;margin:0;");
                 stack.AddAttribute(19, "ChildContent", (RenderFragment)(text => text.AddContent(20, Title)));
                 stack.CloseComponent();
                 stack.AddMarkupContent(21, "\r\n        ");
 
                 stack.OpenComponent<FluentText>(22);
-                stack.AddComponentParameter(23, "Size", (TextSize?)TextSize.Size200);
+                stack.AddComponentParameter(23, "Size", TextSize.Size200);
                 stack.AddComponentParameter(24, "Style", "line-height:1.55;color:#5a645f;margin:0;");
                 stack.AddAttribute(25, "ChildContent", (RenderFragment)(text => text.AddContent(26, Description)));
                 stack.CloseComponent();

@@ -53,9 +53,9 @@ public class LicenseBigCard : ComponentBase
         if (Model.GoldName)
         {
             builder.OpenComponent<FluentText>(10);
-            builder.AddComponentParameter(11, "Size", (TextSize?)TextSize.Size500);
-            builder.AddComponentParameter(12, "Weight", (TextWeight?)TextWeight.Semibold);
-            builder.AddComponentParameter(13, "Color", (Color?)Color.Custom);
+            builder.AddComponentParameter(11, "Size", TextSize.Size500);
+            builder.AddComponentParameter(12, "Weight", TextWeight.Semibold);
+            builder.AddComponentParameter(13, "Color", Color.Custom);
             builder.AddComponentParameter(14, "CustomColor", "#FFD86B");
             builder.AddAttribute(15, "ChildContent", (RenderFragment)(text => text.AddContent(16, Model.PlanName)));
             builder.CloseComponent();
@@ -63,15 +63,15 @@ public class LicenseBigCard : ComponentBase
         else
         {
             builder.OpenComponent<FluentText>(17);
-            builder.AddComponentParameter(18, "Size", (TextSize?)TextSize.Size500);
-            builder.AddComponentParameter(19, "Weight", (TextWeight?)TextWeight.Semibold);
-            builder.AddComponentParameter(20, "Color", (Color?)Color.Lightweight);
+            builder.AddComponentParameter(18, "Size", TextSize.Size500);
+            builder.AddComponentParameter(19, "Weight", TextWeight.Semibold);
+            builder.AddComponentParameter(20, "Color", Color.Lightweight);
             builder.AddAttribute(21, "ChildContent", (RenderFragment)(text => text.AddContent(22, Model.PlanName)));
             builder.CloseComponent();
         }
         builder.OpenComponent<FluentText>(23);
-        builder.AddComponentParameter(24, "Size", (TextSize?)TextSize.Size200);
-        builder.AddComponentParameter(25, "Color", (Color?)Color.Lightweight);
+        builder.AddComponentParameter(24, "Size", TextSize.Size200);
+        builder.AddComponentParameter(25, "Color", Color.Lightweight);
         builder.AddComponentParameter(26, "Style", "opacity:.9;display:block;");
         builder.AddAttribute(27, "ChildContent", (RenderFragment)(text => text.AddContent(28, Model.PlanSubtitle)));
         builder.CloseComponent();
@@ -85,7 +85,7 @@ public class LicenseBigCard : ComponentBase
         builder.AddAttribute(34, "class", "lbc-pic");
         builder.OpenComponent<FluentIcon<Desktop>>(35);
         builder.AddComponentParameter(36, "Value", new Desktop());
-        builder.AddComponentParameter(37, "Color", (Color?)Color.Lightweight);
+        builder.AddComponentParameter(37, "Color", Color.Lightweight);
         builder.CloseComponent();
         builder.CloseElement();
         // The cloud icon is added next to the desktop one only when the model asks for it. Its

@@ -69,8 +69,7 @@ public class SaleDetailDrawer : ComponentBase, IDisposable
         builder.AddContent(4, PhoneLabel);
         builder.CloseElement();
         builder.OpenComponent<FluentButton>(5);
-        // The cast to the nullable enum matches the parameter's declared type.
-        builder.AddComponentParameter(6, "Appearance", (ButtonAppearance?)ButtonAppearance.Subtle);
+        builder.AddComponentParameter(6, "Appearance", ButtonAppearance.Subtle);
         builder.AddComponentParameter(7, "IconOnly", true);
         builder.AddComponentParameter(8, "Title", "Fermer");
         builder.AddComponentParameter(9, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseAsync));
@@ -93,8 +92,8 @@ public class SaleDetailDrawer : ComponentBase, IDisposable
     {
         builder.OpenElement(0, "div");
         builder.OpenComponent<FluentBadge>(1);
-        builder.AddComponentParameter(2, "Appearance", (BadgeAppearance?)BadgeAppearance.Filled);
-        builder.AddComponentParameter(3, "Color", (BadgeColor?)StatusColor);
+        builder.AddComponentParameter(2, "Appearance", BadgeAppearance.Filled);
+        builder.AddComponentParameter(3, "Color", StatusColor);
         builder.AddAttribute(4, "ChildContent", (RenderFragment)(b => b.AddContent(0, PaymentStatusLabel)));
         builder.CloseComponent();
         builder.CloseElement();
@@ -226,7 +225,7 @@ public class SaleDetailDrawer : ComponentBase, IDisposable
     private void RenderActions(RenderTreeBuilder builder)
     {
         builder.OpenComponent<FluentButton>(0);
-        builder.AddComponentParameter(1, "Appearance", (ButtonAppearance?)ButtonAppearance.Outline);
+        builder.AddComponentParameter(1, "Appearance", ButtonAppearance.Outline);
         builder.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseAsync));
         builder.AddAttribute(3, "ChildContent", (RenderFragment)(b => b.AddContent(0, "Fermer")));
         builder.CloseComponent();

@@ -65,7 +65,7 @@ public class SalesFiltersDrawer : ComponentBase, IDisposable
             {
                 b.OpenComponent<FluentButton>(0);
                 b.SetKey(period);
-                b.AddComponentParameter(1, "Appearance", (ButtonAppearance?)(State.Period == period ? ButtonAppearance.Primary : ButtonAppearance.Outline));
+                b.AddComponentParameter(1, "Appearance", State.Period == period ? ButtonAppearance.Primary : ButtonAppearance.Outline);
                 b.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => State.SetPeriod(period)));
                 b.AddAttribute(3, "ChildContent", (RenderFragment)(t => t.AddContent(0, State.LabelFor(period))));
                 b.CloseComponent();
@@ -92,12 +92,12 @@ public class SalesFiltersDrawer : ComponentBase, IDisposable
     private void RenderActions(RenderTreeBuilder builder)
     {
         builder.OpenComponent<FluentButton>(0);
-        builder.AddComponentParameter(1, "Appearance", (ButtonAppearance?)ButtonAppearance.Outline);
+        builder.AddComponentParameter(1, "Appearance", ButtonAppearance.Outline);
         builder.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, State.Reset));
         builder.AddAttribute(3, "ChildContent", (RenderFragment)(b => b.AddContent(0, "Réinitialiser")));
         builder.CloseComponent();
         builder.OpenComponent<FluentButton>(4);
-        builder.AddComponentParameter(5, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+        builder.AddComponentParameter(5, "Appearance", ButtonAppearance.Primary);
         builder.AddComponentParameter(6, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseAsync));
         builder.AddAttribute(7, "ChildContent", (RenderFragment)(b => b.AddContent(0, "Fermer")));
         builder.CloseComponent();
@@ -108,7 +108,7 @@ public class SalesFiltersDrawer : ComponentBase, IDisposable
         // Each helper opens a region, so its fixed numbers stay local to the call.
         builder.OpenRegion(sequence);
         builder.OpenComponent<FluentText>(0);
-        builder.AddComponentParameter(1, "Weight", (TextWeight?)TextWeight.Semibold);
+        builder.AddComponentParameter(1, "Weight", TextWeight.Semibold);
         builder.AddAttribute(2, "ChildContent", (RenderFragment)(b => b.AddContent(0, title)));
         builder.CloseComponent();
         builder.OpenComponent<FluentStack>(3);
