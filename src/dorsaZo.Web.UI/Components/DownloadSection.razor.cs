@@ -379,7 +379,7 @@ public class DownloadSection : ComponentBase
             {
                 // These keys must match the file names sent by RecordDownloadAsync and used in the
                 // download paths. The installer name is case-sensitive ("dorsaZo" with a capital
-                // L).
+                // Z).
                 _apkCount = stats.GetValueOrDefault("dorsazo.apk");
                 _installerCount = stats.GetValueOrDefault("dorsaZo-Setup.exe");
             }

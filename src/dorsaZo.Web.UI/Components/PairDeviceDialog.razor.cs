@@ -395,7 +395,7 @@ private void StartLinkPolling()
     });
 }
 
-/// <summary>Polling isStatus par code (Desktop) — 2 s.</summary>
+/// <summary>Polling du statut par code (Desktop) — 2 s.</summary>
 private void StartCodePolling(string code)
 {
     _pollCts?.Cancel();
