@@ -70,7 +70,7 @@ public partial class DesktopOnboarding : ComponentBase
 
         // Both out-of-range failures get the length message, so the character-set message appears
         // only for aliases of 3 to 20 characters.
-        if (normalized.Length < 3 || normalized.Length > 20)
+        if (normalized.Length < LoginAliasRules.MinLength || normalized.Length > LoginAliasRules.MaxLength)
             return "De 3 à 20 caractères.";
 
         return "Lettres, chiffres, « . », « _ », « - » (pas un numéro).";
