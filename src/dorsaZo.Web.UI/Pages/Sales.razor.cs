@@ -114,7 +114,7 @@ public class Sales : ComponentBase, IAsyncDisposable
             {
                 // Typing restarts this 350 ms wait each time. Only the last keystroke that stays
                 // quiet for the full pause reaches the server.
-                await Task.Delay(350, cts.Token);
+                await Task.Delay(SalesFilterState.SearchDebounceMs, cts.Token);
             }
             catch (TaskCanceledException)
             {
