@@ -355,7 +355,7 @@ public class Dashboard : ComponentBase, IAsyncDisposable
         catch { /* cards stay empty */ }
         finally { loading = false; }
 
-        // Y1 desktop : vérifier la mise à jour UNE FOIS (après le premier
+        // desktop : vérifier la mise à jour UNE FOIS (après le premier
         // rendu pour ne pas ralentir l'affichage du tableau de bord).
         if (PlatformInfo.IsDesktop)
         {
