@@ -30,7 +30,7 @@ public class Landing : ComponentBase
     /// Fixed labels that show the offline nature of the app. They are not computed metrics and stay
     /// the same on every render.
     /// </summary>
-    private (string a, string b, string c) _stats = ("Local", "Auto", "Oui");
+    private (string Sales, string Sms, string Offline) _stats = ("Local", "Auto", "Oui");
     private DownloadSection? _downloadSection;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -213,9 +213,9 @@ public class Landing : ComponentBase
             b.AddAttribute(258, "ChildContent", (RenderFragment)(c => c.AddContent(259, "En local, sans blocage")));
             b.CloseComponent();
 
-            RenderStat(b, _stats.a, "ventes enregistrées");
-            RenderStat(b, _stats.b, "SMS analysés");
-            RenderStat(b, _stats.c, "travail hors-ligne");
+            RenderStat(b, _stats.Sales, "ventes enregistrées");
+            RenderStat(b, _stats.Sms, "SMS analysés");
+            RenderStat(b, _stats.Offline, "travail hors-ligne");
         }));
         builder.CloseComponent();
         builder.CloseElement();
