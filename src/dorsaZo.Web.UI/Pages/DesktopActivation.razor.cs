@@ -84,7 +84,7 @@ public class DesktopActivation : ComponentBase, IDisposable
         {
             AddText(b, 0, Text(IsMobileCloudAccount ? "Passez à Desktop" : IsDesktopOwned ? "Ajoutez la sauvegarde cloud" : "Activez votre Desktop"),
                 TextSize.Size500, TextWeight.Bold);
-            AddText(b, 10, Text(ToggleIntroText()), TextSize.Size200, style: "color:#666;");
+            AddText(b, 10, Text(IntroText()), TextSize.Size200, style: "color:#666;");
         }, "margin-bottom:20px;");
 
         if (!string.IsNullOrEmpty(_error))
@@ -407,7 +407,7 @@ public class DesktopActivation : ComponentBase, IDisposable
 
     private bool IsMobileCloudAccount => DesktopTrialUi.IsMobileCloudAccount(_status);
 
-    private string ToggleIntroText()
+    private string IntroText()
     {
         if (IsMobileCloudAccount)
             return $"Votre licence {LicenseProducts.DisplayName("MobileCloud")} couvre un appareil. " +
