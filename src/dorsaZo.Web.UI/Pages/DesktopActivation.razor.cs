@@ -8,6 +8,7 @@ using System.Text.Json;
 using dorsaZo.Web.UI.Abstractions;
 using dorsaZo.Web.UI.Components;
 using dorsaZo.Web.UI.Services;
+using dorsaZo.Shared;
 using dorsaZo.Shared.Dtos;
 using Microsoft.JSInterop;
 
@@ -623,8 +624,8 @@ public class DesktopActivation : ComponentBase, IDisposable
             options.Parameters.Add("CloudPrice",
                 $"{DesktopOfferPricing.PriceLine(_pricing, "DesktopCloud")} ou {DesktopOfferPricing.PriceLine(_pricing, "DesktopCloudYearly")}");
             // A missing or non-positive device limit in the pricing is shown as 30.
-            options.Parameters.Add("LiteDevices", $"Jusqu'à {(_pricing?.LanMaxDevices is int lan && lan > 0 ? lan : 30)}");
-            options.Parameters.Add("CloudDevices", $"Jusqu'à {(_pricing?.MaxDevices is int max && max > 0 ? max : 30)}");
+            options.Parameters.Add("LiteDevices", $"Jusqu'à {(_pricing?.LanMaxDevices is int lan && lan > 0 ? lan : LicensingConfig.DesktopMaxDevices)}");
+            options.Parameters.Add("CloudDevices", $"Jusqu'à {(_pricing?.MaxDevices is int max && max > 0 ? max : LicensingConfig.DesktopMaxDevices)}");
         });
     }
 

@@ -1,3 +1,4 @@
+using dorsaZo.Shared;
 using dorsaZo.Shared.Dtos;
 using dorsaZo.Web.UI.Abstractions;
 using dorsaZo.Web.UI.Components;
@@ -169,8 +170,8 @@ public class OnboardingOffers : ComponentBase
             options.Parameters.Add("CloudPrice", DesktopOfferPricing.PriceLine(_pricing, "DesktopCloud")
                 + " ou " + DesktopOfferPricing.PriceLine(_pricing, "DesktopCloudYearly"));
             // A null or non-positive device limit from pricing shows as 30.
-            options.Parameters.Add("LiteDevices", "Jusqu'à " + (_pricing?.LanMaxDevices is > 0 ? _pricing.LanMaxDevices : 30));
-            options.Parameters.Add("CloudDevices", "Jusqu'à " + (_pricing?.MaxDevices is > 0 ? _pricing.MaxDevices : 30));
+            options.Parameters.Add("LiteDevices", "Jusqu'à " + (_pricing?.LanMaxDevices is > 0 ? _pricing.LanMaxDevices : LicensingConfig.DesktopMaxDevices));
+            options.Parameters.Add("CloudDevices", "Jusqu'à " + (_pricing?.MaxDevices is > 0 ? _pricing.MaxDevices : LicensingConfig.DesktopMaxDevices));
         });
     }
 
