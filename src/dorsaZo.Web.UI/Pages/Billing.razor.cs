@@ -46,8 +46,8 @@ public class Billing : ComponentBase
     private void RenderContent(RenderTreeBuilder builder)
     {
         builder.OpenComponent<FluentText>(4);
-        builder.AddComponentParameter(5, "Size", (TextSize?)TextSize.Size500);
-        builder.AddComponentParameter(6, "Weight", (TextWeight?)TextWeight.Semibold);
+        builder.AddComponentParameter(5, "Size", TextSize.Size500);
+        builder.AddComponentParameter(6, "Weight", TextWeight.Semibold);
         builder.AddAttribute(7, "ChildContent", (RenderFragment)(text => text.AddContent(8, "Facturation")));
         builder.CloseComponent();
 
@@ -79,8 +79,8 @@ public class Billing : ComponentBase
         }
 
         builder.OpenComponent<FluentText>(90);
-        builder.AddComponentParameter(91, "Size", (TextSize?)TextSize.Size300);
-        builder.AddComponentParameter(92, "Weight", (TextWeight?)TextWeight.Semibold);
+        builder.AddComponentParameter(91, "Size", TextSize.Size300);
+        builder.AddComponentParameter(92, "Weight", TextWeight.Semibold);
         builder.AddComponentParameter(93, "Style", "margin-top:16px;");
         builder.AddAttribute(94, "ChildContent", (RenderFragment)(text => text.AddContent(95, "Historique des paiements")));
         builder.CloseComponent();
@@ -94,7 +94,7 @@ public class Billing : ComponentBase
         }
 
         builder.OpenComponent<FluentText>(132);
-        builder.AddComponentParameter(133, "Size", (TextSize?)TextSize.Size200);
+        builder.AddComponentParameter(133, "Size", TextSize.Size200);
         builder.AddComponentParameter(134, "Style", "color:#999;");
         builder.AddAttribute(135, "ChildContent", (RenderFragment)(text => text.AddContent(136, "Aucun paiement enregistré.")));
         builder.CloseComponent();
@@ -119,20 +119,20 @@ public class Billing : ComponentBase
             stack.CloseComponent();
 
             stack.OpenComponent<FluentText>(20);
-            stack.AddComponentParameter(21, "Size", (TextSize?)TextSize.Size400);
-            stack.AddComponentParameter(22, "Weight", (TextWeight?)TextWeight.Semibold);
+            stack.AddComponentParameter(21, "Size", TextSize.Size400);
+            stack.AddComponentParameter(22, "Weight", TextWeight.Semibold);
             stack.AddAttribute(23, "ChildContent", (RenderFragment)(text => text.AddContent(24, "Aucun paiement pour l'instant")));
             stack.CloseComponent();
 
             stack.OpenComponent<FluentText>(26);
-            stack.AddComponentParameter(27, "Size", (TextSize?)TextSize.Size200);
+            stack.AddComponentParameter(27, "Size", TextSize.Size200);
             stack.AddComponentParameter(28, "Style", "color:var(--colorNeutralForeground2);max-width:280px;");
             stack.AddAttribute(29, "ChildContent", (RenderFragment)(text =>
                 text.AddContent(30, "Vos paiements et vos reçus apparaîtront ici dès votre premier achat.")));
             stack.CloseComponent();
 
             stack.OpenComponent<FluentButton>(32);
-            stack.AddComponentParameter(33, "Appearance", (ButtonAppearance?)ButtonAppearance.Outline);
+            stack.AddComponentParameter(33, "Appearance", ButtonAppearance.Outline);
             stack.AddComponentParameter(34, "OnClick",
                 EventCallback.Factory.Create<MouseEventArgs>(this, () => Nav.NavigateTo("/activate?from=license")));
             stack.AddComponentParameter(35, "Style", "margin-top:6px;");
@@ -173,15 +173,15 @@ public class Billing : ComponentBase
                 stack.AddAttribute(50, "ChildContent", (RenderFragment)(row =>
                 {
                     row.OpenComponent<FluentText>(51);
-                    row.AddComponentParameter(52, "Weight", (TextWeight?)TextWeight.Semibold);
-                    row.AddComponentParameter(53, "Size", (TextSize?)TextSize.Size200);
+                    row.AddComponentParameter(52, "Weight", TextWeight.Semibold);
+                    row.AddComponentParameter(53, "Size", TextSize.Size200);
                     row.AddComponentParameter(54, "Style", over ? "color:#A32D2D;" : alerting ? "color:#BA7517;" : "");
                     row.AddAttribute(55, "ChildContent", (RenderFragment)(text => text.AddContent(56, "Volume de ventes synchronisées")));
                     row.CloseComponent();
 
                     row.OpenComponent<FluentText>(58);
-                    row.AddComponentParameter(59, "Size", (TextSize?)TextSize.Size200);
-                    row.AddComponentParameter(60, "Weight", (TextWeight?)TextWeight.Semibold);
+                    row.AddComponentParameter(59, "Size", TextSize.Size200);
+                    row.AddComponentParameter(60, "Weight", TextWeight.Semibold);
                     row.AddComponentParameter(61, "Style", over ? "color:#A32D2D;" : "");
                     row.AddAttribute(62, "ChildContent", (RenderFragment)(text =>
                     {
@@ -194,12 +194,12 @@ public class Billing : ComponentBase
                 stack.CloseComponent();
 
                 stack.OpenComponent<FluentProgressBar>(67);
-                stack.AddComponentParameter(68, "Min", (int?)0);
+                stack.AddComponentParameter(68, "Min", 0);
                 // Max is kept at 1 or more so a zero quota still gives the bar a non-empty range.
-                stack.AddComponentParameter(69, "Max", (int?)Math.Max(1, quota.Quota));
+                stack.AddComponentParameter(69, "Max", Math.Max(1, quota.Quota));
                 // Used is capped at Quota, so an overrun fills the bar without exceeding Max. For
                 // example, with Used 1200 and Quota 1000, Value is 1000.
-                stack.AddComponentParameter(70, "Value", (int?)Math.Min(quota.Quota, quota.Used));
+                stack.AddComponentParameter(70, "Value", Math.Min(quota.Quota, quota.Used));
                 stack.AddComponentParameter(71, "Style", "width:100%;");
                 stack.CloseComponent();
 
@@ -208,7 +208,7 @@ public class Billing : ComponentBase
                 if (status?.LastBackupAt is DateTime backedUpAt)
                 {
                     stack.OpenComponent<FluentText>(72);
-                    stack.AddComponentParameter(73, "Size", (TextSize?)TextSize.Size100);
+                    stack.AddComponentParameter(73, "Size", TextSize.Size100);
                     stack.AddComponentParameter(74, "Style", "color:#666;");
                     stack.AddAttribute(75, "ChildContent", (RenderFragment)(text =>
                     {
@@ -221,7 +221,7 @@ public class Billing : ComponentBase
                 if (over)
                 {
                     stack.OpenComponent<FluentText>(78);
-                    stack.AddComponentParameter(79, "Size", (TextSize?)TextSize.Size200);
+                    stack.AddComponentParameter(79, "Size", TextSize.Size200);
                     stack.AddComponentParameter(80, "Style", "color:#A32D2D;");
                     stack.AddAttribute(81, "ChildContent", (RenderFragment)(text =>
                         text.AddContent(82,
@@ -236,7 +236,7 @@ public class Billing : ComponentBase
                 if (alerting)
                 {
                     stack.OpenComponent<FluentText>(83);
-                    stack.AddComponentParameter(84, "Size", (TextSize?)TextSize.Size200);
+                    stack.AddComponentParameter(84, "Size", TextSize.Size200);
                     stack.AddComponentParameter(85, "Style", "color:#BA7517;");
                     stack.AddAttribute(86, "ChildContent", (RenderFragment)(text =>
                     {
@@ -264,7 +264,7 @@ public class Billing : ComponentBase
         builder.AddComponentParameter(97, "Items", _paymentsQuery);
         builder.AddComponentParameter(98, "ResizableColumns", true);
         builder.AddComponentParameter(99, "ShowHover", true);
-        builder.AddComponentParameter(100, "GenerateHeader", (DataGridGeneratedHeaderType?)DataGridGeneratedHeaderType.Sticky);
+        builder.AddComponentParameter(100, "GenerateHeader", DataGridGeneratedHeaderType.Sticky);
         builder.AddComponentParameter(101, "Style", "border:1px solid var(--colorNeutralStroke1);border-radius:2px;");
         builder.AddComponentParameter(102, "DisplayMode", DataGridDisplayMode.Table);
         builder.AddAttribute(103, "ChildContent", (RenderFragment)(columns =>

@@ -53,13 +53,13 @@ public class ColumnEditorDialog : ComponentBase
         builder.AddAttribute(7, "ChildContent", (RenderFragment)(content =>
         {
             content.OpenComponent<FluentText>(8);
-            content.AddAttribute(9, "Color", (Color?)Color.Neutral);
+            content.AddAttribute(9, "Color", Color.Neutral);
             content.AddAttribute(10, "ChildContent", (RenderFragment)(text =>
                 text.AddMarkupContent(11, "Cochez les colonnes à exporter et glissez-déposez pour les ordonner.")));
             content.CloseComponent();
 
             content.OpenComponent<FluentSortableList<ColumnItem>>(13);
-            content.AddAttribute(14, "Items", (IEnumerable<ColumnItem>)Items);
+            content.AddAttribute(14, "Items", Items);
             // With Handle set, dragging starts only from the element marked sortable-grab, so
             // clicking the checkbox does not start a drag.
             content.AddAttribute(15, "Handle", true);
@@ -88,7 +88,7 @@ public class ColumnEditorDialog : ComponentBase
             row.AddAttribute(29, "Value", context.IsSelected);
             // Writes straight into the ColumnItem, so the tick survives reordering because it
             // travels with the object.
-            row.AddAttribute(30, "ValueChanged", EventCallback.Factory.Create<bool>(this, (Action<bool>)(value => context.IsSelected = value)));
+            row.AddAttribute(30, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => context.IsSelected = value));
             row.AddAttribute(31, "ValueExpression", (Expression<Func<bool>>)(() => context.IsSelected));
             row.CloseComponent();
 
@@ -102,19 +102,19 @@ public class ColumnEditorDialog : ComponentBase
     private void RenderActions(RenderTreeBuilder builder)
     {
         builder.OpenComponent<FluentButton>(37);
-        builder.AddAttribute(38, "Appearance", (ButtonAppearance?)ButtonAppearance.Outline);
+        builder.AddAttribute(38, "Appearance", ButtonAppearance.Outline);
         builder.AddAttribute(39, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ResetAsync));
         builder.AddAttribute(40, "ChildContent", (RenderFragment)(label => label.AddMarkupContent(41, "Réinitialiser")));
         builder.CloseComponent();
 
         builder.OpenComponent<FluentButton>(43);
-        builder.AddAttribute(44, "Appearance", (ButtonAppearance?)ButtonAppearance.Subtle);
+        builder.AddAttribute(44, "Appearance", ButtonAppearance.Subtle);
         builder.AddAttribute(45, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CancelAsync));
         builder.AddAttribute(46, "ChildContent", (RenderFragment)(label => label.AddContent(47, "Annuler")));
         builder.CloseComponent();
 
         builder.OpenComponent<FluentButton>(49);
-        builder.AddAttribute(50, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+        builder.AddAttribute(50, "Appearance", ButtonAppearance.Primary);
         builder.AddAttribute(51, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ApplyAsync));
         builder.AddAttribute(52, "ChildContent", (RenderFragment)(label => label.AddContent(53, "Appliquer")));
         builder.CloseComponent();

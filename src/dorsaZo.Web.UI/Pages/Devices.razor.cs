@@ -263,8 +263,8 @@ public class Devices : ComponentBase, IDisposable
             builder.OpenElement(10, "div");
             builder.AddAttribute(11, "class", "gauge");
             builder.OpenComponent<FluentText>(12);
-            builder.AddComponentParameter(13, "Size", (TextSize?)TextSize.Size200);
-            builder.AddComponentParameter(14, "Weight", (TextWeight?)TextWeight.Semibold);
+            builder.AddComponentParameter(13, "Size", TextSize.Size200);
+            builder.AddComponentParameter(14, "Weight", TextWeight.Semibold);
             builder.AddAttribute(15, "ChildContent", (RenderFragment)(b =>
             {
                 b.AddContent(0, devices.Count(d => d.Status == "Active"));
@@ -298,7 +298,7 @@ public class Devices : ComponentBase, IDisposable
         else if (!string.IsNullOrEmpty(_loadError))
         {
             builder.OpenComponent<FluentMessageBar>(31);
-            builder.AddComponentParameter(32, "Intent", (MessageBarIntent?)MessageBarIntent.Error);
+            builder.AddComponentParameter(32, "Intent", MessageBarIntent.Error);
             builder.AddAttribute(33, "ChildContent", Text(_loadError));
             builder.CloseComponent();
         }
@@ -323,8 +323,8 @@ public class Devices : ComponentBase, IDisposable
     private void BuildHeader(RenderTreeBuilder builder)
     {
         builder.OpenComponent<FluentText>(0);
-        builder.AddComponentParameter(1, "Size", (TextSize?)TextSize.Size400);
-        builder.AddComponentParameter(2, "Weight", (TextWeight?)TextWeight.Semibold);
+        builder.AddComponentParameter(1, "Size", TextSize.Size400);
+        builder.AddComponentParameter(2, "Weight", TextWeight.Semibold);
         builder.AddAttribute(3, "ChildContent", Text("Appareils"));
         builder.CloseComponent();
         builder.AddMarkupContent(4, "<span style=\"flex:1;\"></span>");
@@ -332,7 +332,7 @@ public class Devices : ComponentBase, IDisposable
         if (IsMobileCloudAccount)
         {
             builder.OpenComponent<FluentButton>(5);
-            builder.AddComponentParameter(6, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+            builder.AddComponentParameter(6, "Appearance", ButtonAppearance.Primary);
             builder.AddComponentParameter(7, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleUpgradeDialog));
             builder.AddAttribute(8, "ChildContent", Text("+ Ajouter"));
             builder.CloseComponent();
@@ -340,7 +340,7 @@ public class Devices : ComponentBase, IDisposable
         else if (_accountLoaded)
         {
             builder.OpenComponent<FluentButton>(9);
-            builder.AddComponentParameter(10, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+            builder.AddComponentParameter(10, "Appearance", ButtonAppearance.Primary);
             builder.AddComponentParameter(11, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenPairDialogAsync));
             builder.AddComponentParameter(12, "IconStart", new Size20.QrCode());
             builder.AddAttribute(13, "ChildContent", Text("Lier un téléphone"));
@@ -363,13 +363,13 @@ public class Devices : ComponentBase, IDisposable
             card.AddAttribute(3, "ChildContent", (RenderFragment)(stack =>
             {
                 stack.OpenComponent<FluentText>(0);
-                stack.AddComponentParameter(1, "Weight", (TextWeight?)TextWeight.Semibold);
-                stack.AddComponentParameter(2, "Size", (TextSize?)TextSize.Size300);
+                stack.AddComponentParameter(1, "Weight", TextWeight.Semibold);
+                stack.AddComponentParameter(2, "Size", TextSize.Size300);
                 stack.AddAttribute(3, "ChildContent", Text("Licence " + mobileName + " — 1 appareil"));
                 stack.CloseComponent();
 
                 stack.OpenComponent<FluentText>(4);
-                stack.AddComponentParameter(5, "Size", (TextSize?)TextSize.Size200);
+                stack.AddComponentParameter(5, "Size", TextSize.Size200);
                 stack.AddComponentParameter(6, "Style", "color:#666;");
                 stack.AddAttribute(7, "ChildContent", Text("Votre licence " + mobileName
                     + " couvre un seul appareil. Pour relier plus d'appareils (mobiles et Desktop), passez à une licence Desktop."));
@@ -401,25 +401,25 @@ public class Devices : ComponentBase, IDisposable
             card.AddAttribute(3, "ChildContent", (RenderFragment)(stack =>
             {
                 stack.OpenComponent<FluentText>(0);
-                stack.AddComponentParameter(1, "Weight", (TextWeight?)TextWeight.Semibold);
-                stack.AddComponentParameter(2, "Size", (TextSize?)TextSize.Size300);
+                stack.AddComponentParameter(1, "Weight", TextWeight.Semibold);
+                stack.AddComponentParameter(2, "Size", TextSize.Size300);
                 stack.AddAttribute(3, "ChildContent", Text(LicenseProducts.DisplayName(kind)));
                 stack.CloseComponent();
 
                 stack.OpenComponent<FluentText>(4);
-                stack.AddComponentParameter(5, "Size", (TextSize?)TextSize.Size500);
-                stack.AddComponentParameter(6, "Weight", (TextWeight?)TextWeight.Bold);
+                stack.AddComponentParameter(5, "Size", TextSize.Size500);
+                stack.AddComponentParameter(6, "Weight", TextWeight.Bold);
                 stack.AddAttribute(7, "ChildContent", Text(PriceLine(kind)));
                 stack.CloseComponent();
 
                 stack.OpenComponent<FluentText>(8);
-                stack.AddComponentParameter(9, "Size", (TextSize?)TextSize.Size200);
+                stack.AddComponentParameter(9, "Size", TextSize.Size200);
                 stack.AddComponentParameter(10, "Style", "color:#666;");
                 stack.AddAttribute(11, "ChildContent", Text(description));
                 stack.CloseComponent();
 
                 stack.OpenComponent<FluentButton>(12);
-                stack.AddComponentParameter(13, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+                stack.AddComponentParameter(13, "Appearance", ButtonAppearance.Primary);
                 stack.AddComponentParameter(14, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, GoToActivate));
                 stack.AddAttribute(15, "ChildContent", Text("Voir l'offre"));
                 stack.CloseComponent();
@@ -435,7 +435,7 @@ public class Devices : ComponentBase, IDisposable
         {
             builder.OpenComponent<FluentButton>(0);
             builder.AddComponentParameter(1, "Appearance",
-                (ButtonAppearance?)(filterStatus == chip.key ? ButtonAppearance.Primary : ButtonAppearance.Default));
+                filterStatus == chip.key ? ButtonAppearance.Primary : ButtonAppearance.Default);
             builder.AddComponentParameter(2, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectFilter(chip.key)));
             builder.AddAttribute(3, "ChildContent", Text(chip.display));
             builder.CloseComponent();
@@ -461,7 +461,7 @@ public class Devices : ComponentBase, IDisposable
         builder.AddComponentParameter(1, "Items", _visibleQuery);
         builder.AddComponentParameter(2, "ResizableColumns", true);
         builder.AddComponentParameter(3, "ShowHover", true);
-        builder.AddComponentParameter(4, "GenerateHeader", (DataGridGeneratedHeaderType?)DataGridGeneratedHeaderType.Sticky);
+        builder.AddComponentParameter(4, "GenerateHeader", DataGridGeneratedHeaderType.Sticky);
         builder.AddComponentParameter(5, "Style", "border:1px solid var(--colorNeutralStroke1);border-radius:2px;");
         builder.AddComponentParameter(6, "Virtualize", true);
         builder.AddComponentParameter(7, "ItemSize", 48f);
@@ -471,7 +471,7 @@ public class Devices : ComponentBase, IDisposable
             columns.OpenComponent<PropertyColumn<DeviceInfoDto, string>>(0);
             columns.AddComponentParameter(1, "Property", (Expression<Func<DeviceInfoDto, string>>)(d => d.DeviceName));
             columns.AddComponentParameter(2, "Title", "Téléphone");
-            columns.AddComponentParameter(3, "Sortable", (bool?)true);
+            columns.AddComponentParameter(3, "Sortable", true);
             columns.CloseComponent();
 
             AddTemplateColumn(columns, 10, "Statut", context => b =>
@@ -529,8 +529,8 @@ public class Devices : ComponentBase, IDisposable
             if (_confirmRevokeId == context.MediaDrmId)
             {
                 builder.OpenComponent<FluentButton>(0);
-                builder.AddComponentParameter(1, "Size", (ButtonSize?)ButtonSize.Small);
-                builder.AddComponentParameter(2, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+                builder.AddComponentParameter(1, "Size", ButtonSize.Small);
+                builder.AddComponentParameter(2, "Appearance", ButtonAppearance.Primary);
                 builder.AddComponentParameter(3, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RevokeAsync(context.MediaDrmId)));
                 builder.AddAttribute(4, "ChildContent", Text("Confirmer"));
                 builder.CloseComponent();
@@ -538,8 +538,8 @@ public class Devices : ComponentBase, IDisposable
             else
             {
                 builder.OpenComponent<FluentButton>(5);
-                builder.AddComponentParameter(6, "Size", (ButtonSize?)ButtonSize.Small);
-                builder.AddComponentParameter(7, "Appearance", (ButtonAppearance?)ButtonAppearance.Outline);
+                builder.AddComponentParameter(6, "Size", ButtonSize.Small);
+                builder.AddComponentParameter(7, "Appearance", ButtonAppearance.Outline);
                 builder.AddComponentParameter(8, "Style", "color:#B3382F;");
                 builder.AddComponentParameter(9, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (MouseEventArgs e) =>
                 {
@@ -551,8 +551,8 @@ public class Devices : ComponentBase, IDisposable
         }
 
         builder.OpenComponent<FluentButton>(11);
-        builder.AddComponentParameter(12, "Size", (ButtonSize?)ButtonSize.Small);
-        builder.AddComponentParameter(13, "Appearance", (ButtonAppearance?)ButtonAppearance.Default);
+        builder.AddComponentParameter(12, "Size", ButtonSize.Small);
+        builder.AddComponentParameter(13, "Appearance", ButtonAppearance.Default);
         builder.AddComponentParameter(14, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Nav.NavigateTo("/devices/" + context.MediaDrmId)));
         builder.AddAttribute(15, "ChildContent", Text("Voir"));
         builder.CloseComponent();

@@ -174,7 +174,7 @@ public class Export : ComponentBase, IAsyncDisposable
         b.AddComponentParameter(157, "Appearance", ButtonAppearance.Primary);
         b.AddComponentParameter(158, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ExportAsync));
         b.AddComponentParameter(159, "Loading", loading);
-        b.AddComponentParameter(160, "IconStart", (Icon)new Size20.ArrowDownload());
+        b.AddComponentParameter(160, "IconStart", new Size20.ArrowDownload());
         b.AddAttribute(161, "ChildContent", (RenderFragment)(c => c.AddContent(162, ExportButtonLabel())));
         b.CloseComponent();
 

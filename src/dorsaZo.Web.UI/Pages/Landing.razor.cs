@@ -171,7 +171,7 @@ public class Landing : ComponentBase
             b.AddComponentParameter(227, "Appearance", ButtonAppearance.Primary);
             b.AddComponentParameter(228, "BackgroundColor", "#00695C");
             b.AddComponentParameter(229, "Size", ButtonSize.Large);
-            b.AddComponentParameter(230, "IconStart", (Icon)new Icons.Filled.Size20.ArrowDownload());
+            b.AddComponentParameter(230, "IconStart", new Icons.Filled.Size20.ArrowDownload());
             b.AddComponentParameter(231, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenDownloadsMobile));
             b.AddAttribute(232, "ChildContent", (RenderFragment)(c => c.AddContent(233, "Télécharger pour Android")));
             b.CloseComponent();
@@ -350,7 +350,7 @@ public class Landing : ComponentBase
             b.AddAttribute(419, "ChildContent", (RenderFragment)(c =>
             {
                 c.OpenComponent<FluentBadge>(420);
-                c.AddComponentParameter(421, "IconStart", (Icon)new Icons.Regular.Size16.CalendarCheckmark());
+                c.AddComponentParameter(421, "IconStart", new Icons.Regular.Size16.CalendarCheckmark());
                 c.AddComponentParameter(422, "Color", BadgeColor.Brand);
                 c.AddComponentParameter(423, "Content", trialDays);
                 c.AddComponentParameter(424, "Style", "display: inline-flex;gap: 4px;");

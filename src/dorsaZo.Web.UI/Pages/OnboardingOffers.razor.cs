@@ -60,7 +60,7 @@ public class OnboardingOffers : ComponentBase
         if (ShowTrialConsumedNote())
         {
             builder.OpenComponent<FluentText>(22);
-            builder.AddComponentParameter(23, "Size", (TextSize?)TextSize.Size200);
+            builder.AddComponentParameter(23, "Size", TextSize.Size200);
             builder.AddComponentParameter(24, "Style", "color:var(--efa-2nd);margin-top:8px;");
             builder.AddAttribute(25, "ChildContent", (RenderFragment)(content =>
                 content.AddContent(26, "Essai gratuit déjà utilisé sur ce compte — choisissez un abonnement ou un code d'activation.")));
@@ -80,7 +80,7 @@ public class OnboardingOffers : ComponentBase
         if (!string.IsNullOrEmpty(_error))
         {
             builder.OpenComponent<FluentMessageBar>(34);
-            builder.AddComponentParameter(35, "Intent", (MessageBarIntent?)MessageBarIntent.Error);
+            builder.AddComponentParameter(35, "Intent", MessageBarIntent.Error);
             builder.AddComponentParameter(36, "Style", "margin-top:8px;");
             builder.AddAttribute(37, "ChildContent", (RenderFragment)(content =>
                 content.AddContent(38, _error)));

@@ -39,7 +39,7 @@ public class OnboardingSuccess : ComponentBase
         builder.AddAttribute(8, "class", "tun-okc");
         builder.OpenComponent<FluentIcon<Size24.Checkmark>>(9);
         builder.AddComponentParameter(10, "Value", new Size24.Checkmark());
-        builder.AddComponentParameter(11, "Color", (Color?)Color.Success);
+        builder.AddComponentParameter(11, "Color", Color.Success);
         builder.CloseComponent();
         builder.CloseElement();
 
@@ -64,7 +64,7 @@ public class OnboardingSuccess : ComponentBase
         builder.OpenElement(25, "div");
         builder.AddAttribute(26, "style", "margin-top:14px;");
         builder.OpenComponent<FluentButton>(27);
-        builder.AddComponentParameter(28, "Appearance", (ButtonAppearance?)ButtonAppearance.Outline);
+        builder.AddComponentParameter(28, "Appearance", ButtonAppearance.Outline);
         builder.AddComponentParameter(29, "Style", "width:250px;");
         // Starting goes straight to the dashboard without rechecking the licence.
         builder.AddComponentParameter(30, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this,

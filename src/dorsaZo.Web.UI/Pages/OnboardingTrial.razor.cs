@@ -60,7 +60,7 @@ public class OnboardingTrial : ComponentBase
         if (!string.IsNullOrEmpty(_error))
         {
             builder.OpenComponent<FluentMessageBar>(15);
-            builder.AddComponentParameter(16, "Intent", (MessageBarIntent?)MessageBarIntent.Error);
+            builder.AddComponentParameter(16, "Intent", MessageBarIntent.Error);
             builder.AddComponentParameter(17, "Style", "margin-bottom:8px;");
             builder.AddAttribute(18, "ChildContent", (RenderFragment)(content => content.AddContent(0, _error)));
             builder.CloseComponent();
@@ -95,7 +95,7 @@ public class OnboardingTrial : ComponentBase
         if (IsTrialConsumed)
         {
             builder.OpenComponent<FluentText>(26);
-            builder.AddComponentParameter(27, "Size", (TextSize?)TextSize.Size200);
+            builder.AddComponentParameter(27, "Size", TextSize.Size200);
             builder.AddComponentParameter(28, "Style", "color:var(--efa-2nd);text-align:center;margin-top:8px;");
             builder.AddAttribute(29, "ChildContent", (RenderFragment)(content =>
                 content.AddMarkupContent(0, "Essai gratuit déjà utilisé sur ce compte — choisissez une offre.")));
@@ -131,7 +131,7 @@ public class OnboardingTrial : ComponentBase
     {
         builder.OpenRegion(sequence);
         builder.OpenComponent<FluentButton>(0);
-        builder.AddComponentParameter(1, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+        builder.AddComponentParameter(1, "Appearance", ButtonAppearance.Primary);
         builder.AddComponentParameter(2, "Class", cssClass);
         builder.AddComponentParameter(3, "OnClick", onClick);
         // A null loading value leaves the Loading parameter unset, so the Continue and offers

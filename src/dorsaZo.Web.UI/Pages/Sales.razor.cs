@@ -353,16 +353,16 @@ public class Sales : ComponentBase, IAsyncDisposable
             page.AddAttribute(8, "ChildContent", (RenderFragment)(header =>
             {
                 header.OpenComponent<FluentText>(9);
-                header.AddComponentParameter(10, "Size", (TextSize?)TextSize.Size400);
-                header.AddComponentParameter(11, "Weight", (TextWeight?)TextWeight.Semibold);
+                header.AddComponentParameter(10, "Size", TextSize.Size400);
+                header.AddComponentParameter(11, "Weight", TextWeight.Semibold);
                 header.AddAttribute(12, "ChildContent", (RenderFragment)(text => text.AddContent(13, "Ventes")));
                 header.CloseComponent();
                 // This spacer takes the free width and pushes the export button to the right edge.
                 header.AddMarkupContent(14, "<span style=\"flex:1;\"></span>");
                 header.OpenComponent<FluentButton>(15);
-                header.AddComponentParameter(16, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+                header.AddComponentParameter(16, "Appearance", ButtonAppearance.Primary);
                 header.AddComponentParameter(17, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Nav.NavigateTo("/export")));
-                header.AddComponentParameter(18, "IconStart", (Icon)new Icons.Regular.Size20.ArrowDownload());
+                header.AddComponentParameter(18, "IconStart", new Icons.Regular.Size20.ArrowDownload());
                 header.AddAttribute(19, "ChildContent", (RenderFragment)(text => text.AddContent(20, "Exporter")));
                 header.CloseComponent();
             }));
@@ -376,7 +376,7 @@ public class Sales : ComponentBase, IAsyncDisposable
             page.AddAttribute(26, "ChildContent", (RenderFragment)(bar =>
             {
                 bar.OpenComponent<FluentSelect<SalesPeriod, SalesPeriod>>(27);
-                bar.AddComponentParameter(28, "Items", (IEnumerable<SalesPeriod>)PeriodOptions);
+                bar.AddComponentParameter(28, "Items", PeriodOptions);
                 bar.AddComponentParameter(29, "Value", Filters.Period);
                 bar.AddComponentParameter(30, "ValueChanged", EventCallback.Factory.Create<SalesPeriod>(this, OnPeriodChanged));
                 bar.AddComponentParameter(31, "OptionText", (Func<SalesPeriod, string>)(p => Filters.LabelFor(p)));
@@ -384,7 +384,7 @@ public class Sales : ComponentBase, IAsyncDisposable
                 bar.CloseComponent();
 
                 bar.OpenComponent<FluentSelect<string, string>>(33);
-                bar.AddComponentParameter(34, "Items", (IEnumerable<string>)deviceNames);
+                bar.AddComponentParameter(34, "Items", deviceNames);
                 bar.AddComponentParameter(35, "OptionText", (Func<string, string>)(d => string.IsNullOrEmpty(d) ? "Tous les téléphones" : d));
                 bar.AddComponentParameter(36, "Width", "190px");
                 bar.AddComponentParameter(37, "Value", Filters.DeviceName);
@@ -397,7 +397,7 @@ public class Sales : ComponentBase, IAsyncDisposable
                 bar.CloseComponent();
 
                 bar.OpenComponent<FluentSelect<string, string>>(40);
-                bar.AddComponentParameter(41, "Items", (IEnumerable<string>)OperationOptions);
+                bar.AddComponentParameter(41, "Items", OperationOptions);
                 bar.AddComponentParameter(42, "OptionText", (Func<string, string>)(o => string.IsNullOrEmpty(o) ? "Toutes les opérations" : SalesFilterState.OperationLabel(o)));
                 bar.AddComponentParameter(43, "Width", "200px");
                 bar.AddComponentParameter(44, "Value", Filters.OperationType);
@@ -426,8 +426,8 @@ public class Sales : ComponentBase, IAsyncDisposable
                 bar.CloseComponent();
 
                 bar.OpenComponent<FluentButton>(56);
-                bar.AddComponentParameter(57, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
-                bar.AddComponentParameter(58, "IconStart", (Icon)new Icons.Regular.Size20.Filter());
+                bar.AddComponentParameter(57, "Appearance", ButtonAppearance.Primary);
+                bar.AddComponentParameter(58, "IconStart", new Icons.Regular.Size20.Filter());
                 bar.AddComponentParameter(59, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenFiltersAsync));
                 bar.AddAttribute(60, "ChildContent", (RenderFragment)(text =>
                 {
@@ -469,7 +469,7 @@ public class Sales : ComponentBase, IAsyncDisposable
             page.AddComponentParameter(79, "Pagination", _pagination);
             page.AddComponentParameter(80, "StripedRows", true);
             page.AddComponentParameter(81, "ShowHover", true);
-            page.AddComponentParameter(82, "GenerateHeader", (DataGridGeneratedHeaderType?)DataGridGeneratedHeaderType.Sticky);
+            page.AddComponentParameter(82, "GenerateHeader", DataGridGeneratedHeaderType.Sticky);
             page.AddComponentParameter(83, "DisplayMode", DataGridDisplayMode.Table);
             page.AddComponentParameter(84, "OnRowClick", EventCallback.Factory.Create<FluentDataGridRow<SaleInfoDto>>(this, OnRowClick));
             page.AddComponentParameter(85, "Style", "border:1px solid var(--colorNeutralStroke1);border-radius:2px;cursor:pointer;");

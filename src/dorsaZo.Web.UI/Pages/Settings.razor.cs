@@ -179,7 +179,7 @@ public class Settings : ComponentBase
     {
         builder.OpenRegion(sequence);
         builder.OpenComponent<FluentText>(0);
-        builder.AddComponentParameter(1, "Size", (TextSize?)size);
+        builder.AddComponentParameter(1, "Size", size);
         if (weight != null)
         {
             builder.AddComponentParameter(2, "Weight", weight);
@@ -198,7 +198,7 @@ public class Settings : ComponentBase
     {
         builder.OpenRegion(sequence);
         builder.OpenComponent<FluentButton>(0);
-        builder.AddComponentParameter(1, "Appearance", (ButtonAppearance?)appearance);
+        builder.AddComponentParameter(1, "Appearance", appearance);
         if (size != null)
         {
             builder.AddComponentParameter(2, "Size", size);
