@@ -431,14 +431,14 @@ public class Export : ComponentBase, IAsyncDisposable
                 // still holds after clamping.
                 if (from > today) from = today;
                 if (to > today) to = today;
-                DateTime? start = from is null ? (DateTime?)null : DayStartUtc(from.Value);
+                DateTime? start = from is null ? null : DayStartUtc(from.Value);
                 // The end is inclusive: the next local midnight minus one tick. For example, "Au"
                 // set to day D gives D+1 00:00 local, in UTC, minus 100 ns. With only "Du" set,
                 // the range is that single day. With neither set, both bounds are null and the
                 // period is unbounded.
                 DateTime? end = to is not null
                     ? DayStartUtc(to.Value.Date.AddDays(1)).AddTicks(-1)
-                    : from is not null ? DayStartUtc(from.Value.AddDays(1)).AddTicks(-1) : (DateTime?)null;
+                    : from is not null ? DayStartUtc(from.Value.AddDays(1)).AddTicks(-1) : null;
                 return (start, end);
             }
         }
