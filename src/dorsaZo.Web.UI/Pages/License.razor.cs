@@ -25,8 +25,8 @@ public class License : ComponentBase, IDisposable
         __builder.OpenElement(1, "div");
         __builder.AddAttribute(2, "style", "display:flex;align-items:center;justify-content:space-between;gap:10px;margin-bottom:16px;");
         __builder.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(3);
-        __builder.AddComponentParameter(4, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)3)));
-        __builder.AddComponentParameter(5, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
+        __builder.AddComponentParameter(4, "Size", TextSize.Size400);
+        __builder.AddComponentParameter(5, "Weight", TextWeight.Semibold);
         __builder.AddAttribute(6, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
         {
             __builder2.AddContent(7, "Licence");
@@ -35,11 +35,11 @@ public class License : ComponentBase, IDisposable
         __builder.CloseComponent();
         __builder.AddMarkupContent(8, "\r\n        ");
         __builder.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(9);
-        __builder.AddComponentParameter(10, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>((Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance)1)));
-        __builder.AddComponentParameter(11, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(VerifyNow))));
+        __builder.AddComponentParameter(10, "Appearance", ButtonAppearance.Outline);
+        __builder.AddComponentParameter(11, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, VerifyNow));
         // The button is disabled while verifying. This works together with the guard at the top of
         // VerifyNow.
-        __builder.AddComponentParameter(12, "Disabled", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(verifying));
+        __builder.AddComponentParameter(12, "Disabled", verifying);
         __builder.AddAttribute(13, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
         {
             // The label switches in the same render that disables the button.
@@ -63,19 +63,19 @@ public class License : ComponentBase, IDisposable
             if (error != null)
             {
                 __builder.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentCard>(16);
-                __builder.AddComponentParameter(17, "Padding", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("pa-3 "));
-                __builder.AddComponentParameter(18, "Style", (object)"background:#FCEBEB;margin-bottom:16px;");
+                __builder.AddComponentParameter(17, "Padding", "pa-3 ");
+                __builder.AddComponentParameter(18, "Style", "background:#FCEBEB;margin-bottom:16px;");
                 __builder.AddAttribute(19, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
                 {
                     __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(20);
-                    __builder2.AddComponentParameter(21, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)1));
-                    __builder2.AddComponentParameter(22, "VerticalGap", (object)"8px");
+                    __builder2.AddComponentParameter(21, "Orientation", Orientation.Vertical);
+                    __builder2.AddComponentParameter(22, "VerticalGap", "8px");
                     __builder2.AddAttribute(23, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
                     {
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(24);
-                        __builder3.AddComponentParameter(25, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
-                        __builder3.AddComponentParameter(26, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
-                        __builder3.AddComponentParameter(27, "Style", (object)"color:#A32D2D;");
+                        __builder3.AddComponentParameter(25, "Weight", TextWeight.Semibold);
+                        __builder3.AddComponentParameter(26, "Size", TextSize.Size200);
+                        __builder3.AddComponentParameter(27, "Style", "color:#A32D2D;");
                         __builder3.AddAttribute(28, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddMarkupContent(29, "\r\n                        Impossible de charger l\'état de votre licence\r\n                    ");
@@ -84,7 +84,7 @@ public class License : ComponentBase, IDisposable
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(30, "\r\n                    ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(31);
-                        __builder3.AddComponentParameter(32, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
+                        __builder3.AddComponentParameter(32, "Size", TextSize.Size200);
                         __builder3.AddAttribute(33, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddContent(34, error);
@@ -93,11 +93,11 @@ public class License : ComponentBase, IDisposable
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(35, "\r\n                    ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(36);
-                        __builder3.AddComponentParameter(37, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>((Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance)1)));
+                        __builder3.AddComponentParameter(37, "Appearance", ButtonAppearance.Outline);
                         // Retry reruns the same load as on first display. It does not go through
                         // verification, so it does not touch the offline or takeover flags.
-                        __builder3.AddComponentParameter(38, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(LoadAsync))));
-                        __builder3.AddComponentParameter(39, "Style", (object)"align-self:flex-start;");
+                        __builder3.AddComponentParameter(38, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadAsync));
+                        __builder3.AddComponentParameter(39, "Style", "align-self:flex-start;");
                         __builder3.AddAttribute(40, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddMarkupContent(41, "\r\n                        Réessayer\r\n                    ");
@@ -117,32 +117,32 @@ public class License : ComponentBase, IDisposable
             {
                 // Carte offre MobileCloud — badge statut
                 __builder.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentCard>(42);
-                __builder.AddComponentParameter(43, "Padding", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("pa-3 "));
-                __builder.AddComponentParameter(44, "Style", (object)"margin-bottom:16px;");
+                __builder.AddComponentParameter(43, "Padding", "pa-3 ");
+                __builder.AddComponentParameter(44, "Style", "margin-bottom:16px;");
                 __builder.AddAttribute(45, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
                 {
                     __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(46);
-                    __builder2.AddComponentParameter(47, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)1));
-                    __builder2.AddComponentParameter(48, "VerticalGap", (object)"12px");
+                    __builder2.AddComponentParameter(47, "Orientation", Orientation.Vertical);
+                    __builder2.AddComponentParameter(48, "VerticalGap", "12px");
                     __builder2.AddAttribute(49, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
                     {
                         // Titre offre + badge statut
                         __builder3.OpenElement(50, "div");
                         __builder3.AddAttribute(51, "style", "display:flex;align-items:center;justify-content:space-between;gap:10px;");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(52);
-                        __builder3.AddComponentParameter(53, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)0));
-                        __builder3.AddComponentParameter(54, "VerticalAlignment", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.VerticalAlignment>((Microsoft.FluentUI.AspNetCore.Components.VerticalAlignment)1));
-                        __builder3.AddComponentParameter(55, "HorizontalGap", (object)"4");
+                        __builder3.AddComponentParameter(53, "Orientation", Orientation.Horizontal);
+                        __builder3.AddComponentParameter(54, "VerticalAlignment", VerticalAlignment.Center);
+                        __builder3.AddComponentParameter(55, "HorizontalGap", "4");
                         __builder3.AddAttribute(56, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Phone>>(57);
-                            __builder4.AddComponentParameter(58, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Phone());
+                            __builder4.AddComponentParameter(58, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Phone());
                             __builder4.CloseComponent();
                             __builder4.AddMarkupContent(59, "\r\n                            ");
                             __builder4.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(60);
-                            __builder4.AddComponentParameter(61, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
-                            __builder4.AddComponentParameter(62, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)2)));
-                            __builder4.AddComponentParameter(63, "Style", (object)"white-space:nowrap;");
+                            __builder4.AddComponentParameter(61, "Weight", TextWeight.Semibold);
+                            __builder4.AddComponentParameter(62, "Size", TextSize.Size300);
+                            __builder4.AddComponentParameter(63, "Style", "white-space:nowrap;");
                             __builder4.AddAttribute(64, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
                             {
                                 __builder5.AddContent(65, MobileCloudOfferName());
@@ -154,15 +154,15 @@ public class License : ComponentBase, IDisposable
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(66, "\r\n                        ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(67);
-                        __builder3.AddComponentParameter(68, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)0));
-                        __builder3.AddComponentParameter(69, "VerticalAlignment", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.VerticalAlignment>((Microsoft.FluentUI.AspNetCore.Components.VerticalAlignment)1));
-                        __builder3.AddComponentParameter(70, "HorizontalGap", (object)"4");
+                        __builder3.AddComponentParameter(68, "Orientation", Orientation.Horizontal);
+                        __builder3.AddComponentParameter(69, "VerticalAlignment", VerticalAlignment.Center);
+                        __builder3.AddComponentParameter(70, "HorizontalGap", "4");
                         __builder3.AddAttribute(71, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentBadge>(72);
-                            __builder4.AddComponentParameter(73, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.BadgeAppearance>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.BadgeAppearance>((Microsoft.FluentUI.AspNetCore.Components.BadgeAppearance)0)));
-                            __builder4.AddComponentParameter(74, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.BadgeColor>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.BadgeColor>(MobileCloudBadgeColor())));
-                            __builder4.AddComponentParameter(75, "Style", (object)"white-space:nowrap;flex-shrink:0;");
+                            __builder4.AddComponentParameter(73, "Appearance", BadgeAppearance.Filled);
+                            __builder4.AddComponentParameter(74, "Color", MobileCloudBadgeColor());
+                            __builder4.AddComponentParameter(75, "Style", "white-space:nowrap;flex-shrink:0;");
                             __builder4.AddAttribute(76, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
                             {
                                 __builder5.AddContent(77, MobileCloudBadgeText());
@@ -175,9 +175,9 @@ public class License : ComponentBase, IDisposable
                             if (acc is { IsTrial: true })
                             {
                                 __builder4.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentBadge>(78);
-                                __builder4.AddComponentParameter(79, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.BadgeAppearance>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.BadgeAppearance>((Microsoft.FluentUI.AspNetCore.Components.BadgeAppearance)0)));
-                                __builder4.AddComponentParameter(80, "Color", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.BadgeColor>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.BadgeColor>((Microsoft.FluentUI.AspNetCore.Components.BadgeColor)Microsoft.FluentUI.AspNetCore.Components.BadgeColor.Warning)));
-                                __builder4.AddComponentParameter(81, "Style", (object)"white-space:nowrap;flex-shrink:0;");
+                                __builder4.AddComponentParameter(79, "Appearance", BadgeAppearance.Filled);
+                                __builder4.AddComponentParameter(80, "Color", BadgeColor.Warning);
+                                __builder4.AddComponentParameter(81, "Style", "white-space:nowrap;flex-shrink:0;");
                                 __builder4.AddAttribute(82, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
                                 {
                                     __builder5.AddContent(83, Services.HeaderLicenseBadge.TrialLabel(acc));
@@ -193,7 +193,7 @@ public class License : ComponentBase, IDisposable
                         if (acc is { IsTrial: true })
                         {
                             __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentMessageBar>(84);
-                            __builder3.AddComponentParameter(85, "Intent", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>((Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent)3)));
+                            __builder3.AddComponentParameter(85, "Intent", MessageBarIntent.Info);
                             __builder3.AddAttribute(86, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                             {
                                 __builder4.AddMarkupContent(87, "\r\n                            Essai gratuit en cours — ");
@@ -207,8 +207,8 @@ public class License : ComponentBase, IDisposable
                         __builder3.OpenElement(90, "div");
                         __builder3.AddAttribute(91, "style", "background:#f5f5f5;border-radius:8px;padding:10px 12px;");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(92);
-                        __builder3.AddComponentParameter(93, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
-                        __builder3.AddComponentParameter(94, "Style", (object)"color:#666;display:block;");
+                        __builder3.AddComponentParameter(93, "Size", TextSize.Size200);
+                        __builder3.AddComponentParameter(94, "Style", "color:#666;display:block;");
                         __builder3.AddAttribute(95, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddMarkupContent(96, "\r\n                            Période en cours\r\n                        ");
@@ -217,9 +217,9 @@ public class License : ComponentBase, IDisposable
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(97, "\r\n                        ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(98);
-                        __builder3.AddComponentParameter(99, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
-                        __builder3.AddComponentParameter(100, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)2)));
-                        __builder3.AddComponentParameter(101, "Style", (object)"margin-top:2px;display:block;");
+                        __builder3.AddComponentParameter(99, "Weight", TextWeight.Semibold);
+                        __builder3.AddComponentParameter(100, "Size", TextSize.Size300);
+                        __builder3.AddComponentParameter(101, "Style", "margin-top:2px;display:block;");
                         __builder3.AddAttribute(102, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddContent(103, MobileCloudPeriodLabel());
@@ -232,8 +232,8 @@ public class License : ComponentBase, IDisposable
                         __builder3.OpenElement(105, "div");
                         __builder3.AddAttribute(106, "style", "background:#f5f5f5;border-radius:8px;padding:10px 12px;");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(107);
-                        __builder3.AddComponentParameter(108, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
-                        __builder3.AddComponentParameter(109, "Style", (object)"color:#666;display:block;");
+                        __builder3.AddComponentParameter(108, "Size", TextSize.Size200);
+                        __builder3.AddComponentParameter(109, "Style", "color:#666;display:block;");
                         __builder3.AddAttribute(110, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddMarkupContent(111, "\r\n                            Prochain paiement\r\n                        ");
@@ -242,9 +242,9 @@ public class License : ComponentBase, IDisposable
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(112, "\r\n                        ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(113);
-                        __builder3.AddComponentParameter(114, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
-                        __builder3.AddComponentParameter(115, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)2)));
-                        __builder3.AddComponentParameter(116, "Style", (object)"margin-top:2px;display:block;");
+                        __builder3.AddComponentParameter(114, "Weight", TextWeight.Semibold);
+                        __builder3.AddComponentParameter(115, "Size", TextSize.Size300);
+                        __builder3.AddComponentParameter(116, "Style", "margin-top:2px;display:block;");
                         __builder3.AddAttribute(117, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             // The next payment tile shows an amount only when it is present and
@@ -261,8 +261,8 @@ public class License : ComponentBase, IDisposable
                         __builder3.OpenElement(120, "div");
                         __builder3.AddAttribute(121, "style", "background:#f5f5f5;border-radius:8px;padding:10px 12px;");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(122);
-                        __builder3.AddComponentParameter(123, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
-                        __builder3.AddComponentParameter(124, "Style", (object)"color:#666;display:block;");
+                        __builder3.AddComponentParameter(123, "Size", TextSize.Size200);
+                        __builder3.AddComponentParameter(124, "Style", "color:#666;display:block;");
                         __builder3.AddAttribute(125, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddMarkupContent(126, "\r\n                            Appareil lié\r\n                        ");
@@ -271,9 +271,9 @@ public class License : ComponentBase, IDisposable
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(127, "\r\n                        ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(128);
-                        __builder3.AddComponentParameter(129, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
-                        __builder3.AddComponentParameter(130, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)2)));
-                        __builder3.AddComponentParameter(131, "Style", (object)"margin-top:2px;display:block;");
+                        __builder3.AddComponentParameter(129, "Weight", TextWeight.Semibold);
+                        __builder3.AddComponentParameter(130, "Size", TextSize.Size300);
+                        __builder3.AddComponentParameter(131, "Style", "margin-top:2px;display:block;");
                         __builder3.AddAttribute(132, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddContent(133, DevicesLabel());
@@ -286,14 +286,14 @@ public class License : ComponentBase, IDisposable
                         __builder3.OpenElement(135, "div");
                         __builder3.AddAttribute(136, "style", "border-top:1px solid #e0e0e0;padding-top:12px;");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(137);
-                        __builder3.AddComponentParameter(138, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)1));
-                        __builder3.AddComponentParameter(139, "VerticalGap", (object)"8px");
+                        __builder3.AddComponentParameter(138, "Orientation", Orientation.Vertical);
+                        __builder3.AddComponentParameter(139, "VerticalGap", "8px");
                         __builder3.AddAttribute(140, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             // Ligne 1 — titre
                             __builder4.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(141);
-                            __builder4.AddComponentParameter(142, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
-                            __builder4.AddComponentParameter(143, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
+                            __builder4.AddComponentParameter(142, "Weight", TextWeight.Semibold);
+                            __builder4.AddComponentParameter(143, "Size", TextSize.Size200);
                             __builder4.AddAttribute(144, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
                             {
                                 __builder5.AddContent(145, "Renouveler la licence");
@@ -304,8 +304,8 @@ public class License : ComponentBase, IDisposable
                             // Ligne 2 — description
                             __builder4.AddMarkupContent(146, "\r\n                            ");
                             __builder4.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(147);
-                            __builder4.AddComponentParameter(148, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
-                            __builder4.AddComponentParameter(149, "Style", (object)"color:#666;");
+                            __builder4.AddComponentParameter(148, "Size", TextSize.Size200);
+                            __builder4.AddComponentParameter(149, "Style", "color:#666;");
                             __builder4.AddAttribute(150, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
                             {
                                 __builder5.AddMarkupContent(151, "\r\n                                Achetez un code de renouvellement en boutique, puis saisissez-le\r\n                                (format XXXX-XXXX-XXXX).\r\n                            ");
@@ -316,11 +316,11 @@ public class License : ComponentBase, IDisposable
                             // Ligne 3 — bouton
                             __builder4.AddMarkupContent(152, "\r\n                            ");
                             __builder4.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(153);
-                            __builder4.AddComponentParameter(154, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>((Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance)1)));
+                            __builder4.AddComponentParameter(154, "Appearance", ButtonAppearance.Outline);
                             // On the MobileCloud card the code dialog opens on the "web" surface,
                             // while the Desktop card uses "desktop".
-                            __builder4.AddComponentParameter(155, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>((object)this, (Func<System.Threading.Tasks.Task>)(() => OpenBuyDialogAsync("web")))));
-                            __builder4.AddComponentParameter(156, "Style", (object)"align-self:flex-start;");
+                            __builder4.AddComponentParameter(155, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenBuyDialogAsync("web")));
+                            __builder4.AddComponentParameter(156, "Style", "align-self:flex-start;");
                             __builder4.AddAttribute(157, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
                             {
                                 __builder5.AddMarkupContent(158, "\r\n                                J\'ai un code\r\n                            ");
@@ -340,23 +340,23 @@ public class License : ComponentBase, IDisposable
 
                 // Upsell Desktop
                 __builder.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentCard>(159);
-                __builder.AddComponentParameter(160, "Padding", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("pa-3 "));
+                __builder.AddComponentParameter(160, "Padding", "pa-3 ");
                 __builder.AddAttribute(161, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
                 {
                     __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(162);
-                    __builder2.AddComponentParameter(163, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)1));
-                    __builder2.AddComponentParameter(164, "VerticalGap", (object)"12px");
+                    __builder2.AddComponentParameter(163, "Orientation", Orientation.Vertical);
+                    __builder2.AddComponentParameter(164, "VerticalGap", "12px");
                     __builder2.AddAttribute(165, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
                     {
                         __builder3.OpenElement(166, "div");
                         __builder3.AddAttribute(167, "style", "display:flex;align-items:center;gap:8px;");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.RibbonStar>>(168);
-                        __builder3.AddComponentParameter(169, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.RibbonStar());
+                        __builder3.AddComponentParameter(169, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.RibbonStar());
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(170, "\r\n                        ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(171);
-                        __builder3.AddComponentParameter(172, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
-                        __builder3.AddComponentParameter(173, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)2)));
+                        __builder3.AddComponentParameter(172, "Weight", TextWeight.Semibold);
+                        __builder3.AddComponentParameter(173, "Size", TextSize.Size300);
                         __builder3.AddAttribute(174, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddMarkupContent(175, "Passer à Desktop");
@@ -366,8 +366,8 @@ public class License : ComponentBase, IDisposable
                         __builder3.CloseElement();
                         __builder3.AddMarkupContent(176, "\r\n                    ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(177);
-                        __builder3.AddComponentParameter(178, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
-                        __builder3.AddComponentParameter(179, "Style", (object)"color:#666;");
+                        __builder3.AddComponentParameter(178, "Size", TextSize.Size200);
+                        __builder3.AddComponentParameter(179, "Style", "color:#666;");
                         __builder3.AddAttribute(180, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddMarkupContent(181, "\r\n                        Votre licence ");
@@ -383,18 +383,18 @@ public class License : ComponentBase, IDisposable
                         __builder3.OpenElement(185, "div");
                         __builder3.AddAttribute(186, "style", "display:flex;gap:12px;flex-wrap:wrap;");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentCard>(187);
-                        __builder3.AddComponentParameter(188, "Padding", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("pa-3 "));
-                        __builder3.AddComponentParameter(189, "Style", (object)"flex:1;min-width:240px;");
+                        __builder3.AddComponentParameter(188, "Padding", "pa-3 ");
+                        __builder3.AddComponentParameter(189, "Style", "flex:1;min-width:240px;");
                         __builder3.AddAttribute(190, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(191);
-                            __builder4.AddComponentParameter(192, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)1));
-                            __builder4.AddComponentParameter(193, "VerticalGap", (object)"8px");
+                            __builder4.AddComponentParameter(192, "Orientation", Orientation.Vertical);
+                            __builder4.AddComponentParameter(193, "VerticalGap", "8px");
                             __builder4.AddAttribute(194, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
                             {
                                 __builder5.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(195);
-                                __builder5.AddComponentParameter(196, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
-                                __builder5.AddComponentParameter(197, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)2)));
+                                __builder5.AddComponentParameter(196, "Weight", TextWeight.Semibold);
+                                __builder5.AddComponentParameter(197, "Size", TextSize.Size300);
                                 __builder5.AddAttribute(198, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
                                 {
                                     __builder6.AddContent(199, LicenseProducts.DisplayName("DesktopLocal"));
@@ -403,8 +403,8 @@ public class License : ComponentBase, IDisposable
                                 __builder5.CloseComponent();
                                 __builder5.AddMarkupContent(200, "\r\n                                ");
                                 __builder5.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(201);
-                                __builder5.AddComponentParameter(202, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)4)));
-                                __builder5.AddComponentParameter(203, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)3)));
+                                __builder5.AddComponentParameter(202, "Size", TextSize.Size500);
+                                __builder5.AddComponentParameter(203, "Weight", TextWeight.Bold);
                                 __builder5.AddAttribute(204, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
                                 {
                                     // The price text reads "…" until the catalogue contains this
@@ -415,8 +415,8 @@ public class License : ComponentBase, IDisposable
                                 __builder5.CloseComponent();
                                 __builder5.AddMarkupContent(206, "\r\n                                ");
                                 __builder5.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(207);
-                                __builder5.AddComponentParameter(208, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
-                                __builder5.AddComponentParameter(209, "Style", (object)"color:#666;");
+                                __builder5.AddComponentParameter(208, "Size", TextSize.Size200);
+                                __builder5.AddComponentParameter(209, "Style", "color:#666;");
                                 __builder5.AddAttribute(210, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
                                 {
                                     __builder6.AddMarkupContent(211, "\r\n                                    Poste Desktop complet : export, rapports, rôles, jusqu\'à 30 appareils liés.\r\n                                ");
@@ -425,8 +425,8 @@ public class License : ComponentBase, IDisposable
                                 __builder5.CloseComponent();
                                 __builder5.AddMarkupContent(212, "\r\n                                ");
                                 __builder5.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(213);
-                                __builder5.AddComponentParameter(214, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>((Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance)2)));
-                                __builder5.AddComponentParameter(215, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>((object)this, new global::System.Action(GoToActivate))));
+                                __builder5.AddComponentParameter(214, "Appearance", ButtonAppearance.Primary);
+                                __builder5.AddComponentParameter(215, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, GoToActivate));
                                 __builder5.AddAttribute(216, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
                                 {
                                     __builder6.AddMarkupContent(217, "\r\n                                    Voir l\'offre\r\n                                ");
@@ -441,18 +441,18 @@ public class License : ComponentBase, IDisposable
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(218, "\r\n                        ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentCard>(219);
-                        __builder3.AddComponentParameter(220, "Padding", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("pa-3 "));
-                        __builder3.AddComponentParameter(221, "Style", (object)"flex:1;min-width:240px;");
+                        __builder3.AddComponentParameter(220, "Padding", "pa-3 ");
+                        __builder3.AddComponentParameter(221, "Style", "flex:1;min-width:240px;");
                         __builder3.AddAttribute(222, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(223);
-                            __builder4.AddComponentParameter(224, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)1));
-                            __builder4.AddComponentParameter(225, "VerticalGap", (object)"8px");
+                            __builder4.AddComponentParameter(224, "Orientation", Orientation.Vertical);
+                            __builder4.AddComponentParameter(225, "VerticalGap", "8px");
                             __builder4.AddAttribute(226, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
                             {
                                 __builder5.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(227);
-                                __builder5.AddComponentParameter(228, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)2)));
-                                __builder5.AddComponentParameter(229, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)2)));
+                                __builder5.AddComponentParameter(228, "Weight", TextWeight.Semibold);
+                                __builder5.AddComponentParameter(229, "Size", TextSize.Size300);
                                 __builder5.AddAttribute(230, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
                                 {
                                     __builder6.AddContent(231, LicenseProducts.DisplayName("DesktopCloud"));
@@ -461,8 +461,8 @@ public class License : ComponentBase, IDisposable
                                 __builder5.CloseComponent();
                                 __builder5.AddMarkupContent(232, "\r\n                                ");
                                 __builder5.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(233);
-                                __builder5.AddComponentParameter(234, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)4)));
-                                __builder5.AddComponentParameter(235, "Weight", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextWeight>((Microsoft.FluentUI.AspNetCore.Components.TextWeight)3)));
+                                __builder5.AddComponentParameter(234, "Size", TextSize.Size500);
+                                __builder5.AddComponentParameter(235, "Weight", TextWeight.Bold);
                                 __builder5.AddAttribute(236, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
                                 {
                                     __builder6.AddContent(237, PriceLine("DesktopCloud"));
@@ -471,8 +471,8 @@ public class License : ComponentBase, IDisposable
                                 __builder5.CloseComponent();
                                 __builder5.AddMarkupContent(238, "\r\n                                ");
                                 __builder5.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(239);
-                                __builder5.AddComponentParameter(240, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
-                                __builder5.AddComponentParameter(241, "Style", (object)"color:#666;");
+                                __builder5.AddComponentParameter(240, "Size", TextSize.Size200);
+                                __builder5.AddComponentParameter(241, "Style", "color:#666;");
                                 __builder5.AddAttribute(242, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
                                 {
                                     __builder6.AddMarkupContent(243, "\r\n                                    Poste Desktop complet avec sauvegarde cloud et restauration.\r\n                                ");
@@ -481,8 +481,8 @@ public class License : ComponentBase, IDisposable
                                 __builder5.CloseComponent();
                                 __builder5.AddMarkupContent(244, "\r\n                                ");
                                 __builder5.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(245);
-                                __builder5.AddComponentParameter(246, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>((Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance)2)));
-                                __builder5.AddComponentParameter(247, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>((object)this, new global::System.Action(GoToActivate))));
+                                __builder5.AddComponentParameter(246, "Appearance", ButtonAppearance.Primary);
+                                __builder5.AddComponentParameter(247, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, GoToActivate));
                                 __builder5.AddAttribute(248, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) =>
                                 {
                                     __builder6.AddMarkupContent(249, "\r\n                                    Voir l\'offre\r\n                                ");
@@ -506,23 +506,23 @@ public class License : ComponentBase, IDisposable
             else
             {
             __builder.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentCard>(250);
-            __builder.AddComponentParameter(251, "Padding", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("pa-3 "));
-            __builder.AddComponentParameter(252, "Style", (object)"margin-bottom:16px;");
+            __builder.AddComponentParameter(251, "Padding", "pa-3 ");
+            __builder.AddComponentParameter(252, "Style", "margin-bottom:16px;");
             __builder.AddAttribute(253, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
             {
                 __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(254);
-                __builder2.AddComponentParameter(255, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)1));
-                __builder2.AddComponentParameter(256, "VerticalGap", (object)"12px");
+                __builder2.AddComponentParameter(255, "Orientation", Orientation.Vertical);
+                __builder2.AddComponentParameter(256, "VerticalGap", "12px");
                 __builder2.AddAttribute(257, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
             {
                 //Ligne 1
                 __builder3.OpenElement(258, "div");
                 __builder3.AddAttribute(259, "class", "lic-row");
                 __builder3.OpenComponent<dorsaZo.Web.UI.Components.LicenseBigCard>(260);
-                __builder3.AddComponentParameter(261, "Status", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<SubscriptionStatusDto>(status));
+                __builder3.AddComponentParameter(261, "Status", status);
                 // Pricing is built from the public catalogue. It may be null if the catalogue call
                 // returned nothing, and FromPublic then receives null.
-                __builder3.AddComponentParameter(262, "Pricing", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<dorsaZo.Web.UI.Services.LicenseCardPricing>(dorsaZo.Web.UI.Services.LicenseCardPricing.FromPublic(_pricing)));
+                __builder3.AddComponentParameter(262, "Pricing", dorsaZo.Web.UI.Services.LicenseCardPricing.FromPublic(_pricing));
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(263, "\r\n                        ");
                 __builder3.OpenElement(264, "div");
@@ -572,7 +572,7 @@ public class License : ComponentBase, IDisposable
                 if (desktop == null)
                 {
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentMessageBar>(282);
-                    __builder3.AddComponentParameter(283, "Intent", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>(_cloudOffline ? Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent.Warning : Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent.Info)));
+                    __builder3.AddComponentParameter(283, "Intent", _cloudOffline ? MessageBarIntent.Warning : MessageBarIntent.Info);
                     __builder3.AddAttribute(284, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                     {
                         __builder4.AddContent(285, _cloudOffline ? "Connexion requise pour vérifier votre licence (vérification automatique au retour en ligne)." : "Aucune offre Desktop active sur ce poste.");
@@ -583,7 +583,7 @@ public class License : ComponentBase, IDisposable
                 else if (desktop.State == "warning")
                 {
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentMessageBar>(286);
-                    __builder3.AddComponentParameter(287, "Intent", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>(Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent.Warning)));
+                    __builder3.AddComponentParameter(287, "Intent", MessageBarIntent.Warning);
                     __builder3.AddAttribute(288, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                     {
                         __builder4.AddMarkupContent(289, "\r\n                            Connexion requise — votre offre sera bloquée dans\r\n                            ");
@@ -599,7 +599,7 @@ public class License : ComponentBase, IDisposable
                 else if (desktop.State == "blocked")
                 {
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentMessageBar>(294);
-                    __builder3.AddComponentParameter(295, "Intent", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>(Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent.Error)));
+                    __builder3.AddComponentParameter(295, "Intent", MessageBarIntent.Error);
                     __builder3.AddAttribute(296, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                     {
                         __builder4.AddMarkupContent(297, "\r\n                            Offre suspendue : aucune connexion depuis trop longtemps.\r\n                            Connectez ce poste à Internet pour la réactiver.\r\n                        ");
@@ -610,7 +610,7 @@ public class License : ComponentBase, IDisposable
                 else if (desktop.State == "invalid")
                 {
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentMessageBar>(298);
-                    __builder3.AddComponentParameter(299, "Intent", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent>(Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent.Error)));
+                    __builder3.AddComponentParameter(299, "Intent", MessageBarIntent.Error);
                     __builder3.AddAttribute(300, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                     {
                         __builder4.AddMarkupContent(301, "\r\n                            Licence non valide sur ce poste. Reconnectez-vous pour la renouveler.\r\n                        ");
@@ -629,11 +629,11 @@ public class License : ComponentBase, IDisposable
                     __builder3.AddAttribute(306, "class", "lic-optrow pri");
                     // Buying Lite opens the purchase dialog in place, whereas the cloud option
                     // navigates to the activation page.
-                    __builder3.AddAttribute(307, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, (Func<System.Threading.Tasks.Task>)(() => OpenBuyDialogAsync("desktop"))));
+                    __builder3.AddAttribute(307, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenBuyDialogAsync("desktop")));
                     __builder3.OpenElement(308, "span");
                     __builder3.AddAttribute(309, "class", "ic");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Desktop>>(310);
-                    __builder3.AddComponentParameter(311, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Desktop());
+                    __builder3.AddComponentParameter(311, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Desktop());
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(312, "\r\n                                ");
@@ -645,19 +645,19 @@ public class License : ComponentBase, IDisposable
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(317, "\r\n                                ");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight>>(318);
-                    __builder3.AddComponentParameter(319, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
-                    __builder3.AddComponentParameter(320, "Style", (object)"margin-left:auto;color:#9a9e9e;");
+                    __builder3.AddComponentParameter(319, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
+                    __builder3.AddComponentParameter(320, "Style", "margin-left:auto;color:#9a9e9e;");
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(321, "\r\n                            ");
                     __builder3.OpenElement(322, "button");
                     __builder3.AddAttribute(323, "class", "lic-optrow");
                     __builder3.AddAttribute(324, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this,
-                        new global::System.Action(() => Nav.NavigateTo("/activate?from=license", forceLoad: false, replace: false))));
+                        () => Nav.NavigateTo("/activate?from=license", forceLoad: false, replace: false)));
                     __builder3.OpenElement(325, "span");
                     __builder3.AddAttribute(326, "class", "ic");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Cloud>>(327);
-                    __builder3.AddComponentParameter(328, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Cloud());
+                    __builder3.AddComponentParameter(328, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Cloud());
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(329, "\r\n                                ");
@@ -669,8 +669,8 @@ public class License : ComponentBase, IDisposable
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(334, "\r\n                                ");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight>>(335);
-                    __builder3.AddComponentParameter(336, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
-                    __builder3.AddComponentParameter(337, "Style", (object)"margin-left:auto;color:#9a9e9e;");
+                    __builder3.AddComponentParameter(336, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
+                    __builder3.AddComponentParameter(337, "Style", "margin-left:auto;color:#9a9e9e;");
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.CloseElement();
@@ -683,11 +683,11 @@ public class License : ComponentBase, IDisposable
                     __builder3.OpenElement(341, "button");
                     __builder3.AddAttribute(342, "class", "lic-optrow");
                     __builder3.AddAttribute(343, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this,
-                        new global::System.Action(() => Nav.NavigateTo("/activate?from=license", forceLoad: false, replace: false))));
+                        () => Nav.NavigateTo("/activate?from=license", forceLoad: false, replace: false)));
                     __builder3.OpenElement(344, "span");
                     __builder3.AddAttribute(345, "class", "ic");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Cloud>>(346);
-                    __builder3.AddComponentParameter(347, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Cloud());
+                    __builder3.AddComponentParameter(347, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Cloud());
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(348, "\r\n                                ");
@@ -699,8 +699,8 @@ public class License : ComponentBase, IDisposable
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(353, "\r\n                                ");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight>>(354);
-                    __builder3.AddComponentParameter(355, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
-                    __builder3.AddComponentParameter(356, "Style", (object)"margin-left:auto;color:#9a9e9e;");
+                    __builder3.AddComponentParameter(355, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
+                    __builder3.AddComponentParameter(356, "Style", "margin-left:auto;color:#9a9e9e;");
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.CloseElement();
@@ -713,11 +713,11 @@ public class License : ComponentBase, IDisposable
                     __builder3.OpenElement(360, "button");
                     __builder3.AddAttribute(361, "class", "lic-optrow pri");
                     __builder3.AddAttribute(362, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this,
-                        new global::System.Action(() => Nav.NavigateTo("/activate?from=license", forceLoad: false, replace: false))));
+                        () => Nav.NavigateTo("/activate?from=license", forceLoad: false, replace: false)));
                     __builder3.OpenElement(363, "span");
                     __builder3.AddAttribute(364, "class", "ic");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.CalendarStar>>(365);
-                    __builder3.AddComponentParameter(366, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.CalendarStar());
+                    __builder3.AddComponentParameter(366, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.CalendarStar());
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(367, "\r\n                                ");
@@ -732,8 +732,8 @@ public class License : ComponentBase, IDisposable
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(374, "\r\n                                ");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight>>(375);
-                    __builder3.AddComponentParameter(376, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
-                    __builder3.AddComponentParameter(377, "Style", (object)"margin-left:auto;color:#9a9e9e;");
+                    __builder3.AddComponentParameter(376, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
+                    __builder3.AddComponentParameter(377, "Style", "margin-left:auto;color:#9a9e9e;");
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.CloseElement();
@@ -745,11 +745,11 @@ public class License : ComponentBase, IDisposable
                     __builder3.AddAttribute(380, "class", "lic-opt");
                     __builder3.OpenElement(381, "button");
                     __builder3.AddAttribute(382, "class", "lic-optrow pri");
-                    __builder3.AddAttribute(383, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, (Func<System.Threading.Tasks.Task>)(() => OpenBuyDialogAsync("desktop"))));
+                    __builder3.AddAttribute(383, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenBuyDialogAsync("desktop")));
                     __builder3.OpenElement(384, "span");
                     __builder3.AddAttribute(385, "class", "ic");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Desktop>>(386);
-                    __builder3.AddComponentParameter(387, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Desktop());
+                    __builder3.AddComponentParameter(387, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Desktop());
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(388, "\r\n                                ");
@@ -761,19 +761,19 @@ public class License : ComponentBase, IDisposable
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(393, "\r\n                                ");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight>>(394);
-                    __builder3.AddComponentParameter(395, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
-                    __builder3.AddComponentParameter(396, "Style", (object)"margin-left:auto;color:#9a9e9e;");
+                    __builder3.AddComponentParameter(395, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
+                    __builder3.AddComponentParameter(396, "Style", "margin-left:auto;color:#9a9e9e;");
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(397, "\r\n                            ");
                     __builder3.OpenElement(398, "button");
                     __builder3.AddAttribute(399, "class", "lic-optrow");
                     __builder3.AddAttribute(400, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this,
-                        new global::System.Action(() => Nav.NavigateTo("/activate?from=license", forceLoad: false, replace: false))));
+                        () => Nav.NavigateTo("/activate?from=license", forceLoad: false, replace: false)));
                     __builder3.OpenElement(401, "span");
                     __builder3.AddAttribute(402, "class", "ic");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Cloud>>(403);
-                    __builder3.AddComponentParameter(404, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Cloud());
+                    __builder3.AddComponentParameter(404, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.Cloud());
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(405, "\r\n                                ");
@@ -785,8 +785,8 @@ public class License : ComponentBase, IDisposable
                     __builder3.CloseElement();
                     __builder3.AddMarkupContent(410, "\r\n                                ");
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight>>(411);
-                    __builder3.AddComponentParameter(412, "Value", (object)new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
-                    __builder3.AddComponentParameter(413, "Style", (object)"margin-left:auto;color:#9a9e9e;");
+                    __builder3.AddComponentParameter(412, "Value", new Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20.ChevronRight());
+                    __builder3.AddComponentParameter(413, "Style", "margin-left:auto;color:#9a9e9e;");
                     __builder3.CloseComponent();
                     __builder3.CloseElement();
                     __builder3.CloseElement();
@@ -794,7 +794,7 @@ public class License : ComponentBase, IDisposable
                 // This link is always shown under the upsells, whatever the branch, and opens the
                 // same dialog on the desktop surface.
                 __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentLink>(414);
-                __builder3.AddComponentParameter(415, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>((object)this, (Func<System.Threading.Tasks.Task>)(() => OpenBuyDialogAsync("desktop")))));
+                __builder3.AddComponentParameter(415, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenBuyDialogAsync("desktop")));
                 __builder3.AddAttribute(416, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                 {
                     __builder4.AddContent(417, "J\'ai un code d\'activation");
@@ -812,18 +812,18 @@ public class License : ComponentBase, IDisposable
             if (_takeoverPending)
             {
                 __builder.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentCard>(418);
-                __builder.AddComponentParameter(419, "Padding", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("pa-3 "));
-                __builder.AddComponentParameter(420, "Style", (object)"background:#FDF6E3;margin-bottom:16px;");
+                __builder.AddComponentParameter(419, "Padding", "pa-3 ");
+                __builder.AddComponentParameter(420, "Style", "background:#FDF6E3;margin-bottom:16px;");
                 __builder.AddAttribute(421, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
                 {
                     __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(422);
-                    __builder2.AddComponentParameter(423, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.FluentUI.AspNetCore.Components.Orientation>((Microsoft.FluentUI.AspNetCore.Components.Orientation)1));
-                    __builder2.AddComponentParameter(424, "VerticalGap", (object)"8px");
+                    __builder2.AddComponentParameter(423, "Orientation", Orientation.Vertical);
+                    __builder2.AddComponentParameter(424, "VerticalGap", "8px");
                     __builder2.AddAttribute(425, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
                     {
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(426);
-                        __builder3.AddComponentParameter(427, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.TextSize>((Microsoft.FluentUI.AspNetCore.Components.TextSize)1)));
-                        __builder3.AddComponentParameter(428, "Style", (object)"color:#6b4f00;");
+                        __builder3.AddComponentParameter(427, "Size", TextSize.Size200);
+                        __builder3.AddComponentParameter(428, "Style", "color:#6b4f00;");
                         __builder3.AddAttribute(429, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddMarkupContent(430, "\r\n                        Un autre poste est actuellement actif pour ce compte cloud.\r\n                    ");
@@ -832,11 +832,11 @@ public class License : ComponentBase, IDisposable
                         __builder3.CloseComponent();
                         __builder3.AddMarkupContent(431, "\r\n                    ");
                         __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(432);
-                        __builder3.AddComponentParameter(433, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>>(new System.Nullable<Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance>((Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance)1)));
+                        __builder3.AddComponentParameter(433, "Appearance", ButtonAppearance.Outline);
                         // The takeover goes through the link page with takeover=1 rather than
                         // being done on this page.
-                        __builder3.AddComponentParameter(434, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>((object)this, new global::System.Action(GoToTakeover))));
-                        __builder3.AddComponentParameter(435, "Style", (object)"width:100%;");
+                        __builder3.AddComponentParameter(434, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, GoToTakeover));
+                        __builder3.AddComponentParameter(435, "Style", "width:100%;");
                         __builder3.AddAttribute(436, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                         {
                             __builder4.AddMarkupContent(437, "\r\n                        Remplacer le poste actif\r\n                    ");
