@@ -1,3 +1,4 @@
+using dorsaZo.Shared;
 using dorsaZo.Shared.Dtos;
 using dorsaZo.Web.UI.Abstractions;
 using dorsaZo.Web.UI.Components;
@@ -59,7 +60,7 @@ public class OnboardingOffers : ComponentBase
         if (ShowTrialConsumedNote())
         {
             builder.OpenComponent<FluentText>(22);
-            builder.AddComponentParameter(23, "Size", (TextSize?)TextSize.Size200);
+            builder.AddComponentParameter(23, "Size", TextSize.Size200);
             builder.AddComponentParameter(24, "Style", "color:var(--efa-2nd);margin-top:8px;");
             builder.AddAttribute(25, "ChildContent", (RenderFragment)(content =>
                 content.AddContent(26, "Essai gratuit déjà utilisé sur ce compte — choisissez un abonnement ou un code d'activation.")));
@@ -79,7 +80,7 @@ public class OnboardingOffers : ComponentBase
         if (!string.IsNullOrEmpty(_error))
         {
             builder.OpenComponent<FluentMessageBar>(34);
-            builder.AddComponentParameter(35, "Intent", (MessageBarIntent?)MessageBarIntent.Error);
+            builder.AddComponentParameter(35, "Intent", MessageBarIntent.Error);
             builder.AddComponentParameter(36, "Style", "margin-top:8px;");
             builder.AddAttribute(37, "ChildContent", (RenderFragment)(content =>
                 content.AddContent(38, _error)));
@@ -169,8 +170,8 @@ public class OnboardingOffers : ComponentBase
             options.Parameters.Add("CloudPrice", DesktopOfferPricing.PriceLine(_pricing, "DesktopCloud")
                 + " ou " + DesktopOfferPricing.PriceLine(_pricing, "DesktopCloudYearly"));
             // A null or non-positive device limit from pricing shows as 30.
-            options.Parameters.Add("LiteDevices", "Jusqu'à " + (_pricing?.LanMaxDevices is > 0 ? _pricing.LanMaxDevices : 30));
-            options.Parameters.Add("CloudDevices", "Jusqu'à " + (_pricing?.MaxDevices is > 0 ? _pricing.MaxDevices : 30));
+            options.Parameters.Add("LiteDevices", "Jusqu'à " + (_pricing?.LanMaxDevices is > 0 ? _pricing.LanMaxDevices : LicensingConfig.DesktopMaxDevices));
+            options.Parameters.Add("CloudDevices", "Jusqu'à " + (_pricing?.MaxDevices is > 0 ? _pricing.MaxDevices : LicensingConfig.DesktopMaxDevices));
         });
     }
 
