@@ -18,11 +18,11 @@ public class BuyDialog : Microsoft.AspNetCore.Components.ComponentBase
         ));
         __builder.AddAttribute(3, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
             __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentStack>(4);
-            __builder2.AddComponentParameter(5, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.Orientation>(global::Microsoft.FluentUI.AspNetCore.Components.Orientation.Vertical));
+            __builder2.AddComponentParameter(5, "Orientation", global::Microsoft.FluentUI.AspNetCore.Components.Orientation.Vertical);
             __builder2.AddComponentParameter(6, "VerticalGap", "12px");
             __builder2.AddAttribute(7, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(8);
-                __builder3.AddComponentParameter(9, "Color", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.Color?>(global::Microsoft.FluentUI.AspNetCore.Components.Color.Neutral));
+                __builder3.AddComponentParameter(9, "Color", global::Microsoft.FluentUI.AspNetCore.Components.Color.Neutral);
                 __builder3.AddAttribute(10, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
                     __builder4.AddMarkupContent(11, "\r\n                Achetez un code d\'activation en boutique, puis saisissez-le ici\r\n                (format XXXX-XXXX-XXXX).\r\n            ");
                 }
@@ -36,15 +36,15 @@ public class BuyDialog : Microsoft.AspNetCore.Components.ComponentBase
                 __builder3.AddComponentParameter(14, "Label", "Code");
                 __builder3.AddComponentParameter(15, "Placeholder", "XXXX-XXXX-XXXX");
                 __builder3.AddComponentParameter(16, "Style", "max-width:240px;");
-                __builder3.AddComponentParameter(17, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(_code));
-                __builder3.AddComponentParameter(18, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<string>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _code = __value, _code))));
-                __builder3.AddComponentParameter(19, "ValueExpression", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Linq.Expressions.Expression<global::System.Func<string?>>>(() => _code));
+                __builder3.AddComponentParameter(17, "Value", _code);
+                __builder3.AddComponentParameter(18, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _code = __value, _code)));
+                __builder3.AddComponentParameter(19, "ValueExpression", (global::System.Linq.Expressions.Expression<global::System.Func<string?>>)(() => _code));
                 __builder3.CloseComponent();
                 // The message bar appears only while _error holds text. Setting _error to null or
                 // "" removes it on the next render.
                 if (!string.IsNullOrEmpty(_error)) {
                     __builder3.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentMessageBar>(20);
-                    __builder3.AddComponentParameter(21, "Intent", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent?>(global::Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent.Error));
+                    __builder3.AddComponentParameter(21, "Intent", global::Microsoft.FluentUI.AspNetCore.Components.MessageBarIntent.Error);
                     __builder3.AddAttribute(22, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
                         __builder4.AddContent(23, _error);
                     }
@@ -58,8 +58,8 @@ public class BuyDialog : Microsoft.AspNetCore.Components.ComponentBase
         ));
         __builder.AddAttribute(24, "ActionTemplate", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
             __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(25);
-            __builder2.AddComponentParameter(26, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance?>(global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Subtle));
-            __builder2.AddComponentParameter(27, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CancelAsync)));
+            __builder2.AddComponentParameter(26, "Appearance", global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Subtle);
+            __builder2.AddComponentParameter(27, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CancelAsync));
             __builder2.AddAttribute(28, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.AddContent(29, "Annuler");
             }
@@ -67,11 +67,11 @@ public class BuyDialog : Microsoft.AspNetCore.Components.ComponentBase
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(30, "\r\n        ");
             __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(31);
-            __builder2.AddComponentParameter(32, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance?>(global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Primary));
-            __builder2.AddComponentParameter(33, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ActivateAsync)));
+            __builder2.AddComponentParameter(32, "Appearance", global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Primary);
+            __builder2.AddComponentParameter(33, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ActivateAsync));
             // Loading follows _busy, so the button shows progress while the redeem call is in
             // flight.
-            __builder2.AddComponentParameter(34, "Loading", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_busy));
+            __builder2.AddComponentParameter(34, "Loading", _busy);
             __builder2.AddAttribute(35, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.AddMarkupContent(36, "\r\n            Activer\r\n        ");
             }
@@ -81,9 +81,6 @@ public class BuyDialog : Microsoft.AspNetCore.Components.ComponentBase
         ));
         __builder.CloseComponent();
     }
-    #pragma warning restore 1998
-#nullable restore
-#line 1 "BuyDialog.razor"
        
     [Microsoft.AspNetCore.Components.CascadingParameter] public Microsoft.FluentUI.AspNetCore.Components.IDialogInstance Dialog { get; set; } = default!;
     private string? _error; private bool _busy;
@@ -117,9 +114,6 @@ public class BuyDialog : Microsoft.AspNetCore.Components.ComponentBase
         _busy = false;
     }
 
-#line default
-#line hidden
-#nullable enable
 
     [Microsoft.AspNetCore.Components.Inject] private dorsaZo.Web.UI.Services.WebApiClient Api { get; set; } = default!;
     /// <summary>
@@ -127,7 +121,6 @@ public class BuyDialog : Microsoft.AspNetCore.Components.ComponentBase
     /// </summary>
     [Microsoft.AspNetCore.Components.Parameter] public string Surface { get; set; } = "desktop";
 
-    #pragma warning disable 1998
     /// <summary>
     /// Starts as "" rather than null, so the whitespace check and Trim never see null from the
     /// initial state.

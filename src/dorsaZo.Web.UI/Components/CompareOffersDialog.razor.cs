@@ -134,8 +134,8 @@ public class CompareOffersDialog : Microsoft.AspNetCore.Components.ComponentBase
         ));
         __builder.AddAttribute(96, "ActionTemplate", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
             __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(97);
-            __builder2.AddComponentParameter(98, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance?>(global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Primary));
-            __builder2.AddComponentParameter(99, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseAsync)));
+            __builder2.AddComponentParameter(98, "Appearance", global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Primary);
+            __builder2.AddComponentParameter(99, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseAsync));
             __builder2.AddAttribute(100, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.AddContent(101, "Fermer");
             }
@@ -145,9 +145,6 @@ public class CompareOffersDialog : Microsoft.AspNetCore.Components.ComponentBase
         ));
         __builder.CloseComponent();
     }
-    #pragma warning restore 1998
-#nullable restore
-#line 1 "CompareOffersDialog.razor"
        
     [Microsoft.AspNetCore.Components.CascadingParameter] public Microsoft.FluentUI.AspNetCore.Components.IDialogInstance Dialog { get; set; } = default!;
     /// <summary>
@@ -156,9 +153,6 @@ public class CompareOffersDialog : Microsoft.AspNetCore.Components.ComponentBase
     /// </summary>
     private Task CloseAsync() => Dialog.CancelAsync();
 
-#line default
-#line hidden
-#nullable enable
 
     /// <summary>
     /// Both prices default to "", and the headers then show only the offer names and the fixed
@@ -173,5 +167,4 @@ public class CompareOffersDialog : Microsoft.AspNetCore.Components.ComponentBase
     [Microsoft.AspNetCore.Components.Parameter] public string LiteDevices { get; set; } = "Jusqu'à 30";
     [Microsoft.AspNetCore.Components.Parameter] public string CloudDevices { get; set; } = "Jusqu'à 30";
 
-    #pragma warning disable 1998
 }

@@ -17,7 +17,7 @@ public class ConfirmAliasDialog : Microsoft.AspNetCore.Components.ComponentBase
         ));
         __builder.AddAttribute(3, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
                 __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentText>(4);
-                __builder2.AddComponentParameter(5, "Color", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.Color?>(global::Microsoft.FluentUI.AspNetCore.Components.Color.Neutral));
+                __builder2.AddComponentParameter(5, "Color", global::Microsoft.FluentUI.AspNetCore.Components.Color.Neutral);
                 __builder2.AddAttribute(6, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                     __builder3.AddMarkupContent(7, "\r\n            Sans identifiant, vous vous connecterez uniquement avec votre numéro.\r\n        ");
                 }
@@ -27,10 +27,10 @@ public class ConfirmAliasDialog : Microsoft.AspNetCore.Components.ComponentBase
             ));
         __builder.AddAttribute(8, "ActionTemplate", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) => {
             __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(9);
-            __builder2.AddComponentParameter(10, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance?>(global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Primary));
+            __builder2.AddComponentParameter(10, "Appearance", global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Primary);
             // The primary button returns "add". The caller compares this exact string, so renaming
             // it breaks the caller.
-            __builder2.AddComponentParameter(11, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CloseAsync("add"))));
+            __builder2.AddComponentParameter(11, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CloseAsync("add")));
             __builder2.AddAttribute(12, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.AddMarkupContent(13, "\r\n            Ajouter un identifiant\r\n        ");
             }
@@ -38,10 +38,10 @@ public class ConfirmAliasDialog : Microsoft.AspNetCore.Components.ComponentBase
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(14, "\r\n        ");
             __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(15);
-            __builder2.AddComponentParameter(16, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance?>(global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Default));
+            __builder2.AddComponentParameter(16, "Appearance", global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Default);
             // Continuing without an identifier is a successful close carrying "skip". It is not a
             // cancellation, so callers can tell it apart from Annuler.
-            __builder2.AddComponentParameter(17, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CloseAsync("skip"))));
+            __builder2.AddComponentParameter(17, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CloseAsync("skip")));
             __builder2.AddAttribute(18, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.AddMarkupContent(19, "\r\n            Continuer sans identifiant\r\n        ");
             }
@@ -49,10 +49,10 @@ public class ConfirmAliasDialog : Microsoft.AspNetCore.Components.ComponentBase
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(20, "\r\n        ");
             __builder2.OpenComponent<Microsoft.FluentUI.AspNetCore.Components.FluentButton>(21);
-            __builder2.AddComponentParameter(22, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance?>(global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Subtle));
+            __builder2.AddComponentParameter(22, "Appearance", global::Microsoft.FluentUI.AspNetCore.Components.ButtonAppearance.Subtle);
             // Annuler cancels the dialog and carries no choice string, so the caller must treat it
             // as neither "add" nor "skip".
-            __builder2.AddComponentParameter(23, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CancelAsync)));
+            __builder2.AddComponentParameter(23, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CancelAsync));
             __builder2.AddAttribute(24, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) => {
                 __builder3.AddContent(25, "Annuler");
             }
@@ -62,9 +62,6 @@ public class ConfirmAliasDialog : Microsoft.AspNetCore.Components.ComponentBase
         ));
         __builder.CloseComponent();
     }
-    #pragma warning restore 1998
-#nullable restore
-#line 1 "ConfirmAliasDialog.razor"
        
     [Microsoft.AspNetCore.Components.CascadingParameter] public Microsoft.FluentUI.AspNetCore.Components.IDialogInstance Dialog { get; set; } = default!;
 
@@ -75,9 +72,5 @@ public class ConfirmAliasDialog : Microsoft.AspNetCore.Components.ComponentBase
     private Task CloseAsync(string choice) => Dialog.CloseAsync(Microsoft.FluentUI.AspNetCore.Components.DialogResult.Ok(choice));
     private Task CancelAsync() => Dialog.CancelAsync();
 
-#line default
-#line hidden
-#nullable enable
 
-    #pragma warning disable 1998
 }
